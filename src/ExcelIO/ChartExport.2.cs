@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using ExcelDna.Integration;
+using Microsoft.Win32;
+using FenvoNo.Chart;
+
+namespace FenvoNo.ExcelIO
+{
+    /// <summary>
+    /// GetImage / Export 真正生成的公共函数（保持向量），并独立弹出方便查看与导出的窗口。
+    /// Layer2：固定矩形取整 + ScottPlot 背景/画布 alpha=0 透明 + 轴徽标像素坐标对齐；嵌入/弹窗/PNG/PDF 全部用同一缩放。
+    /// Layer3：用形状上的「起始/结束锚点」形状/名称识别拖动与停靠（未指定则以矩形文本框后备）——'WBT_ANCHOR_START|END（形状）' / 单元格 A1 去行号取首词（文本式）均可。
+    /// </summary>
+    public static partial class ChartExport
+    {
+        /// <summary>识别图内类型形状：形状名（Name）→ Shape 对象。删除以 WBT_ARW 开头的箭头形状，其余按名称收录。</summary>
+        private static Dictionary<string, object> ChartShapes(dynamic ch)
+        {
+            var map = new Dictionary<string, object>(StringComparer.Ordinal);
+            try
+            {
+                dynamic shapes = ch.Shapes;
+                int count = (int)shapes.Count;
+                // Deletion waits until the loop ends, because deleting during the 1-based indexed
+                // walk would shift later items and skip shapes.
+                var toDelete = new List<object>();
+                for (int i = 1; i <= count; i++)
+                {
+                    dynamic sh = shapes.Item(i);
+                    string nm = Convert.ToString(sh.Name);
+                    if (nm.StartsWith("WBT_ARW"))
+                    {
+                        toDelete.Add(sh);
+                        continue;
+                    }
+                    // A duplicate name keeps the last shape seen.
+                    map[nm] = sh;
+                }
+                foreach (var sh in toDelete)
+                {
+                    dynamic handle = sh;
+                    Try(() => { handle.Delete(); });
+                }
+            }
+            catch (Exception ex) { Log.Error("读取图内形状", ex); }
+            // If reading fails partway, the shapes collected so far are still returned.
+            return map;
+        }
+
+        private static void Place(dynamic sh, double x, double y, double w, double h)
+        {
+            Try(() =>
+            {
+                // Each property is written only when it differs by more than 0.5, so tiny rounding
+                // drift causes no write.
+                if (Math.Abs((double)sh.Left - x) > 0.5) sh.Left = x;
+                if (Math.Abs((double)sh.Top - y) > 0.5) sh.Top = y;
+                if (Math.Abs((double)sh.Width - w) > 0.5) sh.Width = w;
+                if (Math.Abs((double)sh.Height - h) > 0.5) sh.Height = h;
+            });
+        }
+    }
+}

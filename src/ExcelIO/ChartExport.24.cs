@@ -1,0 +1,42 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace FenvoNo.ExcelIO
+{
+    public static partial class ChartExport
+    {
+        /// <summary>Tek noktalı serinin koordinatları değiştiyse X ve Y değerlerini yeniden yazar</summary>
+        private static void UpdateSinglePoint(dynamic series, double px, double py)
+        {
+            // A change in either coordinate rewrites both arrays, so the series always stays a
+            // single point.
+            if (!Near(FirstVal(series, true), px) || !Near(FirstVal(series, false), py))
+            {
+                series.XValues = new double[] { px };
+                series.Values = new double[] { py };
+            }
+        }
+
+        /// <summary>İlk noktanın işaretçisini gösterir/gizler ve veri etiketini kapatır</summary>
+        private static void ApplyPointMarker(dynamic series, bool show)
+        {
+            // Excel point indexes start at 1, so this is the first point.
+            dynamic point = series.Points(1);
+            // 8 = xlMarkerStyleCircle, -4142 = xlMarkerStyleNone
+            int markerStyle = show ? 8 : -4142;
+            // Read and compared first so an unchanged style costs no write through automation.
+            if (Convert.ToInt32(point.MarkerStyle) != markerStyle)
+                point.MarkerStyle = markerStyle;
+            if ((bool)point.HasDataLabel)
+                point.HasDataLabel = false;
+        }
+
+        /// <summary>Seriye eksen tik değerlerini X, verilen değerleri Y olarak yazar</summary>
+        private static void SetSeriesFromTicks(dynamic series, IEnumerable<double> ticks, double[] values)
+        {
+            series.XValues = ticks.ToArray();
+            series.Values = values;
+        }
+    }
+}

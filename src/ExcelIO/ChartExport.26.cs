@@ -1,0 +1,6 @@
+namespace FenvoNo.ExcelIO
+{
+    public static partial class ChartExport
+    {
+    }
+}
