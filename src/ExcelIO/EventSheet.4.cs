@@ -78,7 +78,7 @@ namespace FenvoNo.ExcelIO
                             dynamic data = used.Resize(rCount, cCount).Value2;
 
                             // 调用 UI 层的转换逻辑
-                            tables.Add(EventTable.ToTable(typeof(EventSheet), data, rCount, cCount, fileName + "!" + Convert.ToString(ws.Name)));
+                            tables.Add(ToTable(data, rCount, cCount, fileName + "!" + Convert.ToString(ws.Name)));
                         }
                         catch (Exception ex) { Log.Error("读取工作表", ex); }
                     }
