@@ -59,4 +59,6 @@ public static class AnnFields
         }
         catch { }
     }
+
+    public static string Label(string field) => Strings.L("ann.f." + field);
 }

@@ -79,6 +79,21 @@ namespace FenvoNo.UI
             English = excelIsEnglish;                          // 首次：跟随 Excel
         }
 
+        /// <summary>当前语言的文字；有参数时才 string.Format；未知键原样返回键名。</summary>
+        public static string L(string key, params object[] args)
+        {
+            if (key == null || !T.TryGetValue(key, out var pair)) return key;
+            string text = pair[English ? 1 : 0];
+            return args != null && args.Length > 0 ? string.Format(text, args) : text;
+        }
+
+        /// <summary>把所有文字写进资源字典（"S_" + 键，'.' 换成 '_'），供 DynamicResource 使用。</summary>
+        public static void Apply(ResourceDictionary res)
+        {
+            foreach (var kv in T)
+                res["S_" + kv.Key.Replace('.', '_')] = kv.Value[English ? 1 : 0];
+        }
+
         /// <summary>
         /// Rebuilt on every access, so it picks up the current user's local (non-roaming) AppData
         /// folder, e.g. %LOCALAPPDATA%\FenvoNo\language.txt. Because the path does not depend on
