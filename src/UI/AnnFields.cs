@@ -59,4 +59,7 @@ public static class AnnFields
         }
         catch { }
     }
+
+    /// <summary>The field's display name, e.g. "tag" gives the ann.f.tag text.</summary>
+    public static string Label(string field) => Strings.L("ann.f." + field);
 }

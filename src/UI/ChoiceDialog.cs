@@ -36,7 +36,7 @@ public class ChoiceDialog : Window
         Content = root;
     }
 
-    public static int Ask(Window owner, string title, string message, string[] buttons)
+    public static int Ask(Window owner, string title, string message, params string[] buttons)
     {
         var dlg = new ChoiceDialog(title, message, buttons) { Owner = owner };
         // Blocks until the dialog closes, and _result keeps -1 unless a button was clicked.

@@ -15,9 +15,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using FenvoNo.Detection;
-using FenvoNo.Events;
-using FenvoNo.Stats;
-using FenvoNo.Vendors;
 
 namespace FenvoNo.UI
 {

@@ -7,9 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using FenvoNo.App;
 using FenvoNo.Detection;
-using FenvoNo.Excel;
 
 namespace FenvoNo.UI
 {

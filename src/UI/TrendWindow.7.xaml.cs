@@ -15,7 +15,6 @@ using ScottPlot.Plottables;
 using ScottPlot.TickGenerators;
 using SkiaSharp;
 using FenvoNo.Detection;
-using FenvoNo.Resources;
 
 namespace FenvoNo.UI
 {

@@ -9,11 +9,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using FenvoNo.Core;
 using FenvoNo.Detection;
-using FenvoNo.Export;
-using FenvoNo.Parser;
-using FenvoNo.Runtime;
 
 namespace FenvoNo.UI;
 
