@@ -36,6 +36,21 @@ namespace FenvoNo.UI
             ApplyTheme();
         }
 
+        /// <summary>自定义颜色：与主题槽同一个颜色对话框，确定后以 #RRGGBB 交给 set。</summary>
+        private void PickColor(string current, System.Action<string> set)
+        {
+            using (var dlg = new System.Windows.Forms.ColorDialog { FullOpen = true, AnyColor = true })
+            {
+                if (PlotTheme.IsHex(current))
+                {
+                    var c = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(current);
+                    dlg.Color = System.Drawing.Color.FromArgb(c.R, c.G, c.B);
+                }
+                if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+                set("#" + dlg.Color.R.ToString("X2") + dlg.Color.G.ToString("X2") + dlg.Color.B.ToString("X2"));
+            }
+        }
+
         void ApplyTheme()
         {
             UiTheme.Apply(Resources);

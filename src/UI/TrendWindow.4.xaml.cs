@@ -92,6 +92,8 @@ namespace FenvoNo.UI
             _anns.Add(nw); _annSel = nw; _annTool = null; SyncAnnToolButtons(); SaveAnnotations(); LayoutOverlay();
         }
 
+        SeriesView HitCurve(Pixel px) => NearestCurvePoint(px, out var sv, out _) ? sv : null;
+
         bool NearestCurvePoint(Pixel px, out SeriesView best, out int bestIdx)
         {
             best = null; bestIdx = -1; var bd = double.MaxValue;

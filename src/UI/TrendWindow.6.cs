@@ -57,6 +57,14 @@ namespace FenvoNo.UI
             if (d.X.Length == 0) return double.NaN;
             return d.Y[NearestIndex(d.X, x)];
         }
+        /// <summary>x 处的值：最近的采样离 x 不超过 tol 才算有值，否则为 null。</summary>
+        private static double? SeriesAt(SeriesView v, double x, double tol)
+        {
+            double[] xs = v.Data.X;
+            if (xs.Length == 0) return null;
+            int i = NearestIndex(xs, x);
+            return Math.Abs(xs[i] - x) <= tol ? v.Data.Y[i] : (double?)null;
+        }
 
         private static string Fmt(double v, int dec)
         {
@@ -355,6 +363,15 @@ namespace FenvoNo.UI
                 _lastHoverRefresh = DateTime.Now;
                 PlotCtl.Refresh();
             }
+        }
+        /// <summary>悬停曲线变了才重画：其余曲线淡化（ApplyStyle），值标签随之变淡。</summary>
+        private void SetHoverCurve(SeriesView v)
+        {
+            if (v == _hoverCurve) return;
+            _hoverCurve = v;
+            foreach (var w in _views) ApplyStyle(w);
+            LayoutOverlay();
+            PlotCtl.Refresh();
         }
         private void ToggleTipPin()
         {

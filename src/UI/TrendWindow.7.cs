@@ -417,6 +417,18 @@ namespace FenvoNo.UI
             RetryCenterEventRow(idx, tries);
         }
 
+        // 行还没排好版：稍后（Background 优先级）再试一次，次数递减。
+        void RetryCenterEventRow(int idx, int tries)
+            => Dispatcher.BeginInvoke(new Action(() => CenterEventRow(idx, tries - 1)), DispatcherPriority.Background);
+
+        /// <summary>筛选中仍选着、但计数里没有的值补 0，芯片才不会消失（按 0 淡显）。</summary>
+        void AddSelectedValues(string kind, Dictionary<string, int> counts)
+        {
+            if (!_evFilters.TryGetValue(kind, out var sel)) return;
+            foreach (var s in sel)
+                if (!counts.ContainsKey(s)) counts[s] = 0;
+        }
+
         void FollowCursor_Click(object sender, RoutedEventArgs e)
         {
             _followMode = FollowClickRadio.IsChecked == true ? 1 : FollowNoneRadio.IsChecked == true ? 2 : 0;

@@ -200,6 +200,111 @@ namespace FenvoNo.UI
 
         private bool AlarmScopeAllOn => AlarmScopeAll.IsChecked == true;
 
+        /// <summary>报警线画哪些曲线：开关打开，且曲线显示中，范围是「全部」或它就是选中的那条</summary>
+        private bool AlarmShownFor(SeriesView v) => AlarmLinesToggle.IsChecked == true && v.Shown && (AlarmScopeAllOn || v == _selected);
+
+        /// <summary>报警线开关、范围单选（仅选中 / 全部）</summary>
+        private void AlarmLines_Click(object sender, RoutedEventArgs e)
+        {
+            RebuildAlarmLines();
+            LayoutOverlay();
+            PlotCtl.Refresh();
+        }
+
+        /// <summary>重画报警线：HH / LL 虚线、H / L 点线，按报警等级上色；共轴同值只画一条，选中曲线不在其列时变淡</summary>
+        private void RebuildAlarmLines()
+        {
+            foreach (IPlottable p in _alarmLines) Plt.Remove(p);
+            _alarmLines.Clear();
+            var seen = new HashSet<string>();
+            foreach (SeriesView v in _views)
+            {
+                if (!AlarmShownFor(v)) continue;
+                for (int k = 0; k < 4; k++)
+                {
+                    double al = v.Lim.Al[k];
+                    int cls = AlarmMatrix.ClassOf(v.Lim.Level, k);
+                    // Class 0 never alarms, so it gets no line; a negative class (no level) is unclassed.
+                    if (double.IsNaN(al) || cls == 0) continue;
+                    double y = ToPlotY(v, al);
+                    if (double.IsNaN(y) || AlarmLineDuplicate(seen, v, k, al)) continue;
+                    ScottPlot.Color c = P(PlotTheme.Adapt(cls > 0 ? AlarmMatrix.Hex(cls) : "#F4CF4E"));
+                    if (AlarmDimmed(v, AlarmSharers(v, k))) c = c.WithAlpha(0.3);
+                    HorizontalLine line = Plt.Add.HorizontalLine(y, 1.5f, c, k == 0 || k == 3 ? LinePattern.Dashed : LinePattern.Dotted);
+                    line.Axes.YAxis = AxisOf(v);
+                    line.EnableAutoscale = false;
+                    line.LabelText = "";
+                    _alarmLines.Add(line);
+                }
+            }
+            RestackOverlays();   // 游标、位号线仍在报警线之上
+        }
+
+        /// <summary>报警线左端的数值标签，和曲线标尺上的报警小标（悬停看数值与等级，可拖动改值）。
+        /// 元素按序复用，悬停提示才不会被每次重排打断。</summary>
+        private void LayoutAlarmMarks(RenderDetails plot, PixelRect r, double s)
+        {
+            int nm = 0, nl = 0;
+            var seen = new HashSet<string>();
+            foreach (SeriesView v in _views)
+            {
+                if (_tableMode || !AlarmShownFor(v)) continue;
+                IYAxis ax = AxisOf(v);
+                float off = 0f;
+                // Marks sit at the inner edge of the curve's own axis panel, as the axis badges do.
+                bool hasAxis = ax.IsVisible && plot.Layout.PanelOffsets != null && plot.Layout.PanelOffsets.TryGetValue(ax, out off);
+                string unit = string.IsNullOrEmpty(v.Data.Unit) ? "" : " " + v.Data.Unit;
+                for (int k = 0; k < 4; k++)
+                {
+                    double al = v.Lim.Al[k];
+                    int cls = AlarmMatrix.ClassOf(v.Lim.Level, k);
+                    if (double.IsNaN(al) || cls == 0) continue;
+                    double y = ToPlotY(v, al);
+                    if (double.IsNaN(y) || AlarmLineDuplicate(seen, v, k, al)) continue;
+                    double py = Plt.GetPixel(new Coordinates(ViewMin, y), Plt.Axes.Bottom, ax).Y;
+                    // A limit beyond the axis range is marked at the top or bottom end.
+                    bool outside = py < r.Top || py > r.Bottom;
+                    py = Math.Max(r.Top, Math.Min(r.Bottom, py));
+                    Brush brush = cls > 0 ? AlarmMatrix.BrushOf(cls) : UnclassedAlarm;
+                    if (hasAxis)
+                    {
+                        if (nm == _alarmMarks.Count)
+                        {
+                            var nb = new Border { Width = 9, Height = 5, CornerRadius = new CornerRadius(1), Cursor = System.Windows.Input.Cursors.SizeNS };
+                            AlarmMarkLayer.Children.Add(nb); _alarmMarks.Add(nb);
+                        }
+                        Border m = _alarmMarks[nm++];
+                        List<SeriesView> sharers = AlarmSharers(v, k);
+                        m.Background = brush;
+                        m.Tag = Tuple.Create(v, k);   // AlarmDragTarget reads the series and slot from here
+                        m.ToolTip = AlarmTip(v, k) + (sharers.Count > 1 ? "\n" + L("lt.alshared", SharerNos(sharers)) : "")
+                                  + (outside ? "\n" + L("al.outside") : "") + "\n" + L("al.drag.hint");
+                        m.Visibility = System.Windows.Visibility.Visible;
+                        Canvas.SetLeft(m, (r.Right + off) / s);
+                        Canvas.SetTop(m, py / s - m.Height / 2);
+                    }
+                    if (outside) continue;
+                    if (nl == _alarmLabels.Count)
+                    {
+                        var nb = MakeBadge(Brushes.Transparent, brush);
+                        nb.IsHitTestVisible = false; ((TextBlock)nb.Child).FontSize = 11;
+                        AlarmMarkLayer.Children.Add(nb); _alarmLabels.Add(nb);
+                    }
+                    Border lb = _alarmLabels[nl++];
+                    TextBlock tb = (TextBlock)lb.Child;
+                    tb.Foreground = brush;
+                    tb.Text = TagLimit.Kinds[k] + " " + FmtNum(al, v.Data.Decimals) + unit
+                            + (_normalized ? " (" + y.ToString("0.#", CultureInfo.InvariantCulture) + " %)" : "");
+                    lb.Visibility = System.Windows.Visibility.Visible;
+                    lb.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+                    Canvas.SetLeft(lb, r.Left / s + 2);
+                    Canvas.SetTop(lb, py / s - lb.DesiredSize.Height);
+                }
+            }
+            for (int i = nm; i < _alarmMarks.Count; i++) _alarmMarks[i].Visibility = System.Windows.Visibility.Collapsed;
+            for (int i = nl; i < _alarmLabels.Count; i++) _alarmLabels[i].Visibility = System.Windows.Visibility.Collapsed;
+        }
+
         #endregion
 
         #region 报警 -- 报警设置（编辑·落库·全部序列联动）
@@ -561,6 +666,13 @@ namespace FenvoNo.UI
             if (dlg.Changed) MatchLibrary(false, true);   // 库已改 → 重算
         }
 
+        /// <summary>位号匹配对话框；改了对照则重新匹配报警库</summary>
+        private void TagMatch_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new TagMatchDialog(_views.Select(v => v.Data.Tag).ToList()) { Owner = this };
+            if (dlg.ShowDialog() == true && dlg.Saved > 0) MatchLibrary(false, true);
+        }
+
         /// <summary>报警刷新 = 强制重新匹配报警库（可询问是否恢复手填值）</summary>
         private void AlarmRefresh_Click(object sender, RoutedEventArgs e) { MatchLibrary(true, true, true); }
 
@@ -575,6 +687,36 @@ namespace FenvoNo.UI
                     // If the user declines, no library values are applied.
                     if (askManual && !AskRestoreManual()) { StatusHover.Text = ""; return; }
                     ApplyLibrary(); }), null));   // 后台线程完成，转回界面线程套结果
+        }
+
+        /// <summary>报警库匹配结果套到各曲线：手填过的保留，其余按库覆盖；状态栏报匹配数与待确认数</summary>
+        private void ApplyLibrary()
+        {
+            int matched = 0, manual = 0, pending = 0;
+            bool applied = false;
+            foreach (SeriesView v in _views)
+            {
+                LimTarget t = TargetOf(v);
+                if (t.InLib)
+                {
+                    matched++;
+                    if (v.Lim.Manual) { manual++; continue; }
+                    // Only a real difference is applied, so an unchanged library does not rewrite the store.
+                    if (DiffText(v, t, false).Length == 0) continue;
+                    ApplyTarget(v, t, false);
+                    applied = true;
+                }
+                else
+                {
+                    // Found in the library but not accepted: the user confirms it under Tag matching.
+                    MatchResult m = AlarmLibrary.Resolve(v.Data.Tag);
+                    if (!m.Accepted && m.Kind != MatchKind.None) pending++;
+                }
+            }
+            AfterLimitsChanged(applied);
+            StatusHover.Text = L("lib.matched", matched, _views.Count)
+                             + (manual > 0 ? L("lib.matched.manual", manual) : "")
+                             + (pending > 0 ? L("tm.pending", pending) : "");
         }
         #endregion
 
