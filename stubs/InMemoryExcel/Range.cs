@@ -104,7 +104,7 @@ namespace InMemoryExcel
                 for (int r = Row; r <= LastRow; r++)
                     for (int c = Column; c <= LastColumn; c++)
                     {
-                        string f = Worksheet.Peek(r, c)?.NumberFormat ?? "General";
+                        string f = Worksheet.Peek(r, c)?.NumberFormat ?? Worksheet.ColumnFormat(c);
                         if (first == null) first = f;
                         else if (f != first) return null;
                     }
@@ -113,9 +113,8 @@ namespace InMemoryExcel
             set
             {
                 string f = Convert.ToString(value);
-                for (int r = Row; r <= LastRow; r++)
-                    for (int c = Column; c <= LastColumn; c++)
-                        Worksheet.At(r, c).NumberFormat = f;
+                FormatColumns(f);
+                Worksheet.EachCell(this, cell => cell.NumberFormat = f);
             }
         }
 
@@ -186,6 +185,7 @@ namespace InMemoryExcel
                 if (r >= Row && r <= LastRow && c >= Column && c <= LastColumn) keys.Add(k);
             }
             foreach (long k in keys) Worksheet.CellMap.Remove(k);
+            FormatColumns("General");
         }
 
         public IEnumerator GetEnumerator()
@@ -297,9 +297,7 @@ namespace InMemoryExcel
             set
             {
                 bool b = Convert.ToBoolean(value);
-                for (int r = _range.Row; r <= _range.LastRow; r++)
-                    for (int c = _range.Column; c <= _range.LastColumn; c++)
-                        _range.Worksheet.At(r, c).Bold = b;
+                _range.Worksheet.EachCell(_range, cell => cell.Bold = b);
             }
         }
     }

@@ -97,7 +97,7 @@ namespace InMemoryExcel
         internal Cell At(int row, int col)
         {
             long k = Key(row, col);
-            if (!CellMap.TryGetValue(k, out var c)) CellMap[k] = c = new Cell();
+            if (!CellMap.TryGetValue(k, out var c)) CellMap[k] = c = new Cell { NumberFormat = ColumnFormat(col) };
             return c;
         }
 
