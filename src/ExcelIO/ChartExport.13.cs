@@ -1,5 +1,3 @@
-using FenvoNo.Core;
-
 namespace FenvoNo.ExcelIO
 {
     public static partial class ChartExport

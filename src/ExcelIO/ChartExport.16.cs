@@ -34,7 +34,7 @@ namespace FenvoNo.ExcelIO
         /// Writes <paramref name="v"/> into the cell at <paramref name="addr"/> unless the cell
         /// already holds that number, so unchanged cells are not rewritten.
         /// </summary>
-        private static void SetValueIfChanged(dynamic ws, string addr, double v)
+        private static void SetCell(dynamic ws, string addr, double v)
         {
             object current = ws.Range(addr).Value2;
             // The 1e-09 tolerance treats 1.0000000005 and 1.0 as equal. Empty or text cells are

@@ -9,13 +9,12 @@ namespace FenvoNo.ExcelIO
     using global::System.Reflection;
     using global::System.Runtime.InteropServices;
     using global::System.Threading.Tasks;
-    using global::FenvoNo.Plotting;
 
     public static partial class ChartExport
     {
         #region Excel chart embedding
 
-        private static void ScrollBar(object ws, string name, double frac)
+        private static void SetBar(object ws, string name, double frac)
         {
             // Any exception from lookup or assignment is swallowed, so this never throws.
             try
@@ -29,7 +28,7 @@ namespace FenvoNo.ExcelIO
             catch { }
         }
 
-        private static void SafeCalc(object ws)
+        private static void Recalc(object ws)
         {
             (ws as dynamic).Calculate();
         }

@@ -59,6 +59,11 @@ namespace FenvoNo.ExcelIO
             return values;
         }
 
+        private static double[] ReadValues(object app, object ws, Dictionary<string, double[]> cache, string addr)
+        {
+            return ReadRangeColumn(cache, app, addr);
+        }
+
         /// <summary>
         /// Captures the scale and tick label format of a value axis.
         /// The major unit is only read for linear axes.
@@ -78,10 +83,16 @@ namespace FenvoNo.ExcelIO
             return snapshot;
         }
 
+        private static void ReadYScale(object yAxis, ref double y0, ref double y1, ref double step, ref string fmt, ref bool auto)
+        {
+            AxisScaleSnapshot s = CaptureAxisScale(yAxis, false);
+            y0 = s.Minimum; y1 = s.Maximum; step = s.MajorUnit; fmt = s.NumberFormat; auto = s.IsAuto;
+        }
+
         /// <summary>
         /// Sets the spacing of the major ticks on an axis.
         /// </summary>
-        private static void SetMajorUnit(object xAxis, double step)
+        private static void StyleXAxis(object xAxis, double step, int axisRgb, int gridRgb)
         {
             ((dynamic)xAxis).MajorUnit = step;
         }
@@ -89,7 +100,7 @@ namespace FenvoNo.ExcelIO
         /// <summary>
         /// Switches the tick labels of an axis to whole numbers unless they already are.
         /// </summary>
-        private static void EnsureIntegerTickFormat(object xAxis)
+        private static void StyleNumericXAxis(object xAxis)
         {
             dynamic axis = xAxis;
             if (Convert.ToString(axis.TickLabels.NumberFormat) != "0")

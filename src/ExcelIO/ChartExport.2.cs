@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using ExcelDna.Integration;
 using Microsoft.Win32;
-using FenvoNo.Chart;
 
 namespace FenvoNo.ExcelIO
 {

@@ -4,14 +4,13 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Runtime.InteropServices;
-using Excel = Microsoft.Office.Interop.Excel;
 using ScottPlot;
 using ScottPlot.WPF;
 using System.Windows.Threading;
 
 namespace FenvoNo.ExcelIO
 {
-    public static class ChartExport
+    public static partial class ChartExport
     {
         public static void ExportChartToClipboard(WpfPlot wpfPlotControl, bool useExactControlSize = false)
         {
@@ -90,13 +89,13 @@ namespace FenvoNo.ExcelIO
             if (showOnChart)
             {
                 dynamic shape = ws.Shapes.AddPicture(
-                    tempPath, Microsoft.Office.Core.MsoTriState.msoFalse,
-                    Microsoft.Office.Core.MsoTriState.msoCTrue,
+                    tempPath, 0 /* msoFalse */,
+                    1 /* msoCTrue */,
                     Left: app.ActiveCell.Left, Top: app.ActiveCell.Top,
                     Width: -1, Height: -1);
 
                 // The picture moves and resizes with the cells beneath it.
-                shape.Placement = Microsoft.Office.Interop.Excel.XlPlacement.xlMoveAndSize;
+                shape.Placement = 1; // xlMoveAndSize
 
                 // Add a red frame so the user knows what to delete later
                 shape.Line.ForeColor.RGB = 0x0000FF; // Red in BGR format
@@ -125,7 +124,7 @@ namespace FenvoNo.ExcelIO
             }
         }
 
-        private static void SetLineVisible(dynamic ls, bool inside)
+        private static void ShowLimitLine(dynamic ls, bool inside)
         {
             Action apply = () =>
             {

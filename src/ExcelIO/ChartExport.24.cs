@@ -7,7 +7,7 @@ namespace FenvoNo.ExcelIO
     public static partial class ChartExport
     {
         /// <summary>Tek noktalı serinin koordinatları değiştiyse X ve Y değerlerini yeniden yazar</summary>
-        private static void UpdateSinglePoint(dynamic series, double px, double py)
+        private static void SetCursorPoint(dynamic series, double px, double py)
         {
             // A change in either coordinate rewrites both arrays, so the series always stays a
             // single point.
@@ -19,7 +19,7 @@ namespace FenvoNo.ExcelIO
         }
 
         /// <summary>İlk noktanın işaretçisini gösterir/gizler ve veri etiketini kapatır</summary>
-        private static void ApplyPointMarker(dynamic series, bool show)
+        private static void ShowCursorLabel(dynamic series, string txt, bool show)
         {
             // Excel point indexes start at 1, so this is the first point.
             dynamic point = series.Points(1);
@@ -33,10 +33,25 @@ namespace FenvoNo.ExcelIO
         }
 
         /// <summary>Seriye eksen tik değerlerini X, verilen değerleri Y olarak yazar</summary>
-        private static void SetSeriesFromTicks(dynamic series, IEnumerable<double> ticks, double[] values)
+        private static void SetTickPoints(dynamic series, IEnumerable<double> ticks, double[] values)
         {
             series.XValues = ticks.ToArray();
             series.Values = values;
+        }
+
+        /// <summary>Vertical Y error bars from the tick points up by amount: they stand in for X gridlines.</summary>
+        private static void SetTickBars(dynamic series, double amount)
+        {
+            series.ErrorBar(1, 2, 1, amount);   // xlY, xlErrorBarIncludePlusValues, xlErrorBarTypeFixedValue
+        }
+
+        /// <summary>Re-pins the measured plot box after the labels changed.</summary>
+        private static void LayoutCard(dynamic ch, double l, double t, double w, double h)
+        {
+            ch.PlotArea.InsideLeft = l;
+            ch.PlotArea.InsideTop = t;
+            ch.PlotArea.InsideWidth = w;
+            ch.PlotArea.InsideHeight = h;
         }
     }
 }

@@ -23,13 +23,13 @@ namespace FenvoNo.ExcelIO
                 // Maps a data value to a sheet x. E.g. L=108, W=200, dmin=0, dspan=100: v=25 gives
                 // 108+50=158.
                 double px(double v) => L + (v - dmin) / dspan * W;
-                Box("WBT_OV_Track", L, topY, W, 2, "#C7D1DE", 0);                     // 标尺线
+                PlaceRect(ws, "WBT_OV_Track", L, topY, W, 2, "#C7D1DE", 0);                     // 标尺线
                 // Min/Max keep the band width non-negative when s0 > s1.
                 double x0 = px(Math.Min(s0, s1)), x1 = px(Math.Max(s0, s1));
-                Box("WBT_OV_Win", x0, topY - 3, x1 - x0, 8, SeHex, .45);               // 当前显示区带
+                PlaceRect(ws, "WBT_OV_Win", x0, topY - 3, x1 - x0, 8, SeHex, .45);               // 当前显示区带
                 foreach (var lv in new[] { new { N = "C1", V = c1, Hex = C1Ink, Left = true }, new { N = "C2", V = c2, Hex = C2Ink, Left = false } })
                 {
-                    dynamic top_ = Shape("WBT_OV_" + lv.N), tb = Shape("WBT_OV_" + lv.N + "T");
+                    dynamic top_ = FindShape(ws, "WBT_OV_" + lv.N), tb = FindShape(ws, "WBT_OV_" + lv.N + "T");
                     // Without a value, both the marker and its label are deleted so a stale one is
                     // not left behind.
                     if (double.IsNaN(lv.V)) // 无效 → 撤掉
@@ -56,7 +56,7 @@ namespace FenvoNo.ExcelIO
                     // C1's label sits left of its marker and C2's sits right, so the two labels
                     // face away from each other.
                     double tx = lv.Left ? x - 7 - TW : x + 7, ty = topY - 11;
-                    string label = lv.N + " " + Clock(lv.V, hasTime);
+                    string label = lv.N + " " + FormatTick(lv.V, hasTime, dspan);
                     if (tb == null)
                     {
                         tb = ws.Shapes.AddTextbox(1, tx, ty, TW, TH);

@@ -34,7 +34,7 @@ namespace FenvoNo.ExcelIO
                 {
                     string at = null;
                     try { at = (string)Convert.ToString(old.AlternativeText); } catch { }
-                    if (want && at == tag) { old.Place(m.X, m.Y, m.W, m.H); continue; }   // 未变则原位更新
+                    if (want && at == tag) { Place(old, m.X, m.Y, m.W, m.H); continue; }   // 未变则原位更新
                     Try(() => old.Delete());
                     shapes.Remove(m.Name);
                 }

@@ -233,7 +233,7 @@ namespace FenvoNo.ExcelIO {
                             if ((arr == null || arr.Length != 3 || !unchanged) | plotMeasured || !Near(FirstOf(xv), cx))
                                 Try(() => SetCursorLine(series, cx, yy0, yy1));
                             Try(() => StyleCursor(series, cx, txt, inWin));
-                            Try(() => PlaceCursorLabel(series, txt, yMid, pos));
+                            Try(() => PlaceCursorLabel(series, txt, yMid, pos, inWin));
                         } else {
                             bool show = inWin && !double.IsNaN(cv) && cv >= y0 && cv <= y1;
                             // A hidden marker is parked at the axis bottom instead of being left
@@ -251,9 +251,9 @@ namespace FenvoNo.ExcelIO {
                             Try(() => SetTickPoints(series, ticks, tickY));
                             Try(() => SetTickBars(series, amount));
                             if (sidx != maxIdx) {
-                                Try(() => HideTickLabels(series));
+                                Try(() => ClearDataLabels(series));
                             } else {
-                                Try(() => ShowTickLabels(series, tickText, ref edgeLabelsToggled));
+                                Try(() => ShowTickLabels(series, tickText, axisRgb));
                                 _prof?.Mark("图:刻度");
                             }
                         }
@@ -270,7 +270,7 @@ namespace FenvoNo.ExcelIO {
                         double a0 = x0, a1 = x1;
                         if (!sameX) Try(() => SetLimitLineX(series, a0, a1));
                         Try(() => ShowLimitLine(series, inside));
-                        Try(() => SetLimitLabel(series, inside, a0, a1));
+                        Try(() => SetLimitLabel(series, inside, ref edgeLabelsToggled));
                         _prof?.Mark("图:报警线");
                     }
                 }

@@ -12,8 +12,6 @@ namespace FenvoNo.ExcelIO
     /// </summary>
     public static partial class ChartExport
     {
-        static readonly Stopwatch LapSw = new Stopwatch();
-        static readonly StringBuilder Laps = new StringBuilder();
         static readonly object Gate = new object();
         static readonly HashSet<string> Queued = new HashSet<string>(StringComparer.Ordinal);
         static readonly Dictionary<string, double[]> Applied = new Dictionary<string, double[]>();

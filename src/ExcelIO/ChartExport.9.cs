@@ -33,18 +33,22 @@ namespace FenvoNo.ExcelIO
             }
         }
 
+        // Sync's captured locals (read by StepValue, ClampCursor and Snap; Sync runs on Excel's macro thread only)
+        sealed class SyncScope { public bool hasTime; public double[] xs = new double[0]; public double lo, hi; public int dir; public string stepText = ""; }
+        static readonly SyncScope _g = new SyncScope(), _q = _g, _s = _g;
+
         // ----------------------------- one-sheet writer --------------------------------
 
-        static object FindShape(string name, ref dynamic a) { try { return a.ws.Shapes.Item(name); } catch { return null; } }
+        static object FindShape(dynamic ws, string name) { try { return ws.Shapes.Item(name); } catch { return null; } }
 
         static double ValueToX(double v, ref dynamic a, ref dynamic b)
         {
             return b.bl + Clamp01((v - a.dmin) / a.dspan) * b.bw;
         }
 
-        static void PlaceRect(string name, double x, double y, double w, double h, string hex, double transp, ref dynamic a)
+        static void PlaceRect(dynamic ws, string name, double x, double y, double w, double h, string hex, double transp)
         {
-            dynamic sh = FindShape(name, ref a);
+            dynamic sh = FindShape(ws, name);
             if (sh != null)
             {
                 // An existing shape is only moved and resized, so its colour, transparency and
@@ -54,7 +58,7 @@ namespace FenvoNo.ExcelIO
             }
             else
             {
-                sh = a.ws.Shapes.AddShape(1, x, y, Math.Max(1, w), h); // msoShapeRectangle
+                sh = ws.Shapes.AddShape(1, x, y, Math.Max(1, w), h); // msoShapeRectangle
                 sh.Name = name;
                 sh.Line.Visible = 0;            // msoFalse
                 sh.Fill.ForeColor.RGB = Rgb(hex);
@@ -63,49 +67,49 @@ namespace FenvoNo.ExcelIO
             Try(() => { sh.Placement = 3; });   // xlFreeFloating
         }
 
-        static string FormatTick(double v, ref dynamic a)
+        static string FormatTick(double v, bool hasTime, double dspan)
         {
-            return a.hasTime ? DateTime.FromOADate(v).ToString(ShortFmt(a.dspan, false), CultureInfo.InvariantCulture)
+            return hasTime ? DateTime.FromOADate(v).ToString(ShortFmt(dspan, false), CultureInfo.InvariantCulture)
                 : Math.Round(v).ToString(CultureInfo.InvariantCulture);
         }
 
-        static double SnapValue(double v, ref dynamic a)
+        static double Snap(double v)
         { // round to whole seconds
-            if (!a.hasTime) { return Math.Round(v); }
+            if (!_g.hasTime) { return Math.Round(v); }
             // Times are OLE Automation days, so scaling by 86400 seconds per day rounds to the
             // second; 0.5 becomes 43200 and back to 0.5.
             return Math.Round(v * 86400.0) / 86400.0;
         }
 
-        static double StepValue(double v, ref dynamic a, ref dynamic b, ref dynamic c)
+        static double StepValue(double v)
         {
             double step;
             int k;
-            if (ParseStep(c.stepText, a.hasTime, out step, out k))
+            if (ParseStep(_s.stepText, _g.hasTime, out step, out k))
             {
-                if (k != 0 && a.xs.Length > 0)
+                if (k != 0 && _g.xs.Length > 0)
                 {
                     // A nonzero point count moves that many data points from the nearest one, in
-                    // the direction of b.dir's sign, and stops at the first or last point.
-                    int i = Nearest(a.xs, v) + Math.Sign(b.dir) * k;
-                    return a.xs[Math.Max(0, Math.Min(a.xs.Length - 1, i))];
+                    // the direction of _q.dir's sign, and stops at the first or last point.
+                    int i = Nearest(_g.xs, v) + Math.Sign(_q.dir) * k;
+                    return _g.xs[Math.Max(0, Math.Min(_g.xs.Length - 1, i))];
                 }
-                return SnapValue(v + Math.Sign(b.dir) * step, ref a);
+                return Snap(v + Math.Sign(_q.dir) * step);
             }
             return v;
         }
 
-        static double ClampCursor(double c, double def, ref dynamic a)
+        static double ClampCursor(double c, double def)
         {
             // NaN falls back to def before clamping into lo..hi.
             if (double.IsNaN(c)) { c = def; }
-            c = Math.Max(a.lo, Math.Min(a.hi, c));
-            if (a.xs.Length > 0)
+            c = Math.Max(_g.lo, Math.Min(_g.hi, c));
+            if (_g.xs.Length > 0)
             {
-                double s = a.xs[Nearest(a.xs, c)];
+                double s = _g.xs[Nearest(_g.xs, c)];
                 // The nearest data point is used only if it lies inside lo..hi; otherwise the
                 // clamped value stays.
-                if (s >= a.lo && s <= a.hi) { c = s; }
+                if (s >= _g.lo && s <= _g.hi) { c = s; }
             }
             return c;
         }

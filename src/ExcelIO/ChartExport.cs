@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using ExcelDna.Integration;
-using FenvoNo.Core;
 
 namespace FenvoNo.ExcelIO
 {
