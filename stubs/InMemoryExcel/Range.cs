@@ -86,6 +86,7 @@ namespace InMemoryExcel
                         for (int c = Column; c <= LastColumn; c++)
                             Store(r, c, value);
                 }
+                Changed();
             }
         }
 

@@ -54,7 +54,7 @@ namespace InMemoryExcel
         public Range Cells => new Range(this, 1, 1, MaxRows, MaxColumns);
         public RangeParts Rows => Cells.Rows;
         public RangeParts Columns => Cells.Columns;
-        public SheetRanges Range => new SheetRanges(this);
+        public dynamic Range => new SheetRanges(this);
 
         /// <summary>The bounding box of the cells that hold a value or a format (A1 when there are none).</summary>
         public Range UsedRange
@@ -80,8 +80,8 @@ namespace InMemoryExcel
 
         public void Select() => Activate();
 
-        /// <summary>There are no formulas to recalculate in memory.</summary>
-        public void Calculate() { }
+        /// <summary>There are no formulas to recalculate in memory; the calls are counted.</summary>
+        public void Calculate() { Calculations++; }
 
         public void Delete()
         {
@@ -109,7 +109,7 @@ namespace InMemoryExcel
     }
 
     /// <summary>Worksheet.Range: ["A1"], ["A1:C5"], ["A:C"] or [cell1, cell2].</summary>
-    public class SheetRanges
+    public partial class SheetRanges
     {
         readonly Worksheet _ws;
 
