@@ -395,10 +395,10 @@ public partial class TrendWindow
 
     private void TagSource_Click(object sender, RoutedEventArgs e)
     {
-        _tagSrc = TagSrcC1.IsChecked == true ? TagSource.Cursor1
-                : TagSrcC2.IsChecked == true ? TagSource.Cursor2
-                : TagSrcEnd.IsChecked == true ? TagSource.DataEnd
-                : TagSource.ViewEnd;
+        _tagSrc = TagSrcC1.IsChecked == true ? TagSource.C1
+                : TagSrcC2.IsChecked == true ? TagSource.C2
+                : TagSrcEnd.IsChecked == true ? TagSource.End
+                : TagSource.Mouse;
         UpdateTagsAndLegend();
         LayoutOverlay();
         PlotCtl.Refresh();

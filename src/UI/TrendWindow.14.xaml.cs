@@ -42,7 +42,7 @@ public partial class TrendWindow : Window
     /// </summary>
     private enum ViewKind
     {
-        Chart,
+        Line,
         Table,
         Scatter,
         Corr,

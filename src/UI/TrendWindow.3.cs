@@ -24,7 +24,6 @@ namespace FenvoNo.UI;
 public partial class TrendWindow : Window
 {
     // ---------- 가공(처리) 상태 ----------
-    private enum Period { Raw, Hour, Day, Week, Month }
 
     // ---------- 재생 ----------
     private bool Playing => _playTimer is { IsEnabled: true };

@@ -376,7 +376,6 @@ namespace FenvoNo.UI
         public ObservableCollection<string> FlagChoices { get; } = new ObservableCollection<string>();
         private DateTime _popupClosedAt = DateTime.MinValue;
         private DateTime _helpClosedAt = DateTime.MinValue;
-        private DateTime _tagPickClosedAt = DateTime.MinValue;
 
         public TrendWindow(DetectionResult result)
         {

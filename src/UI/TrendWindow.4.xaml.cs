@@ -227,7 +227,7 @@ namespace FenvoNo.UI
                 var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 6) };
                 row.Children.Add(new TextBlock { Text = title + ": ", VerticalAlignment = System.Windows.VerticalAlignment.Center });
                 var names = new List<string>();
-                foreach (var it in items) names.Add(it == "solid" ? L("ann.dash.solid") : it == "dash" ? L("ann.dash.dash") : it == "dot" ? L("ann.dash.dot") :
+                foreach (var it in items) names.Add(it == "solid" ? L("ann.opt.solid") : it == "dash" ? L("ann.opt.dash") : it == "dot" ? L("ann.opt.dot") :
                     it == "circle" ? "●" : it == "square" ? "■" : it == "triangle" ? "▲" : it == "diamond" ? "◆" : it == "none" ? "—" : "↔");
                 // A value not in the list selects the first item.
                 var box = new ComboBox { ItemsSource = names, Width = 90 }; box.SelectedIndex = Math.Max(0, Array.IndexOf(items, current));

@@ -15,9 +15,6 @@ namespace FenvoNo.UI
 {
     public partial class TrendWindow : Window
     {
-        // 交互状态
-        private enum DragKind { None, Cursor1, Cursor2, Pan, Box }
-
         // —— 事件旗标：光标条上的小三角 + 标签 ——
 
         /// <summary>在光标条上按 10 像素一格给可见事件摆三角旗标和文字标签（标签互不重叠）。</summary>
@@ -171,7 +168,7 @@ namespace FenvoNo.UI
         {
             EventSourceDialog dlg = new EventSourceDialog(Resources) { Owner = this };   // 复用设置窗的配色
             if (dlg.ShowDialog() != true || dlg.Result == null || dlg.Result.Count == 0) return;
-            SetEvents(dlg.Result, dlg.Append, repark: true, forceSheet: true);
+            SetEvents(dlg.Result, dlg.Append);
         }
 
         /// <summary>保存批注：可单独保存，也可带事件表一起写。</summary>

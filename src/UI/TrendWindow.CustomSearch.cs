@@ -97,7 +97,7 @@ namespace FenvoNo.UI
                 if (!_customCount.TryGetValue(cs.Query, out int n))
                     _customCount[cs.Query] = n = m.IsEmpty ? 0 : basis.Count(ev => m.Match(SearchHay(ev)));
                 var chip = Chip(cs.Name + "  " + n, "#7FB4FF", CustomKind, cs.Query, n == 0);
-                chip.ToolTip = L("cs.tip.chip", cs.Query);
+                chip.ToolTip = L("tip.cs.chip", cs.Query);
                 var item = cs;
                 var menu = new ContextMenu();
                 var mSearch = new MenuItem { Header = L("cs.tosearch") };
