@@ -13,6 +13,7 @@ using FenvoNo.Detection;
 using FenvoNo.ExcelIO;
 using ScottPlot;
 using ScottPlot.Plottables;
+using FontWeight = System.Windows.FontWeight;
 
 namespace FenvoNo.UI;
 
