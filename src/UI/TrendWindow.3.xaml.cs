@@ -11,6 +11,7 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using ExcelDna.Integration;
 using ScottPlot.Plottables;
+using Rectangle = System.Windows.Shapes.Rectangle;
 using FenvoNo.Detection;
 
 namespace FenvoNo.UI

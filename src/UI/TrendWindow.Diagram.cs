@@ -15,6 +15,9 @@ using FenvoNo.ExcelIO;
 using Color = System.Windows.Media.Color;
 using Colors = System.Windows.Media.Colors;
 using Point = System.Windows.Point;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using VerticalAlignment = System.Windows.VerticalAlignment;
+using Orientation = System.Windows.Controls.Orientation;
 
 namespace FenvoNo.UI
 {
