@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Runtime.InteropServices;
+using Excel = Microsoft.Office.Interop.Excel;
 using ScottPlot;
 using ScottPlot.WPF;
 using System.Windows.Threading;
@@ -89,13 +90,13 @@ namespace FenvoNo.ExcelIO
             if (showOnChart)
             {
                 dynamic shape = ws.Shapes.AddPicture(
-                    tempPath, 0 /* msoFalse */,
-                    1 /* msoCTrue */,
+                    tempPath, Microsoft.Office.Core.MsoTriState.msoFalse,
+                    Microsoft.Office.Core.MsoTriState.msoCTrue,
                     Left: app.ActiveCell.Left, Top: app.ActiveCell.Top,
                     Width: -1, Height: -1);
 
                 // The picture moves and resizes with the cells beneath it.
-                shape.Placement = 1; // xlMoveAndSize
+                shape.Placement = Microsoft.Office.Interop.Excel.XlPlacement.xlMoveAndSize;
 
                 // Add a red frame so the user knows what to delete later
                 shape.Line.ForeColor.RGB = 0x0000FF; // Red in BGR format
