@@ -11,7 +11,7 @@ using System.Windows.Threading;
 
 namespace FenvoNo.ExcelIO
 {
-    public static class ChartExport
+    public static partial class ChartExport
     {
         public static void ExportChartToClipboard(WpfPlot wpfPlotControl, bool useExactControlSize = false)
         {
@@ -125,7 +125,7 @@ namespace FenvoNo.ExcelIO
             }
         }
 
-        private static void SetLineVisible(dynamic ls, bool inside)
+        private static void ShowLimitLine(dynamic ls, bool inside)
         {
             Action apply = () =>
             {
