@@ -96,6 +96,46 @@ namespace FenvoNo.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, d.Thumbnail);
         }
 
+        [Fact]
+        public void DiagramStoreSavesPinsLoadsAndRemoves()
+        {
+            var app = TestSupport.NewExcel();
+            var png = Enumerable.Range(0, 70000).Select(i => (byte)(i * 7)).ToArray();
+            var a = new DiagramDoc { Name = "Unit A", Png = png };
+            a.Pins.Add(new DiagramPin { Tag = "FIC-101", X = 0.25, Y = 0.5 });
+            var b = new DiagramDoc { Name = "Unit B", Png = new byte[] { 9, 8, 7 }, Embedded = false };
+            bool savedA = false, savedB = false, removed = false;
+            DiagramStore.SaveAll(a, ok => savedA = ok);
+            DiagramStore.SaveAll(b, ok => savedB = ok);
+            TestSupport.RunMacros();
+            Assert.True(savedA && savedB);
+            Assert.Equal(new[] { "WB_工艺图", "WB_工艺图_2" }, new[] { a.SheetName, b.SheetName });
+            Assert.True(File.Exists(b.LocalFile));
+
+            // Moving a pin rewrites only the pins and options; the picture stays.
+            a.Pins[0].X = 0.75;
+            a.Options.ShowTag = true;
+            DiagramStore.SavePins(a);
+            List<DiagramDoc> docs = null;
+            DiagramStore.LoadAll(l => docs = l);
+            TestSupport.RunMacros();
+
+            Assert.Equal(2, docs.Count);
+            Assert.Equal(png, docs[0].Png);
+            Assert.Equal(0.75, Assert.Single(docs[0].Pins).X);
+            Assert.True(docs[0].Options.ShowTag);
+            Assert.Equal("Unit B", docs[1].Name);
+            Assert.False(docs[1].Embedded);
+            Assert.Equal(new byte[] { 9, 8, 7 }, docs[1].Png);
+            Assert.Equal(2, app.ActiveWorkbook.Worksheets["WB_工艺图_2"].Visible);
+
+            DiagramStore.Remove(docs[1], ok => removed = ok);
+            TestSupport.RunMacros();
+            Assert.True(removed);
+            Assert.True(app.DisplayAlerts);
+            Assert.Equal(new[] { "Sheet1", "WB_工艺图" }, app.ActiveWorkbook.Worksheets.Cast<InMemoryExcel.Worksheet>().Select(s => s.Name));
+        }
+
         // ---------------------------------------------------------------- events in the workbook
 
         static void EventsSheet(InMemoryExcel.Application app)
