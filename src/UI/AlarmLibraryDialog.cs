@@ -26,7 +26,7 @@ namespace FenvoNo.UI
             var root = new StackPanel { Margin = new Thickness(16) };
             root.Children.Add(DialogLook.Label(Strings.L("lib.hint"), muted: true));
             var head = DialogLook.Label(Strings.L("lib.sources"));
-            ((FrameworkElement)head).Margin = new Thickness(0, 10, 0, 4);
+            head.Margin = new Thickness(0, 10, 0, 4);
             root.Children.Add(head);
             root.Children.Add(new ScrollViewer { Content = _list, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
 
