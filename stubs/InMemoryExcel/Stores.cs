@@ -1,5 +1,5 @@
 // Part of the in-memory Excel stand-in (see Application.cs): what the workbook stores and the event sheets call.
-// Worksheet.Range("A1"[, "B12"]) and Columns("A:A") in Excel's call form, Range.Resize, EntireColumn, hidden
+// Worksheet.Columns("A:A") in Excel's call form, Range.Resize, EntireColumn, hidden
 // columns, and formats of whole columns or rows kept per column or row (so no cell is made for each of them).
 using System;
 using System.Collections.Generic;
@@ -12,23 +12,11 @@ namespace InMemoryExcel
         internal readonly Dictionary<int, string> ColumnFormats = new Dictionary<int, string>();
         internal readonly HashSet<int> HiddenColumns = new HashSet<int>();
 
-        /// <summary>Range(address[, address2]) and Columns(address), called as Excel's parameterised properties.</summary>
+        /// <summary>Columns("A:A"), called as Excel's parameterised property.</summary>
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {
-            switch (binder.Name)
-            {
-                case "Range":
-                    result = args.Length == 1 ? Range[(string)args[0]] : Range[args[0], args[1]];
-                    return true;
-                case "Columns":
-                    result = Columns[args[0]];
-                    return true;
-                case "Rows":
-                    result = Rows[args[0]];
-                    return true;
-            }
-            result = null;
-            return false;
+            result = binder.Name == "Columns" && args.Length == 1 ? Columns[args[0]] : null;
+            return result != null;
         }
 
         /// <summary>The format a new cell of this column takes.</summary>
