@@ -310,7 +310,7 @@ namespace FenvoNo.Detection
         private static int ScanColumn(RawTable raw, int c, bool weak, out TimeKind kind)
         {
             kind = TimeKind.None;
-            int first = -1, filled = 0, seen = 0, same = 0;
+            int first = -1, filled = 0, seen = 0, same = 0, seenAtLast = 0;
             for (int r = 0; r < raw.Rows; r++)
             {
                 if (raw.Text(r, c).Length == 0) continue;
@@ -328,7 +328,7 @@ namespace FenvoNo.Detection
                     {
                         first = r;
                         kind = k;
-                        seen = same = 1;
+                        seen = same = seenAtLast = 1;
                     }
                     else if (filled >= ScanCells)
                     {
@@ -337,11 +337,16 @@ namespace FenvoNo.Detection
                     continue;
                 }
                 seen++;
-                if (k == kind) same++;
+                if (k == kind)
+                {
+                    same++;
+                    seenAtLast = seen;
+                }
                 if (seen > ScanCells) break;
             }
-            // The same 0.8 share as EventImport's time score.
-            return first >= 0 && same >= 0.8 * seen ? first : -1;
+            // The same 0.8 share as EventImport's time score, counted up to the last time cell seen:
+            // summary rows below a short table do not weigh against its time column.
+            return first >= 0 && same >= 0.8 * seenAtLast ? first : -1;
         }
 
         /// <summary>
