@@ -69,6 +69,7 @@ namespace FenvoNo.Tests
                 ExcelComAddInHelper.Loaded.Clear();
                 DnaLibrary.CurrentLibrary.Register(new Ribbon());
                 addIn.AutoOpen();
+                TestSupport.RunMacros();           // the event hook, well before the first tick
                 addIn.AutoClose();
                 Thread.Sleep(1300);
                 TestSupport.RunMacros();
