@@ -1,6 +1,7 @@
 // The start: plays Excel's part and nothing more. It installs the in-memory Excel with a workbook, registers
 // the add-in's ribbon with Excel-DNA, calls AutoOpen, reads the ribbon XML, presses the buttons named on the
-// command line (e.g. `ptSample ptTrend`), runs the queued macros, and calls AutoClose.
+// command line (e.g. `ptSample ptTrend`), runs the queued macros (on Windows until Enter is pressed, while the
+// add-in's windows are open), and calls AutoClose.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -54,6 +55,18 @@ namespace ExcelHost
                     Exception root = ex.GetBaseException();
                     Console.WriteLine(id + " → " + action + "：" + root.GetType().Name + "：" + root.Message);
                     failed++;
+                }
+            }
+
+            if (OperatingSystem.IsWindows())
+            {
+                // Excel keeps running while the add-in's windows are open, and runs what they queue.
+                Console.WriteLine("按回车键关闭 Excel …");
+                var closing = System.Threading.Tasks.Task.Run(() => Console.ReadLine());
+                while (!closing.IsCompleted)
+                {
+                    ExcelAsyncUtil.RunQueuedMacros();
+                    System.Threading.Thread.Sleep(50);
                 }
             }
 

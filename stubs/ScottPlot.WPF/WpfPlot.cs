@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ScottPlot.Interactivity;
+using ScottPlot.Interactivity.UserActions;
 using SkiaSharp;
 using MouseButton = System.Windows.Input.MouseButton;
 
@@ -88,42 +89,35 @@ namespace ScottPlot.WPF
         protected override void OnMouseDown(MouseButtonEventArgs e)
         {
             base.OnMouseDown(e);
-            if (!UserInputProcessor.IsEnabled) return;
-            Pixel px = GetPlotPixelPosition(e);
-            IUserAction action = e.ChangedButton switch
-            {
-                MouseButton.Left => new ScottPlot.Interactivity.UserActions.LeftMouseDown(px),
-                MouseButton.Right => new ScottPlot.Interactivity.UserActions.RightMouseDown(px),
-                MouseButton.Middle => new ScottPlot.Interactivity.UserActions.MiddleMouseDown(px),
-                _ => null,
-            };
-            if (action == null) return;
-            CaptureMouse();
-            UserInputProcessor.Process(action);
+            if (UserInputProcessor.IsEnabled && ProcessButton(e, true)) CaptureMouse();
         }
 
         protected override void OnMouseUp(MouseButtonEventArgs e)
         {
             base.OnMouseUp(e);
-            if (!UserInputProcessor.IsEnabled) return;
+            if (UserInputProcessor.IsEnabled && ProcessButton(e, false)) ReleaseMouseCapture();
+        }
+
+        bool ProcessButton(MouseButtonEventArgs e, bool down)
+        {
             Pixel px = GetPlotPixelPosition(e);
             IUserAction action = e.ChangedButton switch
             {
-                MouseButton.Left => new ScottPlot.Interactivity.UserActions.LeftMouseUp(px),
-                MouseButton.Right => new ScottPlot.Interactivity.UserActions.RightMouseUp(px),
-                MouseButton.Middle => new ScottPlot.Interactivity.UserActions.MiddleMouseUp(px),
+                MouseButton.Left => down ? new LeftMouseDown(px) : new LeftMouseUp(px),
+                MouseButton.Right => down ? new RightMouseDown(px) : new RightMouseUp(px),
+                MouseButton.Middle => down ? new MiddleMouseDown(px) : new MiddleMouseUp(px),
                 _ => null,
             };
-            if (action == null) return;
-            ReleaseMouseCapture();
+            if (action == null) return false;
             UserInputProcessor.Process(action);
+            return true;
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
             if (!UserInputProcessor.IsEnabled) return;
-            UserInputProcessor.Process(new ScottPlot.Interactivity.UserActions.MouseMove(GetPlotPixelPosition(e)));
+            UserInputProcessor.Process(new MouseMove(GetPlotPixelPosition(e)));
         }
 
         protected override void OnMouseWheel(MouseWheelEventArgs e)
@@ -132,8 +126,8 @@ namespace ScottPlot.WPF
             if (!UserInputProcessor.IsEnabled) return;
             Pixel px = GetPlotPixelPosition(e);
             IUserAction action = e.Delta > 0
-                ? new ScottPlot.Interactivity.UserActions.MouseWheelUp(px)
-                : new ScottPlot.Interactivity.UserActions.MouseWheelDown(px);
+                ? new MouseWheelUp(px)
+                : new MouseWheelDown(px);
             UserInputProcessor.Process(action);
         }
     }
