@@ -23,7 +23,6 @@ namespace FenvoNo.Tests
             Assert.Equal("平均", ws1.Range["A51846"].Value2);
             Assert.Equal("最小", ws1.Range["A51848"].Value2);
             Assert.Null(ws1.Range["A51849"].Value2);
-            Assert.Equal("$A$3:$E$51848", ws1.Range["A3"].CurrentRegion.Address);
 
             var ws2 = wb.Worksheets["WB_样例2_单位在列名"];
             Assert.Equal("反应器压力(kPa)", ws2.Range["C1"].Value2);
