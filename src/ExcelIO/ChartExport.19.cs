@@ -59,11 +59,6 @@ namespace FenvoNo.ExcelIO
             return values;
         }
 
-        private static double[] ReadValues(object app, object ws, Dictionary<string, double[]> cache, string addr)
-        {
-            return ReadRangeColumn(cache, app, addr);
-        }
-
         /// <summary>
         /// Captures the scale and tick label format of a value axis.
         /// The major unit is only read for linear axes.

@@ -11,12 +11,6 @@ namespace FenvoNo.ExcelIO
             series.Values = new double[] { y0, y0, y1 };
         }
 
-        // 游标线只在显示区间内可见
-        private static void StyleCursor(dynamic series, double cx, string txt, bool inWin)
-        {
-            ShowLimitLine(series, inWin);
-        }
-
         private static void PlaceCursorLabel(dynamic series, string txt, double yMid, int pos, bool inWin)
         {
             Array v = series.Values as Array;

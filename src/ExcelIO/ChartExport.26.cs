@@ -181,7 +181,7 @@ namespace FenvoNo.ExcelIO
                 ws.Range(ws.Cells[r, 11], ws.Cells[r, 19]).NumberFormat = DecFmt(sc.TagDecimals(k));
                 ws.Cells[r, 37].Value2 = "@" + sc.xs[k];
                 ws.Cells[r, 38].Value2 = "@" + sc.ys[k];
-                ws.Cells[r, 39].Value2 = "@" + t.Decimals + "|" + 1;
+                WriteMeta(ws, r, "@" + t.Decimals + "|1");
             }
             Lap("统计");
 
@@ -271,7 +271,7 @@ namespace FenvoNo.ExcelIO
                 ts.Values = new[] { 0d };
                 ts.Format.Line.Visible = 0;     // msoFalse
                 ts.MarkerStyle = -4142;         // xlMarkerStyleNone
-                ts.ErrorBar(1, 2, 1, 1);        // xlY, xlErrorBarIncludePlusValues, xlErrorBarTypeFixedValue
+                SetTickBars(ts, 1);
                 ts.ErrorBars.EndStyle = 2;      // xlNoCap
                 ts.ErrorBars.Format.Line.ForeColor.RGB = Rgb(spec.Grid);
                 ts.ErrorBars.Format.Line.Weight = 0.5;

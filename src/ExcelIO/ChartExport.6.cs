@@ -31,7 +31,7 @@ namespace FenvoNo.ExcelIO {
             double c2x = o is double ? (double)o : double.NaN;
             dynamic app = ws.Application;
             var cache = new Dictionary<string, double[]>();
-            Func<string, double[]> readValues = address => ReadValues(app, ws, cache, address);
+            Func<string, double[]> readValues = address => ReadRangeColumn(cache, app, address);
             var ticks = new List<double>();
             // The first tick is the first step multiple at or after x0; the 1e-9 slack keeps a
             // tick lying exactly on x0. With x0=0.3 and step=0.25, ticks start at 0.5.
@@ -232,7 +232,7 @@ namespace FenvoNo.ExcelIO {
                             // the plot was remeasured or the cursor moved.
                             if ((arr == null || arr.Length != 3 || !unchanged) | plotMeasured || !Near(FirstOf(xv), cx))
                                 Try(() => SetCursorLine(series, cx, yy0, yy1));
-                            Try(() => StyleCursor(series, cx, txt, inWin));
+                            Try(() => ShowLimitLine(series, inWin));
                             Try(() => PlaceCursorLabel(series, txt, yMid, pos, inWin));
                         } else {
                             bool show = inWin && !double.IsNaN(cv) && cv >= y0 && cv <= y1;

@@ -13,8 +13,6 @@ namespace FenvoNo.UI
         /// <summary>五个视图单选钮（也由代码在设好单选钮后直接调用）：只显示一个中央视图。</summary>
         private void ViewMode_Click(object sender, RoutedEventArgs e)
         {
-            // Checked events can fire while InitializeComponent is still creating the radios.
-            if (LineViewRadio == null || TableViewRadio == null || ScatterViewRadio == null || CorrViewRadio == null || LagViewRadio == null) return;
             _viewKind = TableViewRadio.IsChecked == true ? ViewKind.Table
                       : ScatterViewRadio.IsChecked == true ? ViewKind.Scatter
                       : CorrViewRadio.IsChecked == true ? ViewKind.Corr

@@ -211,6 +211,16 @@ namespace FenvoNo.UI
             PlotCtl.Refresh();
         }
 
+        /// <summary>第 k 条报警线画不画、画在哪（图上 y 与分类）：有值、分类非 0、画得上，共轴同值只画第一条</summary>
+        private bool AlarmLineAt(HashSet<string> seen, SeriesView v, int k, out double y, out int cls)
+        {
+            double al = v.Lim.Al[k];
+            cls = AlarmMatrix.ClassOf(v.Lim.Level, k);
+            // Class 0 never alarms, so it gets no line; a negative class (no level) is unclassed.
+            y = double.IsNaN(al) || cls == 0 ? double.NaN : ToPlotY(v, al);
+            return !double.IsNaN(y) && !AlarmLineDuplicate(seen, v, k, al);
+        }
+
         /// <summary>重画报警线：HH / LL 虚线、H / L 点线，按报警等级上色；共轴同值只画一条，选中曲线不在其列时变淡</summary>
         private void RebuildAlarmLines()
         {
@@ -222,12 +232,7 @@ namespace FenvoNo.UI
                 if (!AlarmShownFor(v)) continue;
                 for (int k = 0; k < 4; k++)
                 {
-                    double al = v.Lim.Al[k];
-                    int cls = AlarmMatrix.ClassOf(v.Lim.Level, k);
-                    // Class 0 never alarms, so it gets no line; a negative class (no level) is unclassed.
-                    if (double.IsNaN(al) || cls == 0) continue;
-                    double y = ToPlotY(v, al);
-                    if (double.IsNaN(y) || AlarmLineDuplicate(seen, v, k, al)) continue;
+                    if (!AlarmLineAt(seen, v, k, out double y, out int cls)) continue;
                     ScottPlot.Color c = P(PlotTheme.Adapt(cls > 0 ? AlarmMatrix.Hex(cls) : "#F4CF4E"));
                     if (AlarmDimmed(v, AlarmSharers(v, k))) c = c.WithAlpha(0.3);
                     HorizontalLine line = Plt.Add.HorizontalLine(y, 1.5f, c, k == 0 || k == 3 ? LinePattern.Dashed : LinePattern.Dotted);
@@ -256,11 +261,7 @@ namespace FenvoNo.UI
                 string unit = string.IsNullOrEmpty(v.Data.Unit) ? "" : " " + v.Data.Unit;
                 for (int k = 0; k < 4; k++)
                 {
-                    double al = v.Lim.Al[k];
-                    int cls = AlarmMatrix.ClassOf(v.Lim.Level, k);
-                    if (double.IsNaN(al) || cls == 0) continue;
-                    double y = ToPlotY(v, al);
-                    if (double.IsNaN(y) || AlarmLineDuplicate(seen, v, k, al)) continue;
+                    if (!AlarmLineAt(seen, v, k, out double y, out int cls)) continue;
                     double py = Plt.GetPixel(new Coordinates(ViewMin, y), Plt.Axes.Bottom, ax).Y;
                     // A limit beyond the axis range is marked at the top or bottom end.
                     bool outside = py < r.Top || py > r.Bottom;
@@ -293,7 +294,7 @@ namespace FenvoNo.UI
                     Border lb = _alarmLabels[nl++];
                     TextBlock tb = (TextBlock)lb.Child;
                     tb.Foreground = brush;
-                    tb.Text = TagLimit.Kinds[k] + " " + FmtNum(al, v.Data.Decimals) + unit
+                    tb.Text = TagLimit.Kinds[k] + " " + FmtNum(v.Lim.Al[k], v.Data.Decimals) + unit
                             + (_normalized ? " (" + y.ToString("0.#", CultureInfo.InvariantCulture) + " %)" : "");
                     lb.Visibility = System.Windows.Visibility.Visible;
                     lb.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
@@ -686,11 +687,12 @@ namespace FenvoNo.UI
                 () => Dispatcher.BeginInvoke(new Action(() => {
                     // If the user declines, no library values are applied.
                     if (askManual && !AskRestoreManual()) { StatusHover.Text = ""; return; }
-                    ApplyLibrary(); }), null));   // 后台线程完成，转回界面线程套结果
+                    ApplyLibrary(askManual); }), null));   // 后台线程完成，转回界面线程套结果
         }
 
-        /// <summary>报警库匹配结果套到各曲线：手填过的保留，其余按库覆盖；状态栏报匹配数与待确认数</summary>
-        private void ApplyLibrary()
+        /// <summary>报警库匹配结果套到各曲线：手填过的保留，其余按库覆盖；状态栏报匹配数与待确认数。
+        /// save：刷新时已询问过手填值（可能已恢复成库值），无论有无差异都落库。</summary>
+        private void ApplyLibrary(bool save)
         {
             int matched = 0, manual = 0, pending = 0;
             bool applied = false;
@@ -713,7 +715,7 @@ namespace FenvoNo.UI
                     if (!m.Accepted && m.Kind != MatchKind.None) pending++;
                 }
             }
-            AfterLimitsChanged(applied);
+            AfterLimitsChanged(applied || save);
             StatusHover.Text = L("lib.matched", matched, _views.Count)
                              + (manual > 0 ? L("lib.matched.manual", manual) : "")
                              + (pending > 0 ? L("tm.pending", pending) : "");

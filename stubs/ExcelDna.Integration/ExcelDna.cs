@@ -47,22 +47,11 @@ namespace ExcelDna.Integration
         }
     }
 
-    /// <summary>A reference to a block of cells on a sheet, as the C API hands it.</summary>
+    /// <summary>A reference to cells, as the C API hands it; only its sheet ("[Book]Sheet") is read.</summary>
     public class ExcelReference
     {
-        public ExcelReference(int rowFirst, int rowLast, int columnFirst, int columnLast, string sheetName)
-        {
-            RowFirst = rowFirst;
-            RowLast = rowLast;
-            ColumnFirst = columnFirst;
-            ColumnLast = columnLast;
-            SheetName = sheetName;
-        }
+        public ExcelReference(string sheetName) { SheetName = sheetName; }
 
-        public int RowFirst { get; }
-        public int RowLast { get; }
-        public int ColumnFirst { get; }
-        public int ColumnLast { get; }
         public string SheetName { get; }
     }
 

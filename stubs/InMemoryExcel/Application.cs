@@ -24,7 +24,6 @@ namespace InMemoryExcel
 
         public bool ScreenUpdating { get; set; } = true;
         public bool DisplayAlerts { get; set; } = true;
-        public bool EnableEvents { get; set; } = true;
         /// <summary>-4105 xlCalculationAutomatic, -4135 xlCalculationManual.</summary>
         public int Calculation { get; set; } = -4105;
         public object StatusBar { get; set; } = false;
@@ -42,10 +41,8 @@ namespace InMemoryExcel
 
     public class LanguageSettings
     {
-        /// <summary>The LCID of each msoLanguageID kind; 2052 (Chinese, PRC) unless the host sets another.</summary>
-        public int UiLanguage = 2052;
-
-        public int LanguageID(int kind) => UiLanguage;
+        /// <summary>The LCID of each msoLanguageID kind: 2052, Chinese (PRC).</summary>
+        public int LanguageID(int kind) => 2052;
     }
 
     public partial class Workbooks : IEnumerable
@@ -89,7 +86,6 @@ namespace InMemoryExcel
         public string Path { get; set; } = "";
         public string FullName => Path.Length == 0 ? Name : System.IO.Path.Combine(Path, Name);
         public Sheets Worksheets { get; }
-        public Sheets Sheets => Worksheets;
         public Worksheet ActiveSheet { get; internal set; }
 
         public void Activate() => Application.ActiveWorkbook = this;

@@ -1,6 +1,6 @@
 // Part of the in-memory Excel stand-in (see Application.cs): Excel's application events through COM connection
 // points. A sink advised on the connection point of an events interface (found by its GUID) gets SheetChange
-// (DispId 1564) for every write of a value or formula, by the user or by code, unless EnableEvents is false;
+// (DispId 1564) for every write of a value or formula, by the user or by code;
 // the call goes by DispId, as Excel's IDispatch call does.
 using System;
 using System.Collections.Generic;
@@ -26,16 +26,13 @@ namespace InMemoryExcel
 
         internal void RaiseSheetChange(Worksheet sh, Range target)
         {
-            if (!EnableEvents) return;
             foreach (var p in _points.Values.ToList()) p.Raise(SheetChangeId, sh, target);
         }
     }
 
     public partial class Range
     {
-        partial void Changed();
-
-        partial void Changed() => Application.RaiseSheetChange(Worksheet, this);
+        void Changed() => Application.RaiseSheetChange(Worksheet, this);
     }
 
     /// <summary>One events interface's connection point: the advised sinks by cookie.</summary>

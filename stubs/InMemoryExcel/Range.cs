@@ -1,12 +1,11 @@
 // Part of the in-memory Excel stand-in (see Application.cs): a rectangular block of cells on one sheet.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 
 namespace InMemoryExcel
 {
-    public partial class Range : IEnumerable
+    public partial class Range
     {
         internal Range(Worksheet ws, int row, int col, int lastRow, int lastCol)
         {
@@ -90,12 +89,6 @@ namespace InMemoryExcel
             }
         }
 
-        public object Value
-        {
-            get => Value2;
-            set => Value2 = value;
-        }
-
         /// <summary>The format when all cells share it, else null (Excel's mixed answer).</summary>
         public object NumberFormat
         {
@@ -136,7 +129,6 @@ namespace InMemoryExcel
                     while (c1 > 1 && ColumnHasValue(c1 - 1, r1 - 1, r2 + 1)) { c1--; grew = true; }
                     while (c2 < Worksheet.MaxColumns && ColumnHasValue(c2 + 1, r1 - 1, r2 + 1)) { c2++; grew = true; }
                 }
-                if (r1 == r2 && c1 == c2 && !Worksheet.HasValue(r1, c1)) return new Range(Worksheet, r1, c1, r1, c1);
                 return new Range(Worksheet, r1, c1, r2, c2);
             }
         }
@@ -162,20 +154,8 @@ namespace InMemoryExcel
             Worksheet.Selection = this;
         }
 
-        public void Activate() => Select();
-
         /// <summary>There are no column widths or row heights to fit in memory.</summary>
         public void AutoFit() { }
-
-        public void ClearContents()
-        {
-            for (int r = Row; r <= LastRow; r++)
-                for (int c = Column; c <= LastColumn; c++)
-                    {
-                    var cell = Worksheet.Peek(r, c);
-                    if (cell != null) cell.Value = null;
-                }
-        }
 
         public void Clear()
         {
@@ -187,13 +167,6 @@ namespace InMemoryExcel
             }
             foreach (long k in keys) Worksheet.CellMap.Remove(k);
             FormatColumns("General");
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            for (int r = Row; r <= LastRow; r++)
-                for (int c = Column; c <= LastColumn; c++)
-                    yield return new Range(Worksheet, r, c, r, c);
         }
 
         void Store(int row, int col, object value)
@@ -251,8 +224,8 @@ namespace InMemoryExcel
         public Range this[int index] => index == 1 ? _range : throw new ArgumentOutOfRangeException(nameof(index));
     }
 
-    /// <summary>Range.Rows / Range.Columns (and the sheet's): Count, [n] or ["A:C"], AutoFit.</summary>
-    public partial class RangeParts : IEnumerable
+    /// <summary>Range.Rows / Range.Columns (and the sheet's): Count, [n] or ["A:C"].</summary>
+    public partial class RangeParts
     {
         readonly Range _range;
         readonly bool _rows;
@@ -277,13 +250,6 @@ namespace InMemoryExcel
             }
         }
 
-        /// <summary>There are no column widths to fit in memory.</summary>
-        public void AutoFit() { }
-
-        public IEnumerator GetEnumerator()
-        {
-            for (int i = 1; i <= Count; i++) yield return this[i];
-        }
     }
 
     public partial class Font

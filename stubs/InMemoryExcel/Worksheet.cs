@@ -29,7 +29,6 @@ namespace InMemoryExcel
 
         public Workbook Parent { get; }
         public Application Application => Parent.Application;
-        public int Index => Parent.Worksheets.List.IndexOf(this) + 1;
 
         /// <summary>Renaming to a name another sheet of the workbook has throws, as in Excel.</summary>
         public string Name
@@ -77,8 +76,6 @@ namespace InMemoryExcel
             Parent.Activate();
             Parent.ActiveSheet = this;
         }
-
-        public void Select() => Activate();
 
         /// <summary>There are no formulas to recalculate in memory; the calls are counted.</summary>
         public void Calculate() { Calculations++; }

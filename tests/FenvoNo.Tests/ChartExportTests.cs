@@ -130,7 +130,7 @@ namespace FenvoNo.Tests
         {
             var app = TestSupport.NewExcel();
             dynamic ws = BuildSheet(app, out string sheet);
-            XlCall.Caller = new ExcelReference(0, 0, 39, 39, "[Book1]" + sheet);
+            XlCall.Caller = new ExcelReference("[Book1]" + sheet);
             try
             {
                 Assert.Equal("FenvoNo", ChartFunctions.ChartRange(X[10], X[70], X[25], X[55]));
