@@ -185,17 +185,19 @@ namespace FenvoNo.Detection
             // —— 4. 按时间排序 ——
             int n = keep.Count;
             int[] order = Enumerable.Range(0, n).ToArray();
-            for (int i = 1; i < n; i++)
+            bool reordered = false;
+            for (int i = 1; i < n && !reordered; i++) reordered = xs[i] < xs[i - 1];
+            if (reordered)
             {
-                if (xs[i] < xs[i - 1])
-                {
-                    order = Enumerable.Range(0, n).OrderBy(j => xs[j]).ToArray();
-                    notes.Add("数据不是按时间先后排列，已按时间升序重排");
-                    break;
-                }
+                order = Enumerable.Range(0, n).OrderBy(j => xs[j]).ToArray();
+                notes.Add("数据不是按时间先后排列，已按时间升序重排");
             }
-            double[] rowX = new double[n];
-            for (int i = 0; i < n; i++) rowX[i] = xs[order[i]];
+            // RowX holds each sheet row's X from the first to the last data row, in sheet order
+            // (NaN where a row was skipped); the series take the kept rows sorted by time.
+            double[] rowX = new double[n > 0 ? keep[n - 1] - keep[0] + 1 : 0];
+            for (int i = 0; i < rowX.Length; i++) rowX[i] = double.NaN;
+            for (int i = 0; i < n; i++) rowX[keep[i] - keep[0]] = xs[i];
+            double[] sortedX = rowX.Length == n && !reordered ? rowX : order.Select(j => xs[j]).ToArray();
 
             // —— 5. 数值列 + 6. 名称 ——
             var textCols = new List<string>();
@@ -251,7 +253,7 @@ namespace FenvoNo.Detection
                     Description = desc,
                     Unit = unit,
                     Kind = UnitParser.KindOf(unit, tag, desc),
-                    X = rowX,
+                    X = sortedX,
                     Y = y,
                     BadCount = n - numbers,
                     ValidFraction = (double)numbers / n,
@@ -277,7 +279,7 @@ namespace FenvoNo.Detection
             res.TimeColumn = timeCol;
             res.HeaderRows = headerRows;
             res.DataStartRow = raw.FirstRow + (n > 0 ? keep[0] : start);
-            res.DataRows = n;
+            res.DataRows = rowX.Length;
             res.RowX = rowX;
             // —— 8. 置信度 ——
             res.Confidence = res.Series.Count == 0 ? 0

@@ -60,6 +60,20 @@ namespace FenvoNo.ExcelIO
             dynamic wb = app.ActiveWorkbook;
             var sc = new ix { spec = spec, en = Strings.English };
             int n = spec.Tags.Count;
+            // 数据地址：Y 直接引用同一工作簿的来源列；X 与快照、跨簿来源写进 AO 起的辅助列
+            dynamic src = null;
+            bool copyY = false;
+            try
+            {
+                dynamic sb = string.IsNullOrEmpty(spec.Book) ? wb : app.Workbooks[spec.Book];
+                src = FindSheet(sb, spec.SrcSheet);
+                copyY = Convert.ToString(sb.Name) != Convert.ToString(wb.Name);   // Ref 不带 [Book]，别的簿只能抄值
+            }
+            catch { }
+            // 先找来源再动图表页：找不到时不留下空页
+            int rows = spec.RowX?.Length ?? 0;
+            if ((src == null || rows == 0) && spec.Tags.Any(t => t.SnapX == null || t.SnapY == null))
+                throw new InvalidOperationException(sc.Text("找不到来源数据：", "Source data not found: ") + spec.Book + " / " + spec.SrcSheet);
             dynamic ws = FindSheet(wb, spec.SheetName);
             if (ws != null && IsChartSheet(ws))
             {
@@ -78,19 +92,9 @@ namespace FenvoNo.ExcelIO
             }
             Lap("建表");
 
-            // 数据地址：Y 直接引用同一工作簿的来源列；X 与快照、跨簿来源写进 AO 起的辅助列
-            dynamic src = null;
-            bool copyY = false;
-            try
-            {
-                dynamic sb = string.IsNullOrEmpty(spec.Book) ? wb : app.Workbooks[spec.Book];
-                src = FindSheet(sb, spec.SrcSheet);
-                copyY = Convert.ToString(sb.Name) != Convert.ToString(wb.Name);   // Ref 不带 [Book]，别的簿只能抄值
-            }
-            catch { }
             sc.xs = new string[n]; sc.ys = new string[n];
             var sorted = new bool[n];
-            int col = HelperCol + 1, rows = spec.RowX?.Length ?? 0;
+            int col = HelperCol + 1;
             string rowX = null;
             for (int k = 0; k < n; k++)
             {
@@ -102,7 +106,6 @@ namespace FenvoNo.ExcelIO
                     sorted[k] = Increasing(t.SnapX);
                     continue;
                 }
-                if (src == null || rows == 0) throw new InvalidOperationException(sc.Text("找不到来源数据：", "Source data not found: ") + spec.Book + " / " + spec.SrcSheet);
                 if (rowX == null) rowX = WriteColumn(ws, col++, spec.RowX);
                 sc.xs[k] = rowX;
                 sorted[k] = Increasing(spec.RowX);
@@ -179,6 +182,8 @@ namespace FenvoNo.ExcelIO
                 string[] f = StatFormulas(sc.XColumn(k), sc.YColumn(k), sorted[k], r);
                 for (int i = 0; i < f.Length; i++) ws.Cells[r, 11 + i].Formula = f[i];
                 ws.Range(ws.Cells[r, 11], ws.Cells[r, 19]).NumberFormat = DecFmt(sc.TagDecimals(k));
+                // 文本格式：以 @ 开头的地址与元数据不会被 Excel 当公式
+                ws.Range(ws.Cells[r, 37], ws.Cells[r, 39]).NumberFormat = "@";
                 ws.Cells[r, 37].Value2 = "@" + sc.xs[k];
                 ws.Cells[r, 38].Value2 = "@" + sc.ys[k];
                 WriteMeta(ws, r, "@" + t.Decimals + "|1");

@@ -182,7 +182,12 @@ namespace InMemoryExcel
                 _ => Convert.ToString(value),
             };
             if (v == null && Worksheet.Peek(row, col) == null) return;
-            Worksheet.At(row, col).Value = v;
+            Cell cell = Worksheet.At(row, col);
+            // As typed into Excel: text beginning with "=" or "@" is a formula (kept, not calculated,
+            // its value empty) unless the cell is formatted as text.
+            bool formula = v is string t && (t[0] == '=' || t[0] == '@') && cell.NumberFormat != "@";
+            cell.Formula = formula ? (string)v : null;
+            cell.Value = formula ? null : v;
         }
 
         public static string ColumnName(int col)

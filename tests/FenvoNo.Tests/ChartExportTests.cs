@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using ExcelDna.Integration;
+using FenvoNo.Detection;
 using FenvoNo.ExcelIO;
 using Xunit;
 
@@ -93,6 +94,78 @@ namespace FenvoNo.Tests
             Assert.Equal(sheets, app.ActiveWorkbook.Worksheets.Count);
             Assert.Equal(2, ws.ChartObjects().Count);
             Assert.Equal(4, ws.ScrollBars().Count);
+        }
+
+        /// <summary>
+        /// Sheet "Data": "Time" / "PT-101" over rows 2..13, minute m of 08:00 holding 40 + m; detects it and
+        /// builds the chart sheet from a spec made as MakeChartSpec makes it (copies when series and rows differ).
+        /// </summary>
+        static (DetectionResult, dynamic) BuildFromDetected(int[] minutes, int unreadableAt)
+        {
+            var app = TestSupport.NewExcel();
+            var data = app.ActiveWorkbook.Worksheets[1];
+            data.Name = "Data";
+            data.Range["A1:B1"].Value2 = new object[] { "Time", "PT-101" };
+            data.Range["A2:A13"].NumberFormat = "yyyy-mm-dd hh:mm";
+            for (int i = 0; i < minutes.Length; i++)
+                data.Range["A" + (i + 2) + ":B" + (i + 2)].Value2 = new object[] { i == unreadableAt ? "--" : (object)(45355 + (480 + minutes[i]) / 1440.0), 40.0 + minutes[i] };
+            var res = TableDetector.Detect(ExcelReader.ReadAgain(app.ActiveWorkbook.Name, "Data", 1, 1, 13, 2));
+            TagSeries d = res.Series.Single();
+            var spec = new ChartSpec
+            {
+                Slot = 1, PresetName = "P", Book = res.Book, SrcSheet = res.Sheet, Row0 = res.DataStartRow, RowX = res.RowX,
+                TimeCol = res.FirstCol + res.TimeColumn, HasTime = true, X0 = d.X[0], X1 = d.X[^1], DMin = d.X[0], DMax = d.X[^1],
+            };
+            var t = new ChartTagSpec { SrcCol = res.FirstCol + d.SourceColumn, Tag = d.Tag, No = "1" };
+            if (d.X.Length != res.DataRows) { t.SnapX = (double[])d.X.Clone(); t.SnapY = (double[])d.Y.Clone(); }
+            spec.Tags.Add(t);
+            string name = null, err = "not called";
+            ChartExport.Build(spec, (s, e) => { name = s; err = e; });
+            TestSupport.RunMacros();
+            Assert.Null(err);
+            return (res, app.ActiveWorkbook.Worksheets[name]);
+        }
+
+        /// <summary>The (x, y) pairs the chart plots, read through its series' XValues / Values references.</summary>
+        static (double, double)[] Plotted(dynamic ws)
+        {
+            dynamic s = ws.ChartObjects("WBT_1").Chart.SeriesCollection(1);
+            var app = (InMemoryExcel.Application)ws.Application;
+            object[,] xs = (object[,])app.Range(((string)s.XValues).Substring(1)).Value2, ys = (object[,])app.Range(((string)s.Values).Substring(1)).Value2;
+            return Enumerable.Range(1, xs.GetLength(0)).Where(i => xs[i, 1] is double)
+                .Select(i => ((double)xs[i, 1], (double)ys[i, 1])).OrderBy(p => p.Item1).ToArray();
+        }
+
+        [Theory]
+        [InlineData(true, -1)]     // newest first: referenced in place, not sorted
+        [InlineData(false, 3)]     // one unreadable time: copied
+        public void ChartPlotsExactlyTheDetectedPairs(bool newestFirst, int unreadableAt)
+        {
+            int[] minutes = Enumerable.Range(0, 12).Select(m => newestFirst ? 11 - m : m).ToArray();
+            var (res, ws) = BuildFromDetected(minutes, unreadableAt);
+            TagSeries d = res.Series.Single();
+
+            Assert.Equal(12, res.DataRows);
+            Assert.Equal(d.X.Zip(d.Y, (x, y) => (x, y)).ToArray(), Plotted(ws));
+            Assert.Equal(newestFirst ? "@'Data'!$B$2:$B$13" : "@'" + ws.Name + "'!$AP$1:$AP$11", ws.Range["AL10"].Value2);
+            Assert.Equal(45355 + 480 / 1440.0, d.X[0], 9);
+            Assert.Equal(40.0, d.Y[0]);
+        }
+
+        [Fact]
+        public void MissingSourceReportsAndLeavesNoNewSheet()
+        {
+            var app = TestSupport.NewExcel();
+            var spec = Spec();
+            spec.SrcSheet = "Gone";
+            string err = null;
+            for (int i = 0; i < 2; i++)
+            {
+                ChartExport.Build(spec, (s, e) => err = e);
+                TestSupport.RunMacros();
+                Assert.StartsWith("找不到来源数据", err);
+            }
+            Assert.Equal(1, app.ActiveWorkbook.Worksheets.Count);
         }
 
         [Fact]

@@ -178,7 +178,8 @@ namespace FenvoNo.Tests
                 new object[] { "平均", 2.0 });
 
             var res = TableDetector.Detect(raw);
-            Assert.Equal(new[] { 45000.25, 45000.25, 45000.50 }, res.RowX);
+            Assert.Equal(new[] { 45000.50, 45000.25, 45000.25 }, res.RowX);      // sheet order, for the chart's row references
+            Assert.Equal(new[] { 45000.25, 45000.25, 45000.50 }, res.Series[0].X);
             Assert.Equal(new[] { 1.0, 2.0, 3.0 }, res.Series[0].Y);
             Assert.Equal(2, res.DataStartRow);
             Assert.Contains(res.Notes, n => n.Contains("已按时间升序重排"));
