@@ -475,7 +475,8 @@ public partial class TrendWindow
     /// <summary>하단 저작권 표시 클릭 → 웹사이트 열기.</summary>
     private void Copyright_Click(object sender, MouseButtonEventArgs e)
     {
-        try { System.Diagnostics.Process.Start("https://www.trendvendor.example"); }
+        // A URL opens through the shell, which .NET leaves off by default.
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://www.trendvendor.example") { UseShellExecute = true }); }
         catch { }
     }
 

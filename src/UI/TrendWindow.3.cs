@@ -292,7 +292,8 @@ public partial class TrendWindow : Window
 
     private string PeriodLabel(double x)   // 기간 표 첫 열 라벨
     {
-        var d = DateTime.FromOADate(x + 5.787037037037037e-9);
+        // x lies at the end of its bin; the label reads the bin's first moment (a week from its Monday).
+        var d = BinStart(DateTime.FromOADate(x + 5.787037037037037e-9), _period);
         return _period switch
         {
             Period.Hour => d.ToString("yyyy-MM-dd HH:00", CultureInfo.InvariantCulture),

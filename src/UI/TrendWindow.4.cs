@@ -182,7 +182,8 @@ namespace FenvoNo.UI
                 HashSet<string> s = kv.Value; bool ok;
                 switch (kv.Key)
                 {
-                    case "level": ok = s.Contains(ev.Level); break;
+                    // Alarms without a level are filed under the "—" chip (UpdateStats).
+                    case "level": ok = s.Contains(ev.Level.Length == 0 && ev.Category == "报警" ? "—" : ev.Level); break;
                     case "cat": ok = s.Contains(ev.Category); break;
                     case "tag": ok = s.Contains(ev.Tag); break;
                     // Chatter needs the tag to be chosen and also in the current chatter set.
@@ -400,9 +401,9 @@ namespace FenvoNo.UI
                 Dispatcher.BeginInvoke(new Action(() => { if (_events.Count > 0) UpdateProximity(); }), System.Windows.Threading.DispatcherPriority.Loaded);
             };
             Loaded += (s3, e3) => { if (_allEvents.Count == 0) ApplyEventView(); };
-            InitRibbon();
             UiTheme.Apply(Resources);
             Strings.Apply(Resources);
+            InitRibbon();   // after the texts: the quick-access bar takes its labels and tooltips from the ribbon buttons
             ((ListColumns)Resources["Cols"]).Load();
             _timeTicks.English = Strings.English;
             _res = result;

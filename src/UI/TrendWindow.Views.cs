@@ -18,7 +18,8 @@ namespace FenvoNo.UI
                       : CorrViewRadio.IsChecked == true ? ViewKind.Corr
                       : LagViewRadio.IsChecked == true ? ViewKind.Lag : ViewKind.Line;
             bool ana = IsAnaView, scat = _viewKind == ViewKind.Scatter, lag = _viewKind == ViewKind.Lag;
-            ChartPane.Visibility = _viewKind == ViewKind.Line ? Visibility.Visible : Visibility.Collapsed;
+            // The other views cover the chart pane, which stays shown: PNG / copy render it.
+            PlotHost.Visibility = _viewKind == ViewKind.Line ? Visibility.Visible : Visibility.Hidden;
             TableGrid.Visibility = _tableMode ? Visibility.Visible : Visibility.Collapsed;
             AnaPane.Visibility = ana ? Visibility.Visible : Visibility.Collapsed;
             // The correlation matrix replaces the analysis plot; the options follow the view.

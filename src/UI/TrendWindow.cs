@@ -200,8 +200,8 @@ namespace FenvoNo.UI
 
         private bool AlarmScopeAllOn => AlarmScopeAll.IsChecked == true;
 
-        /// <summary>报警线画哪些曲线：开关打开，且曲线显示中，范围是「全部」或它就是选中的那条</summary>
-        private bool AlarmShownFor(SeriesView v) => AlarmLinesToggle.IsChecked == true && v.Shown && (AlarmScopeAllOn || v == _selected);
+        /// <summary>报警线画哪些曲线：开关打开，不在差值 / 偏离平均模式，曲线显示中，范围是「全部」或它就是选中的那条</summary>
+        private bool AlarmShownFor(SeriesView v) => AlarmLinesToggle.IsChecked == true && _cmpMode == 0 && v.Shown && (AlarmScopeAllOn || v == _selected);
 
         /// <summary>报警线开关、范围单选（仅选中 / 全部）</summary>
         private void AlarmLines_Click(object sender, RoutedEventArgs e)
