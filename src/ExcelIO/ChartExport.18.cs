@@ -12,8 +12,8 @@ namespace FenvoNo.ExcelIO
         private static void DrawWatermarkImage(dynamic ch, string Name, bool Up, double Fs, double X, double Y, double W, double H, string tag)
         {
             var m = new { Name, Up, Fs, X, Y, W, H };
-            // Orientation 5 runs the text upward and 1 keeps it horizontal.
-            dynamic tb = ch.Shapes.AddTextbox(m.Up ? 5 : 1, m.X, m.Y, m.W, m.H);
+            // Orientation 2 (msoTextOrientationUpward) runs the text upward and 1 keeps it horizontal.
+            dynamic tb = ch.Shapes.AddTextbox(m.Up ? 2 : 1, m.X, m.Y, m.W, m.H);
             tb.Name = m.Name;
 
             // Autosize and wrapping are off and margins are zero, so the box keeps exactly the

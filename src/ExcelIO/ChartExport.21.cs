@@ -106,9 +106,10 @@ namespace FenvoNo.ExcelIO
             }
             else
             {
-                var img = System.Drawing.Image.FromFile(tempPath);
-                System.Windows.Forms.Clipboard.SetImage(img);
-                img.Dispose();
+                using (var img = System.Drawing.Image.FromFile(tempPath))
+                {
+                    System.Windows.Forms.Clipboard.SetImage(img);
+                }
 
                 dynamic range = app.ActiveCell;
                 ws.Paste(range, false);

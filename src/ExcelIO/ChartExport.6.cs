@@ -44,6 +44,11 @@ namespace FenvoNo.ExcelIO {
             string clockFmt = step < 0.0006944444434444445 ? "HH:mm:ss" : "HH:mm";
             bool daily = step >= 0.999999999;
             for (int i = 0; i < ticks.Count; i++) {
+                // A numeric X axis is labelled with plain numbers, as its axis is.
+                if (!isTime) {
+                    tickText[i] = FormatTick(ticks[i], false, 0);
+                    continue;
+                }
                 if (daily) {
                     tickText[i] = DateTime.FromOADate(ticks[i] + 5.787037037037037e-09).ToString(step >= 60 ? "yyyy-MM" : "yyyy-MM-dd", CultureInfo.InvariantCulture);
                     continue;

@@ -76,7 +76,7 @@ namespace FenvoNo.ExcelIO
                                     // A later row with the same key overwrites the earlier entry.
                                     map[key] = hasHeader
                                         ? new[] { Str(arr[r, c0 + 3]), c1 - c0 >= 4 ? Str(arr[r, c0 + 4]) : "", "" }
-                                        : new[] { Str(arr[r, c0 + 2]), Str(arr[r, c0 + 3]), Str(arr[r, c0 + 4]) };
+                                        : new[] { Str(arr[r, c0 + 2]), Str(arr[r, c0 + 3]), c1 - c0 >= 4 ? Str(arr[r, c0 + 4]) : "" };
                                 }
                             }
                         }

@@ -79,7 +79,8 @@ namespace FenvoNo.ExcelIO
                 {
                     dynamic wb = ((dynamic)ExcelDnaUtil.Application).ActiveWorkbook;
                     // The sheet is created only when there are rows to write. With an empty list
-                    // and no sheet, nothing is written and the callback still gets true.
+                    // and no sheet, nothing is written and the callback still gets true; with rows
+                    // and no sheet (no active workbook) it gets false.
                     dynamic sheet = FindSheet(wb, rows.Count > 0);
                     if (sheet != null)
                     {
@@ -103,7 +104,7 @@ namespace FenvoNo.ExcelIO
                         sheet.Cells.Clear();
                         sheet.Range("A1").Resize(v.GetLength(0), v.GetLength(1)).Value2 = v;
                     }
-                    ok = true;
+                    ok = sheet != null || rows.Count == 0;
                 }
                 catch (Exception ex) { Log.Error("保存量程报警表", ex); }
                 callback?.Invoke(ok);

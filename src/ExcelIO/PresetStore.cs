@@ -113,7 +113,8 @@ namespace FenvoNo.ExcelIO
                     dynamic app = ExcelDnaUtil.Application;
                     dynamic wb = app.ActiveWorkbook;
                     // The sheet is created only when there is something to write. With an empty
-                    // list and no sheet, nothing happens and the save still reports success.
+                    // list and no sheet, nothing happens and the save still reports success; with
+                    // presets and no sheet (no active workbook) it reports failure.
                     dynamic sheet = FindSheet(wb, rows.Count > 0);
                     if (sheet != null)
                     {
@@ -132,7 +133,7 @@ namespace FenvoNo.ExcelIO
                             range.Resize((int)rows.Count, maxW).Value2 = grid;
                         }
                     }
-                    ok = true;
+                    ok = sheet != null || rows.Count == 0;
                 }
                 catch (Exception ex) { Log.Error("保存预设表", ex); }
                 callback?.Invoke(ok);

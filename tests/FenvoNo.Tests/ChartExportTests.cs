@@ -12,12 +12,13 @@ namespace FenvoNo.Tests
         // 120 one-minute samples from 45000 (2023-03-15 00:00); the window is samples 10..70.
         static readonly double[] X = Enumerable.Range(0, 120).Select(i => 45000 + i / 1440.0).ToArray();
 
-        static ChartSpec Spec(string sheetName = "")
+        static ChartSpec Spec(string sheetName = "", double[] x = null)
         {
+            x ??= X;
             var spec = new ChartSpec
             {
                 Slot = 1, PresetName = "压力", SheetName = sheetName, Book = "Book1", SrcSheet = "Data",
-                Row0 = 2, RowX = X, TimeCol = 1, HasTime = true, X0 = X[10], X1 = X[70], DMin = X[0], DMax = X[119],
+                Row0 = 2, RowX = x, TimeCol = 1, HasTime = x == X, X0 = x[10], X1 = x[70], DMin = x[0], DMax = x[119],
             };
             var pt = new ChartTagSpec { SrcCol = 2, Tag = "PT-101", No = "1", Unit = "kPa", Decimals = 1 };
             pt.Alarms[0] = 200; pt.AlarmHex[0] = pt.AlarmTableHex[0] = "#E0464E";
@@ -27,15 +28,16 @@ namespace FenvoNo.Tests
         }
 
         /// <summary>A workbook whose sheet "Data" holds time, PT-101 and TT-102 in rows 2..121; builds the chart sheet.</summary>
-        static dynamic BuildSheet(InMemoryExcel.Application app, out string sheet)
+        static dynamic BuildSheet(InMemoryExcel.Application app, out string sheet, double[] x = null)
         {
+            x ??= X;
             var data = app.ActiveWorkbook.Worksheets[1];
             data.Name = "Data";
             var cells = new object[120, 3];
-            for (int i = 0; i < 120; i++) { cells[i, 0] = X[i]; cells[i, 1] = 100.0 + i; cells[i, 2] = 50 - i * 0.5; }
+            for (int i = 0; i < 120; i++) { cells[i, 0] = x[i]; cells[i, 1] = 100.0 + i; cells[i, 2] = 50 - i * 0.5; }
             data.Range["A2:C121"].Value2 = cells;
             string name = null, err = "not called";
-            ChartExport.Build(Spec(), (s, e) => { name = s; err = e; });
+            ChartExport.Build(Spec("", x), (s, e) => { name = s; err = e; });
             TestSupport.RunMacros();
             Assert.Null(err);
             sheet = name;
@@ -94,6 +96,19 @@ namespace FenvoNo.Tests
             Assert.Equal(sheets, app.ActiveWorkbook.Worksheets.Count);
             Assert.Equal(2, ws.ChartObjects().Count);
             Assert.Equal(4, ws.ScrollBars().Count);
+        }
+
+        [Fact]
+        public void NumericXAxisIsLabelledWithNumbers()
+        {
+            // X from 3,000,000 in steps of 1000 lies beyond the OLE date range.
+            double[] x = Enumerable.Range(0, 120).Select(i => 3e6 + i * 1000.0).ToArray();
+            dynamic ws = BuildSheet(TestSupport.NewExcel(), out _, x);
+
+            Assert.Equal("0", ws.Range["AK5"].Value2);
+            dynamic ticks = ws.ChartObjects("WBT_2").Chart.SeriesCollection("WBT_TICKS");
+            Assert.Equal(new[] { "3010000", "3020000", "3070000" },
+                new[] { 1, 2, 7 }.Select(i => (string)ticks.Points(i).DataLabel.Text).ToArray());
         }
 
         /// <summary>

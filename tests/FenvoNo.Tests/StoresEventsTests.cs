@@ -189,6 +189,13 @@ namespace FenvoNo.Tests
             Assert.True((bool)ws.Range["H:H"].Hidden);
             Assert.Equal("2024-01-05 06:00:00.000", ws.Range["A2"].Value2);
             Assert.Equal(new[] { "真实", "note1", "act1" }, notes[flagged[0].Key]);
+
+            // Four columns and no "Key" header: the key is the first column and there is no action column.
+            ws.Cells.Clear();
+            ws.Range["A1:D2"].Value2 = new object[,] { { "键", "位号", "标识", "备注" }, { "k1", "FIC-101", "误报", "n2" } };
+            EventSheet.LoadNotes(m => notes = m);
+            TestSupport.RunMacros();
+            Assert.Equal(new[] { "误报", "n2", "" }, notes["k1"]);
         }
 
         // ---------------------------------------------------------------- event files
