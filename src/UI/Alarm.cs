@@ -294,6 +294,8 @@ namespace FenvoNo.UI
                 // A missing file keeps its last cached read, and Merge still uses it.
                 if (ft == DateTime.MinValue) s.Error = Strings.L("lib.st.missing");
                 else if (force || c == null || AutoReload && c.FileTime != ft) todo.Add(s);
+                // A file that is back is no longer missing; its cached read stays in use.
+                else if (s.Error == Strings.L("lib.st.missing")) s.Error = null;
             }
             // Files are read one after another; each read starts from the previous one's callback.
             ReadNext(todo, 0, progress, () =>
@@ -320,7 +322,7 @@ namespace FenvoNo.UI
             string ext = (System.IO.Path.GetExtension(s.Path) ?? "").ToLowerInvariant();
             if (ext == ".csv" || ext == ".txt")
             {
-                EventTable t = null; try { t = EventImport.ReadCsv(s.Path); } catch (Exception ex) { s.Error = ex.Message; }
+                EventTable t = null; try { t = EventImport.ReadCsv(s.Path); } catch (Exception ex) { s.Error = ex.Message; ReadNext(todo, i + 1, progress, finish); return; }
                 got(t);
             }
             else

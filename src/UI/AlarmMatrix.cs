@@ -215,7 +215,7 @@ namespace FenvoNo.UI {
                 int n = await PdfRender.PageCountAsync(path);
                 // OK is enabled as soon as the page count is known, before any thumbnail exists.
                 // Ok_Click then falls back to page 0 if nothing is selected.
-                Dispatcher.Invoke(delegate { PagesLabel.Text = Strings.L("dg.dlg.pages", n); OkButton.IsEnabled = n > 0; });
+                Dispatcher.Invoke(delegate { if (_path != path) return; PagesLabel.Text = Strings.L("dg.dlg.pages", n); OkButton.IsEnabled = n > 0; });
                 // Only the first 60 pages get thumbnails, so only those pages can be selected and
                 // imported.
                 int show = Math.Min(n, MaxThumbs);

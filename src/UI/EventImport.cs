@@ -304,6 +304,7 @@ namespace FenvoNo.UI
                     // 1).
                     if (!TimeParser.IsWeakOaCandidate(dd) && !(dd >= 0 && dd < 1)) continue;
                     x = dd;
+                    tk = TimeKindOf(dd);
                 }
                 // 日/时分两列：日期列的整数部分 + 时间列的小数部分 = 完整 OA
                 if (m.Date >= 0)

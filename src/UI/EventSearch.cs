@@ -165,7 +165,7 @@ namespace FenvoNo.UI
                 // Excluded and short alternatives must start a word. "ab" hits "abc" but not
                 // "cab", and "-pump" does not remove a row where "pump" sits inside a longer word.
                 Func<string, bool> hit = a => t.Exclude || a.Length <= 3
-                    ? words.IndexOf(" " + a, StringComparison.Ordinal) >= 0
+                    ? StartsWord(words, a)
                     : compact.IndexOf(a, StringComparison.Ordinal) >= 0;
                 bool any = t.Alts.Any(hit) ||
                            t.Wild.Any(w => w.IsMatch(compact));
@@ -173,8 +173,9 @@ namespace FenvoNo.UI
                 if (!any)
                 {
                     // Fuzzy matching runs only after the exact test fails, and only for plain
-                    // alternatives. It never runs for exclusions or wildcards.
-                    if (Fuzzy && t.Alts.Any(a => FuzzyContains(compact, a, Allowed(a.Length))))
+                    // alternatives of four or more characters. It never runs for exclusions or
+                    // wildcards.
+                    if (Fuzzy && t.Alts.Any(a => Allowed(a.Length) > 0 && FuzzyContains(compact, a, Allowed(a.Length))))
                     {
                         LastFuzzy = true;
                         continue;
@@ -183,6 +184,23 @@ namespace FenvoNo.UI
                 }
             }
             return true;
+        }
+
+        /// <summary>True if a word of the word view starts with the normalized alternative, the
+        /// spaces that stand for separators skipped: "ft101" starts " ft 101 " and " ft101 ".</summary>
+        static bool StartsWord(string words, string a)
+        {
+            for (int i = words.IndexOf(' '); i >= 0; i = words.IndexOf(' ', i + 1))
+            {
+                int k = 0;
+                for (int j = i + 1; j < words.Length && k < a.Length; j++)
+                {
+                    if (words[j] == a[k]) k++;
+                    else if (words[j] != ' ' || k == 0) break;
+                }
+                if (k == a.Length) return true;
+            }
+            return false;
         }
 
         // ≤1 for 4-7 chars, ≤2 for 8+ -- short words stay exact.

@@ -80,8 +80,8 @@ namespace FenvoNo.UI
 
         private void Load(EventTable t)
         {
-            // A null or empty table only disables OK and shows the empty message.
-            if (t == null || t.Rows == 0) { Summary.Text = Strings.L("evsrc.empty"); OkButton.IsEnabled = false; return; }
+            // A null or empty table drops the previous one, disables OK and shows the empty message.
+            if (t == null || t.Rows == 0) { _table = null; Summary.Text = Strings.L("evsrc.empty"); OkButton.IsEnabled = false; return; }
             _table = t;
             SourceTitle.Text = t.Source;
             // 模板命中则复用，否则用启发式猜

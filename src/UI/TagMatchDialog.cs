@@ -62,6 +62,8 @@ namespace FenvoNo.UI
                 cb.Text = keep;
                 cb.KeyUp += (s, e) =>
                 {
+                    // The arrow keys move through the open list; rebuilding it would drop the highlight.
+                    if (e.Key == System.Windows.Input.Key.Up || e.Key == System.Windows.Input.Key.Down) return;
                     // 按输入的内容从报警库里筛候选（最多 30 条）
                     string q = (cb.Text ?? "").Trim().ToUpperInvariant();
                     // One typed character would match most of the library, so filtering waits for

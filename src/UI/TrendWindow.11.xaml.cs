@@ -82,7 +82,7 @@ namespace FenvoNo.UI
             var bmp = new RenderTargetBitmap(w, h, dpi, dpi, PixelFormats.Pbgra32);
 
             // 滚动条只是「位置/有无更多数据」的指示，导出要背景+图表+图例，不要黑带
-            Visibility hv = HScroll.Visibility;
+            Visibility hv = HScroll.Visibility, vv = VScroll.Visibility, sv = VScrollSel.Visibility;
             HScroll.Visibility = VScroll.Visibility = VScrollSel.Visibility = Visibility.Hidden;
             // The finally block restores the scroll bars even if rendering throws.
             try
@@ -90,7 +90,7 @@ namespace FenvoNo.UI
                 target.UpdateLayout();
                 bmp.Render(target);
             }
-            finally { HScroll.Visibility = VScroll.Visibility = VScrollSel.Visibility = hv; }
+            finally { HScroll.Visibility = hv; VScroll.Visibility = vv; VScrollSel.Visibility = sv; }
             // The bitmap is frozen so it is immutable while the clipboard retries reuse it.
             bmp.Freeze();
             return bmp;
@@ -302,8 +302,8 @@ namespace FenvoNo.UI
         private void RangeEdit_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Return) return;
-            // Enter moves focus to the plot, so LostFocus commits the same text a second time.
-            // That second commit leaves the range unchanged.
+            // Enter moves focus to the plot, so LostFocus commits the text a second time. By then
+            // it is the written-back range, which RangeCommit leaves alone.
             RangeCommit(sender as TextBox);
             PlotHost.Focus();     // 回绘图区：保留鼠标 X、滚轮/方向键可继续用
         }
@@ -316,6 +316,8 @@ namespace FenvoNo.UI
             SeriesView v = _views.FirstOrDefault(w => w.Item == it);
             if (v == null) return;
             string s = (tb.Text ?? "").Trim();
+            // The range as shown is no edit, so it does not turn an automatic range manual.
+            if (s.Length > 0 && s == FmtRange(v.NormLo, v.NormHi, v.Data.Decimals)) return;
             if (s.Length == 0)                                  // 清空 → 回到自动量程
             {
                 AutoRange(v.Data, out double al, out double ah);

@@ -169,6 +169,7 @@ namespace FenvoNo.UI
             {
                 // Visa det man öppnar — men bara explicit: rutan längst ner och
                 // välj-funktionerna öppnar INTE diagramrutan.
+                if (doc.Options == null) doc.Options = new DiagramOptions();
                 if (doc.Options.Mode == 0)
                 {
                     doc.Options.Mode = 1;

@@ -115,7 +115,7 @@ namespace FenvoNo.UI
             if (scat) AnaY.Items.Add(new AnaPick { V = null, Text = L("ana.y.all") });
             foreach (SeriesView v in pool)
             {
-                AnaPick p = new AnaPick { V = v, Text = v.Item.No + "  " + v.Data.Tag };
+                AnaPick p = new AnaPick { V = v, Text = v.Item?.No + "  " + v.Data.Tag };
                 AnaX.Items.Add(p); AnaY.Items.Add(p); AnaZ.Items.Add(p);
             }
             if (curX == null || !pool.Contains(curX))

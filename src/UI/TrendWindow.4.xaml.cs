@@ -254,8 +254,8 @@ namespace FenvoNo.UI
             var win = new Window { Title = L("ann.style.title"), Content = panel, Owner = this, SizeToContent = SizeToContent.WidthAndHeight, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false };
             ok.Click += (s, e) => { win.DialogResult = true; win.Close(); };
             if (win.ShowDialog() == true) { SaveAnnotations(); return; }
-            // Cancel puts the captured style back on the annotation and redraws.
-            a.Color = backup.Color; a.Width = backup.Width; a.Opacity = backup.Opacity; a.Dash = backup.Dash; a.Head = backup.Head; a.Marker = backup.Marker; a.Border = backup.Border; a.FontSize = backup.FontSize; LayoutOverlay();
+            // Cancel puts the captured style back on the annotation, saves it (each edit was saved) and redraws.
+            a.Color = backup.Color; a.Width = backup.Width; a.Opacity = backup.Opacity; a.Dash = backup.Dash; a.Head = backup.Head; a.Marker = backup.Marker; a.Border = backup.Border; a.FontSize = backup.FontSize; SaveAnnotations(); LayoutOverlay();
         }
 
         void AnnFields_Click(object sender, RoutedEventArgs e)

@@ -62,12 +62,13 @@ namespace FenvoNo.UI
                         {
                             v.NormLo = ns.Lrv; v.NormHi = ns.Urv;
                         }
-                        else
+                        // Data with no valid value (DataMin NaN) keeps the range it had.
+                        else if (!double.IsNaN(ns.DataMin))
                         {
                             // Data 10..30 gives pad 1, so the range is 9..31.
                             double pad = (ns.DataMax - ns.DataMin) * 0.05;
-                            // This also catches flat or NaN data. Flat at 200 gives pad 2
-                            // (198..202); flat at 0 gives pad 0.5.
+                            // This also catches flat data. Flat at 200 gives pad 2 (198..202); flat
+                            // at 0 gives pad 0.5.
                             if (!(pad > 0)) pad = Math.Max(Math.Abs(ns.DataMax) * 0.01, 0.5);
                             v.NormLo = ns.DataMin - pad; v.NormHi = ns.DataMax + pad;
                         }

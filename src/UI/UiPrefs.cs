@@ -9,6 +9,8 @@ namespace FenvoNo.UI;
 internal static class UiPrefs
 {
     private static Dictionary<string, string> _map;
+    /// <summary>The file exists but could not be read: Write reads it again before writing.</summary>
+    private static bool _unread;
 
     private static string FilePath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FenvoNo", "ui_prefs.txt");
@@ -16,7 +18,7 @@ internal static class UiPrefs
     /// <summary>
     /// The file is loaded lazily once and keys compare case-insensitively. A line splits at its
     /// first '=', and lines with an empty key are skipped. A read failure keeps whatever was parsed
-    /// before it.
+    /// before it and sets _unread.
     /// </summary>
     private static Dictionary<string, string> Map
     {
@@ -24,6 +26,7 @@ internal static class UiPrefs
         {
             if (_map != null) return _map;
             _map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            _unread = false;
             try
             {
                 if (File.Exists(FilePath))
@@ -35,7 +38,7 @@ internal static class UiPrefs
                     }
                 }
             }
-            catch { }
+            catch { _unread = true; }
             return _map;
         }
     }
@@ -50,7 +53,7 @@ internal static class UiPrefs
     public static void SetString(string key, string value)
     {
         if (value == null) Map.Remove(key);
-        else Map[key] = value.Replace("\n", " ").Replace("=", "");
+        else Map[key] = value.Replace("\n", " ");
         // Every change rewrites the whole file.
         Write();
     }
@@ -63,6 +66,14 @@ internal static class UiPrefs
 
     private static void Write()
     {
+        if (_unread)
+        {
+            // The saved preferences are read again and this session's values go over them; while
+            // the file still can't be read nothing is written, so it is not cut down to these.
+            var mine = _map; _map = null;
+            foreach (var kv in mine) Map[kv.Key] = kv.Value;
+            if (_unread) return;
+        }
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));

@@ -217,6 +217,10 @@ namespace FenvoNo.Tests
             var m = EventImport.Detect(t);
             Assert.True(m.HasHeader);
             Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, -1 }, new[] { m.Time, m.Tag, m.Text, m.Category, m.Level, m.State, m.Date });
+
+            // A time-of-day fraction with no date column is no event.
+            var timeOnly = new EventTable { Cells = new object[,] { { "Time", "Tag", "Message" }, { 0.25, "FIC-101", "Flow high" } } };
+            Assert.Empty(EventImport.Parse(timeOnly, new EventMapping { Time = 0, Tag = 1, Text = 2 }));
         }
 
         [Fact]
@@ -265,6 +269,9 @@ namespace FenvoNo.Tests
             Assert.Equal(new[] { "FT-15211" }, Hits("presure"));                  // one edit away
             Assert.Empty(Hits("presure", fuzzy: false));
             Assert.Empty(Hits("pmp"));                                            // short words stay exact
+            Assert.Empty(Hits("ump"));                                            // and start a word
+            Assert.Equal(new[] { "TI-005" }, Hits("ti-0"));                       // separators inside a word-start term
+            Assert.Equal(new[] { "TI-005", "PIC-300" }, Hits("-FT-15211"));
             Assert.Equal(3, Hits("  ").Length);
         }
 
