@@ -197,6 +197,8 @@ namespace FenvoNo.UI
             }
 
             map.Text = ByHeader(new[] { "description", "message", "text", "描述", "信息", "内容", "事件", "comment", "msg" });
+            // A header such as "事件时间" (event time) or "事件类型" names a column already taken.
+            if (new[] { map.Time, map.Tag, map.State, map.Level, map.Category, map.Type }.Contains(map.Text)) map.Text = -1;
             if (map.Text < 0)
             {
                 // 最长文本列（而非最大唯一值个数）
@@ -500,7 +502,9 @@ namespace FenvoNo.UI
                     }
                     else
                     {
-                        if (ch == '"') inQuotes = true;
+                        // Only a quote that opens a field (after any spaces) starts quoting; one inside
+                        // a field, as in 6", is text.
+                        if (ch == '"' && cur.ToString().Trim().Length == 0) inQuotes = true;
                         else if (ch == delim) { field.Add(cur.ToString()); cur.Clear(); }
                         else cur.Append(ch);
                     }

@@ -218,6 +218,12 @@ namespace FenvoNo.Tests
             Assert.True(m.HasHeader);
             Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, -1 }, new[] { m.Time, m.Tag, m.Text, m.Category, m.Level, m.State, m.Date });
 
+            // "事件时间" (event time) names the time column, not the text; a quote inside a field is a plain character.
+            var zh = EventImport.ReadCsv(TempFile("zh.csv", "事件时间,位号,描述,状态\n2024-01-05 08:30:15,FIC-101,阀门 6\" 打开,报警\n2024-01-05 08:31:00,FIC-102,流量高,恢复\n"));
+            Assert.Equal(3, zh.Rows);
+            Assert.Equal("阀门 6\" 打开", zh.Text(1, 2));
+            Assert.Equal(new[] { 0, 2 }, new[] { EventImport.Detect(zh).Time, EventImport.Detect(zh).Text });
+
             // A time-of-day fraction with no date column is no event.
             var timeOnly = new EventTable { Cells = new object[,] { { "Time", "Tag", "Message" }, { 0.25, "FIC-101", "Flow high" } } };
             Assert.Empty(EventImport.Parse(timeOnly, new EventMapping { Time = 0, Tag = 1, Text = 2 }));
