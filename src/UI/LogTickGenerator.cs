@@ -53,7 +53,7 @@ namespace FenvoNo.UI
                     if (e < min - 1e-9 || e > max + 1e-9) continue;
                     bool major = Array.IndexOf(majors, m) >= 0;
                     if (major) list.Add(Tick.Major(e, Format(m * pw)));
-                    // Minor ticks are left out when nine a decade would use up MaxTickCount.
+                    // Minor ticks are left out when nine per decade would use up MaxTickCount.
                     else if ((toDecade - fromDecade + 1) * 9 <= MaxTickCount) list.Add(Tick.Minor(e));
                 }
             }
