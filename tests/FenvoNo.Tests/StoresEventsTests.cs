@@ -222,7 +222,8 @@ namespace FenvoNo.Tests
             var zh = EventImport.ReadCsv(TempFile("zh.csv", "事件时间,位号,描述,状态\n2024-01-05 08:30:15,FIC-101,阀门 6\" 打开,报警\n2024-01-05 08:31:00,FIC-102,流量高,恢复\n"));
             Assert.Equal(3, zh.Rows);
             Assert.Equal("阀门 6\" 打开", zh.Text(1, 2));
-            Assert.Equal(new[] { 0, 2 }, new[] { EventImport.Detect(zh).Time, EventImport.Detect(zh).Text });
+            var zm = EventImport.Detect(zh);
+            Assert.Equal(new[] { 0, 2 }, new[] { zm.Time, zm.Text });
 
             // A time-of-day fraction with no date column is no event.
             var timeOnly = new EventTable { Cells = new object[,] { { "Time", "Tag", "Message" }, { 0.25, "FIC-101", "Flow high" } } };
