@@ -2,7 +2,7 @@ namespace FenvoNo.ExcelIO
 {
     public static partial class ChartExport
     {
-        private sealed partial class jf
+        private sealed partial class ChartStyler
         {
             internal void SetLogScale()
             {
@@ -29,7 +29,7 @@ namespace FenvoNo.ExcelIO
                 valueAxis.AxisTitle.Text = unit;
                 valueAxis.AxisTitle.Font.Size = 8;
                 valueAxis.AxisTitle.Font.Bold = false;
-                valueAxis.AxisTitle.Font.Color = Rgb(axq.spec.AxisText);
+                valueAxis.AxisTitle.Font.Color = Rgb(sheet.spec.AxisText);
             }
         }
     }

@@ -9,9 +9,9 @@ namespace FenvoNo.ExcelIO
 {
     public static partial class ChartExport
     {
-        // BuildCore 的闭包：整页（ix）与每张图（jf）
-        private sealed partial class ix { internal dynamic ws; internal ChartSpec spec; internal bool en; internal string[] xs, ys; }
-        private sealed partial class jf { internal dynamic ch, ax, ay; internal ix axq; internal ChartTagSpec t0; internal bool multi; internal int dataCount; internal string unit; }
+        // BuildCore 的闭包：整页（ChartSheet）与每张图（ChartStyler）
+        private sealed partial class ChartSheet { internal dynamic ws; internal ChartSpec spec; internal bool english; internal string[] xRefs, yRefs; }
+        private sealed partial class ChartStyler { internal dynamic ch, ax, ay; internal ChartSheet sheet; internal ChartTagSpec tag; internal bool multi; internal int dataCount; internal string unit; }
 
         /// <summary>WBT_ChartScroll：图表页上的滚动条 / 步进按钮被点，按控件名同步当前页。</summary>
         public static void OnControl(string caller)
@@ -58,7 +58,7 @@ namespace FenvoNo.ExcelIO
         {
             Laps.Clear(); LapSw.Restart();
             dynamic wb = app.ActiveWorkbook;
-            var sc = new ix { spec = spec, en = Strings.English };
+            var sheet = new ChartSheet { spec = spec, english = Strings.English };
             int n = spec.Tags.Count;
             // 数据地址：Y 直接引用同一工作簿的来源列；X 与快照、跨簿来源写进 AO 起的辅助列
             dynamic src = null;
@@ -73,26 +73,26 @@ namespace FenvoNo.ExcelIO
             // 先找来源再动图表页：找不到时不留下空页
             int rows = spec.RowX?.Length ?? 0;
             if ((src == null || rows == 0) && spec.Tags.Any(t => t.SnapX == null || t.SnapY == null))
-                throw new InvalidOperationException(sc.Text("找不到来源数据：", "Source data not found: ") + spec.Book + " / " + spec.SrcSheet);
+                throw new InvalidOperationException(sheet.Text("找不到来源数据：", "Source data not found: ") + spec.Book + " / " + spec.SrcSheet);
             dynamic ws = FindSheet(wb, spec.SheetName);
             if (ws != null && IsChartSheet(ws))
             {
                 // 原页原地更新：清掉图表、控件、形状和单元格
                 for (int i = (int)ws.Shapes.Count; i >= 1; i--) DeleteOld(ws.Shapes.Item(i));
                 ws.Cells.Clear();
-                sc.ws = ws;
-                Try(sc.ResetColumnWidths);
-                Try(sc.ResetRowHeights);
+                sheet.ws = ws;
+                Try(sheet.ResetColumnWidths);
+                Try(sheet.ResetRowHeights);
             }
             else
             {
                 ws = wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
                 ws.Name = UniqueName(wb, MakeName(spec));
-                sc.ws = ws;
+                sheet.ws = ws;
             }
             Lap("建表");
 
-            sc.xs = new string[n]; sc.ys = new string[n];
+            sheet.xRefs = new string[n]; sheet.yRefs = new string[n];
             var sorted = new bool[n];
             int col = HelperCol + 1;
             string rowX = null;
@@ -101,31 +101,31 @@ namespace FenvoNo.ExcelIO
                 ChartTagSpec t = spec.Tags[k];
                 if (t.SnapX != null && t.SnapY != null)
                 {
-                    sc.xs[k] = WriteColumn(ws, col++, t.SnapX);
-                    sc.ys[k] = WriteColumn(ws, col++, t.SnapY);
+                    sheet.xRefs[k] = WriteColumn(ws, col++, t.SnapX);
+                    sheet.yRefs[k] = WriteColumn(ws, col++, t.SnapY);
                     sorted[k] = Increasing(t.SnapX);
                     continue;
                 }
                 if (rowX == null) rowX = WriteColumn(ws, col++, spec.RowX);
-                sc.xs[k] = rowX;
+                sheet.xRefs[k] = rowX;
                 sorted[k] = Increasing(spec.RowX);
                 if (copyY)
-                    sc.ys[k] = WriteColumn(ws, col++, ((object[,])Column(src, spec.Row0, t.SrcCol, rows)).Cast<object>().Select(o => o is double d ? d : double.NaN).ToArray());
+                    sheet.yRefs[k] = WriteColumn(ws, col++, ((object[,])Column(src, spec.Row0, t.SrcCol, rows)).Cast<object>().Select(o => o is double d ? d : double.NaN).ToArray());
                 else
-                    sc.ys[k] = Ref(src) + Addr(src, spec.Row0, t.SrcCol, rows);
+                    sheet.yRefs[k] = Ref(src) + Addr(src, spec.Row0, t.SrcCol, rows);
             }
             Lap("数据");
 
             // 页首：标题、说明、第 3 行区间与游标、步长
-            ws.Range("A1").Value2 = "P" + spec.Slot + " " + spec.PresetName + sc.Text("  趋势图", "  trend chart");
+            ws.Range("A1").Value2 = "P" + spec.Slot + " " + spec.PresetName + sheet.Text("  趋势图", "  trend chart");
             ws.Range("A1").Font.Size = 13;
             ws.Range("A1").Font.Bold = true;
-            ws.Range("A2").Value2 = spec.WindowNote + sc.Text("    来源：", "    Source: ") + "[" + spec.Book + "]" + spec.SrcSheet;
+            ws.Range("A2").Value2 = spec.WindowNote + sheet.Text("    来源：", "    Source: ") + "[" + spec.Book + "]" + spec.SrcSheet;
             ws.Range("A2").Font.Color = Rgb("#6B7788");
             string xFmt = spec.HasTime ? ShortFmt(spec.DMax - spec.DMin, true) : "General";
             var heads = new[] {
-                new { Label = "A3", Cell = "B3", Text = sc.Text("起点", "Start"), V = spec.X0, Ink = SeHex, Light = SeLight },
-                new { Label = "C3", Cell = "D3", Text = sc.Text("终点", "End"), V = spec.X1, Ink = SeHex, Light = SeLight },
+                new { Label = "A3", Cell = "B3", Text = sheet.Text("起点", "Start"), V = spec.X0, Ink = SeHex, Light = SeLight },
+                new { Label = "C3", Cell = "D3", Text = sheet.Text("终点", "End"), V = spec.X1, Ink = SeHex, Light = SeLight },
                 new { Label = "F3", Cell = "G3", Text = "C1", V = spec.C1, Ink = C1Ink, Light = C1Light },
                 new { Label = "H3", Cell = "I3", Text = "C2", V = spec.C2, Ink = C2Ink, Light = C2Light } };
             foreach (var h in heads)
@@ -139,7 +139,7 @@ namespace FenvoNo.ExcelIO
                 ws.Range(h.Cell).ColumnWidth = 16;
             }
             // 步进按钮的步长（第 12+|dir| 列）：点数或时长，用户可改
-            ws.Range("L3").Value2 = sc.Text("步长", "Steps");
+            ws.Range("L3").Value2 = sheet.Text("步长", "Steps");
             string[] stepText = spec.HasTime ? new[] { "小:10pt", "中:1h", "大:1d" } : new[] { "小:10pt", "中:100pt", "大:1000pt" };
             for (int d = 1; d <= 3; d++) ws.Cells[3, 12 + d].Value2 = stepText[d - 1];
 
@@ -155,12 +155,12 @@ namespace FenvoNo.ExcelIO
             ws.Cells[1, HelperCol].Formula = "=WBT_ChartRange(B3,D3,G3,I3)";
 
             // 统计带：第 9 行表头，每个位号一行（K..S 为统计公式）
-            string[] statHead = sc.en
+            string[] statHead = sheet.english
                 ? new[] { "Start", "End", "@C1", "@C2", "C2−C1", "Max", "Min", "Avg", "Max−Min" }
                 : new[] { "起点值", "终点值", "@C1", "@C2", "C2−C1", "最大", "最小", "平均", "极差" };
-            ws.Cells[StatRow, 1].Value2 = sc.Text("位号", "Tag");
-            ws.Cells[StatRow, 3].Value2 = sc.Text("描述", "Description");
-            ws.Cells[StatRow, 5].Value2 = sc.Text("单位", "Unit");
+            ws.Cells[StatRow, 1].Value2 = sheet.Text("位号", "Tag");
+            ws.Cells[StatRow, 3].Value2 = sheet.Text("描述", "Description");
+            ws.Cells[StatRow, 5].Value2 = sheet.Text("单位", "Unit");
             for (int a = 0; a < 4; a++) ws.Cells[StatRow, 6 + a].Value2 = TagLimit.Kinds[a];
             for (int i = 0; i < statHead.Length; i++) ws.Cells[StatRow, 11 + i].Value2 = statHead[i];
             ws.Range(ws.Cells[StatRow, 1], ws.Cells[StatRow, 19]).Font.Bold = true;
@@ -168,7 +168,7 @@ namespace FenvoNo.ExcelIO
             {
                 ChartTagSpec t = spec.Tags[k];
                 int r = StatRow + 1 + k;
-                ws.Cells[r, 1].Value2 = sc.TagLabel(k);
+                ws.Cells[r, 1].Value2 = sheet.TagLabel(k);
                 ws.Cells[r, 1].Font.Color = Rgb(t.Color);
                 ws.Cells[r, 3].Value2 = t.Desc;
                 ws.Cells[r, 5].Value2 = t.Unit;
@@ -179,13 +179,13 @@ namespace FenvoNo.ExcelIO
                     ws.Cells[r, 6 + a].NumberFormat = DecFmt(t.Decimals);
                     ws.Cells[r, 6 + a].Font.Color = Rgb(t.AlarmTableHex[a]);
                 }
-                string[] f = StatFormulas(sc.XColumn(k), sc.YColumn(k), sorted[k], r);
+                string[] f = StatFormulas(sheet.XColumn(k), sheet.YColumn(k), sorted[k], r);
                 for (int i = 0; i < f.Length; i++) ws.Cells[r, 11 + i].Formula = f[i];
-                ws.Range(ws.Cells[r, 11], ws.Cells[r, 19]).NumberFormat = DecFmt(sc.TagDecimals(k));
+                ws.Range(ws.Cells[r, 11], ws.Cells[r, 19]).NumberFormat = DecFmt(sheet.TagDecimals(k));
                 // 文本格式：以 @ 开头的地址与元数据不会被 Excel 当公式
                 ws.Range(ws.Cells[r, 37], ws.Cells[r, 39]).NumberFormat = "@";
-                ws.Cells[r, 37].Value2 = "@" + sc.xs[k];
-                ws.Cells[r, 38].Value2 = "@" + sc.ys[k];
+                ws.Cells[r, 37].Value2 = "@" + sheet.xRefs[k];
+                ws.Cells[r, 38].Value2 = "@" + sheet.yRefs[k];
                 WriteMeta(ws, r, "@" + t.Decimals + "|1");
             }
             Lap("统计");
@@ -193,8 +193,8 @@ namespace FenvoNo.ExcelIO
             // 控件：每行一条滚动条，两侧各 3 个步进按钮（WBT_B|目标|±1..3），OnAction 都是 WBT_ChartScroll
             double left = (double)ws.Cells[1, 1].Left;
             var bars = new[] {
-                new { Name = "Start", Text = sc.Text("起点", "Start"), Cell = "$B$3", Ink = SeHex, Light = SeLight },
-                new { Name = "End", Text = sc.Text("终点", "End"), Cell = "$D$3", Ink = SeHex, Light = SeLight },
+                new { Name = "Start", Text = sheet.Text("起点", "Start"), Cell = "$B$3", Ink = SeHex, Light = SeLight },
+                new { Name = "End", Text = sheet.Text("终点", "End"), Cell = "$D$3", Ink = SeHex, Light = SeLight },
                 new { Name = "C1", Text = "C1", Cell = "$G$3", Ink = C1Ink, Light = C1Light },
                 new { Name = "C2", Text = "C2", Cell = "$I$3", Ink = C2Ink, Light = C2Light } };
             int labelCol = 1;
@@ -221,7 +221,7 @@ namespace FenvoNo.ExcelIO
                     btn.OnAction = "WBT_ChartScroll";
                     Try(() => { btn.Font.Size = 8; });
                 }
-                ws.Cells[r, labelCol].Formula = sc.LabelFormula(bars[b].Text, bars[b].Cell);
+                ws.Cells[r, labelCol].Formula = sheet.LabelFormula(bars[b].Text, bars[b].Cell);
                 ws.Cells[r, labelCol].Font.Color = Rgb(bars[b].Ink);
                 ws.Cells[r, labelCol].Interior.Color = Rgb(bars[b].Light);
             }
@@ -243,8 +243,8 @@ namespace FenvoNo.ExcelIO
                 ch.ChartType = 75;   // xlXYScatterLinesNoMarkers
                 dynamic s = ch.SeriesCollection().NewSeries();
                 s.Name = t.Tag;
-                s.XValues = "=" + sc.xs[k];
-                s.Values = "=" + sc.ys[k];
+                s.XValues = "=" + sheet.xRefs[k];
+                s.Values = "=" + sheet.yRefs[k];
                 s.Format.Line.ForeColor.RGB = Rgb(t.Color);
                 s.Format.Line.Weight = t.Width;
                 s.Format.Line.DashStyle = dash[Math.Max(0, Math.Min(3, t.Dash))];
@@ -294,30 +294,30 @@ namespace FenvoNo.ExcelIO
                     al.MarkerStyle = -4142;         // xlMarkerStyleNone
                 }
 
-                var c = new jf { axq = sc, ch = ch, ax = ch.Axes(1), ay = ch.Axes(2), t0 = t, multi = false, dataCount = 1, unit = t.Unit };
+                var styler = new ChartStyler { sheet = sheet, ch = ch, ax = ch.Axes(1), ay = ch.Axes(2), tag = t, multi = false, dataCount = 1, unit = t.Unit };
                 ch.HasTitle = true;
                 ch.HasLegend = true;
-                string head = sc.TagLabel(k), tail = (t.Desc.Length > 0 ? "  " + t.Desc : "") + (t.Unit.Length > 0 ? " (" + t.Unit + ")" : "");
+                string head = sheet.TagLabel(k), tail = (t.Desc.Length > 0 ? "  " + t.Desc : "") + (t.Unit.Length > 0 ? " (" + t.Unit + ")" : "");
                 ch.ChartTitle.Text = head + tail + AlarmText(t);
-                Try(c.ApplyChartAreaFill); Try(c.HideChartAreaBorder); Try(c.ApplyPlotAreaFill); Try(c.ApplyValueAxisGridlines);
-                Try(c.StyleLegend); Try(c.TrimLegendEntries); Try(c.ShowBlanksAsGaps); Try(c.StyleTitle); Try(c.CrossXAxisAtMinimum);
-                Try(c.CrossYAxisAtMinimum);
-                if (spec.Log) Try(c.SetLogScale);
-                Try(c.HideTickLabels); Try(c.HideGridlines); Try(c.ShowValueTitle);
-                Try(new jb { axis = c.ax, scope = c }.StyleTickLabels);
-                Try(new jb { axis = c.ay, scope = c }.StyleTickLabels);
+                Try(styler.ApplyChartAreaFill); Try(styler.HideChartAreaBorder); Try(styler.ApplyPlotAreaFill); Try(styler.ApplyValueAxisGridlines);
+                Try(styler.StyleLegend); Try(styler.TrimLegendEntries); Try(styler.ShowBlanksAsGaps); Try(styler.StyleTitle); Try(styler.CrossXAxisAtMinimum);
+                Try(styler.CrossYAxisAtMinimum);
+                if (spec.Log) Try(styler.SetLogScale);
+                Try(styler.HideTickLabels); Try(styler.HideGridlines); Try(styler.ShowValueTitle);
+                Try(new AxisStyler { axis = styler.ax, scope = styler }.StyleTickLabels);
+                Try(new AxisStyler { axis = styler.ay, scope = styler }.StyleTickLabels);
                 // 标题着色：描述 / 单位用轴文字色，各报警值用其报警色（位置与 AlarmText 的拼法一致）
-                if (tail.Length > 0) Try(new FirstTitleSpan { start = head.Length + 1, length = tail.Length, hex = spec.AxisText, scope = c }.ApplyColor);
+                if (tail.Length > 0) Try(new TitleTailSpan { start = head.Length + 1, length = tail.Length, hex = spec.AxisText, scope = styler }.ApplyColor);
                 int at = head.Length + tail.Length + 5 + 1;
                 for (int a = 0; a < 4; a++)
                 {
                     if (double.IsNaN(t.Alarms[a]) || t.AlarmTableHex[a] == null) continue;
                     int len = (TagLimit.Kinds[a] + " " + t.Alarms[a].ToString(DecFmt(t.Decimals), CultureInfo.InvariantCulture)).Length;
-                    Try(new SecondTitleSpan { start = at, length = len, hex = t.AlarmHex[a] ?? t.AlarmTableHex[a], scope = c }.ApplyColor);
+                    Try(new TitleAlarmSpan { start = at, length = len, hex = t.AlarmHex[a] ?? t.AlarmTableHex[a], scope = styler }.ApplyColor);
                     at += len + 2;
                 }
                 double ih = h - InTop - (last ? cardExtra + 2 : InBotThin);
-                Try(() => ApplyHeaderAndGridlineColors(ch, c.ay, spec, InTop, ih));
+                Try(() => ApplyGridlinesAndLayout(ch, styler.ay, spec, InTop, ih));
                 Try(() => ApplyTitleFill(ch, Rgb(spec.PlotBg)));
             }
             Lap("图表");

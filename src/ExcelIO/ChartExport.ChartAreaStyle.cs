@@ -2,7 +2,7 @@ namespace FenvoNo.ExcelIO
 {
     public static partial class ChartExport
     {
-        private sealed partial class jf
+        private sealed partial class ChartStyler
         {
             internal void ApplyChartAreaFill()
             {
@@ -10,7 +10,7 @@ namespace FenvoNo.ExcelIO
                 // Office interop tri-state values: -1 means true and turns the fill on.
                 chart.ChartArea.Format.Fill.Visible = -1;
                 chart.ChartArea.Format.Fill.Solid();
-                chart.ChartArea.Format.Fill.ForeColor.RGB = Rgb(axq.spec.Bg);
+                chart.ChartArea.Format.Fill.ForeColor.RGB = Rgb(sheet.spec.Bg);
             }
 
             internal void HideChartAreaBorder()

@@ -10,7 +10,7 @@ namespace FenvoNo.ExcelIO
     /// </summary>
     public static partial class ChartExport
     {
-        private sealed partial class ix
+        private sealed partial class ChartSheet
         {
             internal void ResetColumnWidths()
             {
@@ -35,7 +35,7 @@ namespace FenvoNo.ExcelIO
 
             internal string Text(string zh, string eng)
             {
-                return en ? eng : zh;
+                return english ? eng : zh;
             }
 
             internal string RangeValueFormula(string link)
@@ -58,12 +58,12 @@ namespace FenvoNo.ExcelIO
 
             internal string XColumn(int k)
             {
-                return xs[k];
+                return xRefs[k];
             }
 
             internal string YColumn(int k)
             {
-                return ys[k];
+                return yRefs[k];
             }
 
             internal int TagDecimals(int k)
@@ -72,7 +72,7 @@ namespace FenvoNo.ExcelIO
             }
         }
 
-        private sealed class FirstTitleSpan
+        private sealed class TitleTailSpan
         {
             public int start;
 
@@ -80,7 +80,7 @@ namespace FenvoNo.ExcelIO
 
             public string hex;
 
-            public ChartExport.jf scope;
+            public ChartExport.ChartStyler scope;
 
             internal void ApplyColor()
             {
@@ -90,7 +90,7 @@ namespace FenvoNo.ExcelIO
             }
         }
 
-        private sealed class SecondTitleSpan
+        private sealed class TitleAlarmSpan
         {
             public int start;
 
@@ -98,7 +98,7 @@ namespace FenvoNo.ExcelIO
 
             public string hex;
 
-            public ChartExport.jf scope;
+            public ChartExport.ChartStyler scope;
 
             internal void ApplyColor()
             {
@@ -107,17 +107,17 @@ namespace FenvoNo.ExcelIO
             }
         }
 
-        private sealed partial class jb
+        private sealed partial class AxisStyler
         {
             public object axis;
 
-            public ChartExport.jf scope;
+            public ChartExport.ChartStyler scope;
 
             internal void StyleTickLabels()
             {
                 dynamic target = axis;
                 target.TickLabels.Font.Size = 8;
-                target.TickLabels.Font.Color = ChartExport.Rgb(this.scope.axq.spec.AxisText);
+                target.TickLabels.Font.Color = ChartExport.Rgb(this.scope.sheet.spec.AxisText);
             }
         }
     }

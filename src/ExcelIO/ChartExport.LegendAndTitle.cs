@@ -2,7 +2,7 @@ namespace FenvoNo.ExcelIO
 {
     public static partial class ChartExport
     {
-        private sealed partial class jf
+        private sealed partial class ChartStyler
         {
             internal void StyleLegend()
             {
@@ -10,7 +10,7 @@ namespace FenvoNo.ExcelIO
                 // -4160 is Excel's top legend position.
                 chart.Legend.Position = -4160;
                 chart.Legend.Font.Size = 8;
-                chart.Legend.Font.Color = Rgb(this.axq.spec.AxisText);
+                chart.Legend.Font.Color = Rgb(this.sheet.spec.AxisText);
             }
 
             internal void TrimLegendEntries()
@@ -37,7 +37,7 @@ namespace FenvoNo.ExcelIO
                 dynamic chart = this.ch;
                 chart.ChartTitle.Font.Size = 9;
                 chart.ChartTitle.Font.Bold = true;
-                chart.ChartTitle.Font.Color = Rgb(this.multi ? this.axq.spec.AxisText : this.t0.Color);
+                chart.ChartTitle.Font.Color = Rgb(this.multi ? this.sheet.spec.AxisText : this.tag.Color);
             }
 
             internal void CrossXAxisAtMinimum()

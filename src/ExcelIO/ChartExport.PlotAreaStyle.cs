@@ -8,9 +8,9 @@ namespace FenvoNo.ExcelIO
     {
         /// <summary>
         /// Chart-styling steps run against the late-bound Excel chart (ch) and
-        /// its value axis (ay), using the chart spec carried by axq.
+        /// its value axis (ay), using the chart spec carried by sheet.
         /// </summary>
-        private sealed partial class jf
+        private sealed partial class ChartStyler
         {
             /// <summary>Solid plot-area fill in the spec's plot background colour.</summary>
             internal void ApplyPlotAreaFill()
@@ -20,7 +20,7 @@ namespace FenvoNo.ExcelIO
                 // set below won't show.
                 chart.PlotArea.Format.Fill.Visible = -1;
                 chart.PlotArea.Format.Fill.Solid();
-                chart.PlotArea.Format.Fill.ForeColor.RGB = ChartExport.Rgb(axq.spec.PlotBg);
+                chart.PlotArea.Format.Fill.ForeColor.RGB = ChartExport.Rgb(sheet.spec.PlotBg);
             }
 
             /// <summary>Thin major gridlines on the value axis in the spec's grid colour.</summary>
@@ -30,7 +30,7 @@ namespace FenvoNo.ExcelIO
                 // This must come before any MajorGridlines access, because the gridlines object
                 // exists only once they are enabled.
                 axis.HasMajorGridlines = true;
-                axis.MajorGridlines.Format.Line.ForeColor.RGB = ChartExport.Rgb(axq.spec.Grid);
+                axis.MajorGridlines.Format.Line.ForeColor.RGB = ChartExport.Rgb(sheet.spec.Grid);
                 // Line weight is in points, so these are half-point lines.
                 axis.MajorGridlines.Format.Line.Weight = 0.5;
             }

@@ -4,7 +4,7 @@ namespace FenvoNo.ExcelIO
     {
         // Gridline colour and weight on the axis, inner plot area size, and a
         // title that sits over the chart instead of taking layout space.
-        private static void ApplyHeaderAndGridlineColors(dynamic ch, dynamic ax, ChartSpec spec, double inT, double ih)
+        private static void ApplyGridlinesAndLayout(dynamic ch, dynamic ax, ChartSpec spec, double inT, double ih)
         {
             // Enabled first; the gridlines object exists only when this is on.
             ax.HasMajorGridlines = true;
