@@ -35,7 +35,7 @@ namespace FenvoNo.ExcelIO
 
         // Sync's captured locals (read by StepValue, ClampCursor and Snap; Sync runs on Excel's macro thread only)
         sealed class SyncScope { public bool hasTime; public double[] xs = new double[0]; public double lo, hi; public int dir; public string stepText = ""; }
-        static readonly SyncScope _g = new SyncScope(), _q = _g, _s = _g;
+        static readonly SyncScope _sync = new SyncScope();
 
         // ----------------------------- one-sheet writer --------------------------------
 
@@ -75,7 +75,7 @@ namespace FenvoNo.ExcelIO
 
         static double Snap(double v)
         { // round to whole seconds
-            if (!_g.hasTime) { return Math.Round(v); }
+            if (!_sync.hasTime) { return Math.Round(v); }
             // Times are OLE Automation days, so scaling by 86400 seconds per day rounds to the
             // second; 0.5 becomes 43200 and back to 0.5.
             return Math.Round(v * 86400.0) / 86400.0;
@@ -85,16 +85,16 @@ namespace FenvoNo.ExcelIO
         {
             double step;
             int k;
-            if (ParseStep(_s.stepText, _g.hasTime, out step, out k))
+            if (ParseStep(_sync.stepText, _sync.hasTime, out step, out k))
             {
-                if (k != 0 && _g.xs.Length > 0)
+                if (k != 0 && _sync.xs.Length > 0)
                 {
                     // A nonzero point count moves that many data points from the nearest one, in
-                    // the direction of _q.dir's sign, and stops at the first or last point.
-                    int i = Nearest(_g.xs, v) + Math.Sign(_q.dir) * k;
-                    return _g.xs[Math.Max(0, Math.Min(_g.xs.Length - 1, i))];
+                    // the direction of _sync.dir's sign, and stops at the first or last point.
+                    int i = Nearest(_sync.xs, v) + Math.Sign(_sync.dir) * k;
+                    return _sync.xs[Math.Max(0, Math.Min(_sync.xs.Length - 1, i))];
                 }
-                return Snap(v + Math.Sign(_q.dir) * step);
+                return Snap(v + Math.Sign(_sync.dir) * step);
             }
             return v;
         }
@@ -103,13 +103,13 @@ namespace FenvoNo.ExcelIO
         {
             // NaN falls back to def before clamping into lo..hi.
             if (double.IsNaN(c)) { c = def; }
-            c = Math.Max(_g.lo, Math.Min(_g.hi, c));
-            if (_g.xs.Length > 0)
+            c = Math.Max(_sync.lo, Math.Min(_sync.hi, c));
+            if (_sync.xs.Length > 0)
             {
-                double s = _g.xs[Nearest(_g.xs, c)];
+                double s = _sync.xs[Nearest(_sync.xs, c)];
                 // The nearest data point is used only if it lies inside lo..hi; otherwise the
                 // clamped value stays.
-                if (s >= _g.lo && s <= _g.hi) { c = s; }
+                if (s >= _sync.lo && s <= _sync.hi) { c = s; }
             }
             return c;
         }

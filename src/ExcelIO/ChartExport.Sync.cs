@@ -19,24 +19,24 @@ namespace FenvoNo.ExcelIO
             var cur = _prof = new Prof();
             try
             {
-                _g.hasTime = Convert.ToString(ws.Range("AK5").Value2) == "1";
+                _sync.hasTime = Convert.ToString(ws.Range("AK5").Value2) == "1";
                 object ak3 = ws.Range("AK3").Value2;
                 double origin = ak3 is double o3 ? o3 : 0;
                 object ak4 = ws.Range("AK4").Value2;
                 double step = ak4 is double o4 ? o4 : 1;
                 double lo = Num(ws.Range("B3").Value2, origin), hi = Num(ws.Range("D3").Value2, origin + step);
                 double c1 = Num(ws.Range("G3").Value2, double.NaN), c2 = Num(ws.Range("I3").Value2, double.NaN);
-                _g.xs = SampleX(ws);
+                _sync.xs = SampleX(ws);
                 cur.Mark("读格和采样点");
 
                 if (!string.IsNullOrEmpty(caller))
                 {
                     var ps = caller.Split('|');
-                    if (ps.Length == 3 && ps[0] == "WBT_B" && int.TryParse(ps[2], out _q.dir))
+                    if (ps.Length == 3 && ps[0] == "WBT_B" && int.TryParse(ps[2], out _sync.dir))
                     {
                         // The step label sits in row 3, column 12 + |dir|. A dir of -2 reads
                         // column 14.
-                        _s.stepText = (string)Convert.ToString(ws.Cells[3, 12 + Math.Abs(_q.dir)].Value2) ?? "";
+                        _sync.stepText = (string)Convert.ToString(ws.Cells[3, 12 + Math.Abs(_sync.dir)].Value2) ?? "";
                         switch (ps[1])
                         {
                             case "Start": lo = StepValue(lo); break;
@@ -63,14 +63,14 @@ namespace FenvoNo.ExcelIO
                     }
                 }
 
-                _g.lo = Math.Min(lo, hi);
-                _g.hi = Math.Max(lo, hi);
+                _sync.lo = Math.Min(lo, hi);
+                _sync.hi = Math.Max(lo, hi);
                 // The negated test also catches NaN bounds. An empty window is widened by one
                 // minute (1/1440 of a day) when the sheet holds times, otherwise by 1. For
                 // example, lo = hi = 5 gives hi = 6.
-                if (!(_g.hi > _g.lo)) _g.hi = _g.lo + (_g.hasTime ? 1.0 / 1440 : 1);
-                c1 = ClampCursor(c1, _g.lo + (_g.hi - _g.lo) * 0.25);
-                c2 = ClampCursor(c2, _g.lo + (_g.hi - _g.lo) * 0.75);
+                if (!(_sync.hi > _sync.lo)) _sync.hi = _sync.lo + (_sync.hasTime ? 1.0 / 1440 : 1);
+                c1 = ClampCursor(c1, _sync.lo + (_sync.hi - _sync.lo) * 0.25);
+                c2 = ClampCursor(c2, _sync.lo + (_sync.hi - _sync.lo) * 0.75);
                 SetCell(ws, "B3", lo); SetCell(ws, "D3", hi);
                 SetCell(ws, "G3", c1); SetCell(ws, "I3", c2);
                 cur.Mark("写格");
@@ -80,12 +80,12 @@ namespace FenvoNo.ExcelIO
                 // of the window.
                 SetBar(ws, "WBT_Start", (lo - origin) / step);
                 SetBar(ws, "WBT_End", (hi - origin) / step);
-                SetBar(ws, "WBT_C1", (c1 - _g.lo) / (_g.hi - _g.lo));
-                SetBar(ws, "WBT_C2", (c2 - _g.lo) / (_g.hi - _g.lo));
+                SetBar(ws, "WBT_C1", (c1 - _sync.lo) / (_sync.hi - _sync.lo));
+                SetBar(ws, "WBT_C2", (c2 - _sync.lo) / (_sync.hi - _sync.lo));
                 cur.Mark("滚动条");
-                DrawOverview(ws, origin, step, lo, hi, c1, c2, _g.hasTime);
+                DrawOverview(ws, origin, step, lo, hi, c1, c2, _sync.hasTime);
                 cur.Mark("总览条");
-                ApplyRange(ws, _g.lo, _g.hi);
+                ApplyRange(ws, _sync.lo, _sync.hi);
             }
             finally
             {
