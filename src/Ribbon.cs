@@ -83,14 +83,14 @@ namespace FenvoNo
                 // 这里直接读 Application.LanguageSettings.LanguageID(msoLanguageIDUI)，
                 // 不用 CultureInfo.CurrentCulture —— 后者只反映加载项宿主进程的区域设置，
                 // 经常取不到用户的 Office 界面语言。
-                bool zh = true;
+                bool excelIsEnglish = true;
                 try
                 {
                     int lang = (int)((dynamic)xlApp).LanguageSettings.LanguageID(2);  // msoLanguageIDUI
-                    zh = lang != 2052 && lang != 1028 && lang != 3076 && lang != 4100 && lang != 5124;
+                    excelIsEnglish = lang != 2052 && lang != 1028 && lang != 3076 && lang != 4100 && lang != 5124;
                 }
                 catch { }
-                UI.Strings.LoadPreference(zh);
+                UI.Strings.LoadPreference(excelIsEnglish);
 
                 // 来源工作簿：趋势窗口从它所在的文件夹自动列出同类数据文件
                 string wbFile = "";
@@ -99,8 +99,8 @@ namespace FenvoNo
                 // strings.
                 try
                 {
-                    wbFile = (string)((dynamic)((dynamic)xlApp).ActiveWorkbook).FullName;
-                    wbFolder = (string)((dynamic)((dynamic)xlApp).ActiveWorkbook).Path;
+                    wbFile = (string)((dynamic)xlApp).ActiveWorkbook.FullName;
+                    wbFolder = (string)((dynamic)xlApp).ActiveWorkbook.Path;
                 }
                 catch { }
 
