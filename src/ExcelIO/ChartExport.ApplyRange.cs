@@ -75,28 +75,28 @@ namespace FenvoNo.ExcelIO {
                 if (!(nm.StartsWith("WBT_") && int.TryParse(nm.Substring(4), out int sidx))) continue;
                 // WBT_1 reads its settings from row 10, WBT_2 from row 11, and so on.
                 int row = 10 + sidx - 1;
-                string[] pTabs = Un((object)ws.Cells[row, 37].Value2).Split('\n');
-                string[] pRems = Un((object)ws.Cells[row, 38].Value2).Split('\n');
-                string[] slot = Un((object)ws.Cells[row, 39].Value2).Split('|');
+                string[] xAddrs = Un((object)ws.Cells[row, 37].Value2).Split('\n');
+                string[] yAddrs = Un((object)ws.Cells[row, 38].Value2).Split('\n');
+                string[] meta = Un((object)ws.Cells[row, 39].Value2).Split('|');
                 // A missing or non-numeric field falls back to 2 decimals and primary series 1.
-                int prec = slot.Length > 0 && int.TryParse(slot[0], out var pj) ? pj : 2;
-                int primaryAt = slot.Length > 1 && int.TryParse(slot[1], out var pa) ? pa : 1;
+                int prec = meta.Length > 0 && int.TryParse(meta[0], out var pj) ? pj : 2;
+                int primaryAt = meta.Length > 1 && int.TryParse(meta[1], out var pa) ? pa : 1;
                 dynamic ch = host.Chart;
                 _prof?.Mark("图:取图和地址");
                 double ymin = double.PositiveInfinity, ymax = double.NegativeInfinity;
                 // The q-th line of column 37 pairs with the q-th line of column 38; surplus lines
                 // on either side are ignored.
-                for (int q = 0; q < pTabs.Length && q < pRems.Length; q++) {
-                    if (pTabs[q].Length == 0 || pRems[q].Length == 0) continue;
+                for (int q = 0; q < xAddrs.Length && q < yAddrs.Length; q++) {
+                    if (xAddrs[q].Length == 0 || yAddrs[q].Length == 0) continue;
                     try {
-                        double[] vx = readValues(pTabs[q]), vv = readValues(pRems[q]);
+                        double[] vx = readValues(xAddrs[q]), vv = readValues(yAddrs[q]);
                         for (int m = 0; m < vx.Length && m < vv.Length; m++)
                             if (vx[m] >= x0 && vx[m] <= x1 && !double.IsNaN(vv[m])
                                 && !(logScale && vv[m] <= 0)) {
                                 if (vv[m] < ymin) ymin = vv[m];
                                 if (vv[m] > ymax) ymax = vv[m];
                             }
-                    } catch (Exception ex) { Log.Error("刷新 Excel 图表：读取 " + pRems[q], ex); }
+                    } catch (Exception ex) { Log.Error("刷新 Excel 图表：读取 " + yAddrs[q], ex); }
                 }
                 _prof?.Mark("图:读数据");
                 double yStep = double.NaN, y0, y1;
@@ -128,8 +128,8 @@ namespace FenvoNo.ExcelIO {
                 bool withCard = shapeY > 3 + cardH + 20;
 
                 // 指纹：@精度|主系列|标题框(4)|区域框(6)
-                double[] titleBox = MetaNums(slot, 2, 4);
-                double[] plotBox = MetaNums(slot, 6, 6);
+                double[] titleBox = MetaNums(meta, 2, 4);
+                double[] plotBox = MetaNums(meta, 6, 6);
                 if (plotBox != null) {
                     // The stored plot box carries the chart size it was measured at; a change over
                     // half a point forces a new measurement.
@@ -189,9 +189,9 @@ namespace FenvoNo.ExcelIO {
 
                 double c1v = double.NaN, c2v = double.NaN;
                 // Cursor readouts use only the first address pair.
-                if (pTabs.Length != 0 && pRems.Length != 0 && pTabs[0].Length > 0) {
+                if (xAddrs.Length != 0 && yAddrs.Length != 0 && xAddrs[0].Length > 0) {
                     try {
-                        double[] vx = readValues(pTabs[0]), vv = readValues(pRems[0]);
+                        double[] vx = readValues(xAddrs[0]), vv = readValues(yAddrs[0]);
                         c1v = ValueAt(vx, vv, c1x);
                         c2v = ValueAt(vx, vv, c2x);
                     } catch { }
@@ -203,10 +203,10 @@ namespace FenvoNo.ExcelIO {
                 // Series up to primaryAt are data curves; later ones are recognised by name.
                 for (int s = primaryAt + 1; s <= seriesCount; s++) {
                     dynamic series = ch.SeriesCollection(s);
-                    string sslot = Convert.ToString(series.Name);
+                    string seriesName = Convert.ToString(series.Name);
                     _prof?.Mark("图:取系列");
-                    if (sslot.StartsWith("WBT_C")) {
-                        bool isC1 = sslot.StartsWith("WBT_C1");
+                    if (seriesName.StartsWith("WBT_C")) {
+                        bool isC1 = seriesName.StartsWith("WBT_C1");
                         double cx = isC1 ? c1x : c2x;
                         double cv = isC1 ? c1v : c2v;
                         bool inWin = cx >= x0 && cx <= x1;
@@ -215,7 +215,7 @@ namespace FenvoNo.ExcelIO {
                             double d = cv - c1v;
                             txt += "  Δ" + (d >= 0 ? "+" : "−") + Math.Abs(d).ToString(fmt, CultureInfo.InvariantCulture);
                         }
-                        if (sslot.EndsWith("L")) {
+                        if (seriesName.EndsWith("L")) {
                             // 两游标相距较远时标签朝外，较近时朝内
                             double yy0 = y0, yy1 = y1;
                             // Near or far is judged in points on screen: a gap of a quarter window
@@ -248,7 +248,7 @@ namespace FenvoNo.ExcelIO {
                             Try(() => ShowCursorLabel(series, txt, show));
                         }
                         _prof?.Mark("图:C1C2");
-                    } else if (sslot == "WBT_TICKS") {
+                    } else if (seriesName == "WBT_TICKS") {
                         if (!unchanged) {
                             double[] tickY = new double[ticks.Count];
                             for (int j = 0; j < tickY.Length; j++) tickY[j] = y0;

@@ -11,8 +11,8 @@ namespace FenvoNo.ExcelIO
         {
             try
             {
-                dynamic top = ws.ScrollBars("WBT_Start"); // 起点滚动条（取其左右范围）
-                double L = (double)top.Left + 8, W = (double)top.Width - 16;
+                dynamic startBar = ws.ScrollBars("WBT_Start"); // 起点滚动条（取其左右范围）
+                double L = (double)startBar.Left + 8, W = (double)startBar.Width - 16;
                 double rowTop = (double)ws.Cells[8, 1].Top;
                 double rowH = (double)ws.Cells[8, 1].Height;
                 // Span must be positive (this also rejects NaN) or px would divide by zero; a
@@ -29,28 +29,28 @@ namespace FenvoNo.ExcelIO
                 PlaceRect(ws, "WBT_OV_Win", x0, topY - 3, x1 - x0, 8, SeHex, .45);               // 当前显示区带
                 foreach (var lv in new[] { new { N = "C1", V = c1, Hex = C1Ink, Left = true }, new { N = "C2", V = c2, Hex = C2Ink, Left = false } })
                 {
-                    dynamic top_ = FindShape(ws, "WBT_OV_" + lv.N), tb = FindShape(ws, "WBT_OV_" + lv.N + "T");
+                    dynamic marker = FindShape(ws, "WBT_OV_" + lv.N), tb = FindShape(ws, "WBT_OV_" + lv.N + "T");
                     // Without a value, both the marker and its label are deleted so a stale one is
                     // not left behind.
                     if (double.IsNaN(lv.V)) // 无效 → 撤掉
                     {
-                        if (top_ != null) Try(() => top_.Delete());
+                        if (marker != null) Try(() => marker.Delete());
                         if (tb != null) Try(() => tb.Delete());
                         continue;
                     }
                     double x = px(lv.V);
-                    if (top_ != null)
+                    if (marker != null)
                     {
-                        Place(top_, x - 5, topY - 9, 10, 8);
+                        Place(marker, x - 5, topY - 9, 10, 8);
                     }
                     else
                     {
-                        top_ = ws.Shapes.AddShape(7, x - 5, topY - 9, 10, 8);     // 向下三角（指着坐标）
-                        top_.Name = "WBT_OV_" + lv.N; top_.Rotation = 180;
-                        top_.Line.Visible = 0; top_.Fill.ForeColor.RGB = Rgb(lv.Hex);
+                        marker = ws.Shapes.AddShape(7, x - 5, topY - 9, 10, 8);     // 向下三角（指着坐标）
+                        marker.Name = "WBT_OV_" + lv.N; marker.Rotation = 180;
+                        marker.Line.Visible = 0; marker.Fill.ForeColor.RGB = Rgb(lv.Hex);
                         // Free-floating, so cells don't move or resize it. A failure here is
                         // ignored.
-                        Try(() => { top_.Placement = 3; });
+                        Try(() => { marker.Placement = 3; });
                     }
                     const double TW = 70, TH = 12;
                     // C1's label sits left of its marker and C2's sits right, so the two labels
