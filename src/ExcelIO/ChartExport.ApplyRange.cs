@@ -124,8 +124,8 @@ namespace FenvoNo.ExcelIO {
                 try { shapeY = (double)host.Height; shapeX = (double)host.Width; } catch { }
                 // Only the last chart reserves 42 (time) or 30 (numeric) points under the plot;
                 // the others reserve 2.
-                double cardH = (sidx == maxIdx) ? (isTime ? 42 : 30) : 2;
-                bool withCard = shapeY > 3 + cardH + 20;
+                double cardH = (sidx == maxIdx) ? (isTime ? 42 : 30) : InBotThin;
+                bool withCard = shapeY > InTop + cardH + 20;
 
                 // 指纹：@精度|主系列|标题框(4)|区域框(6)
                 double[] titleBox = MetaNums(meta, 2, 4);
@@ -174,14 +174,14 @@ namespace FenvoNo.ExcelIO {
                 bool plotMeasured = false;
                 if (plotBox == null) {
                     double plotW = Math.Max(100, shapeX - PlotInL - PlotInR);
-                    double plotH = shapeY - 3 - cardH;
+                    double plotH = shapeY - InTop - cardH;
                     if (withCard) Try(() => ResizePlotArea(ch, plotW, plotH));
                     try {
                         plotBox = new[] {
                             shapeX, shapeY,
                             (double)ch.PlotArea.InsideLeft, (double)ch.PlotArea.InsideTop,
                             (double)ch.PlotArea.InsideWidth, (double)ch.PlotArea.InsideHeight };
-                    } catch { plotBox = new[] { shapeX, shapeY, PlotInL, 3d, plotW, plotH }; }
+                    } catch { plotBox = new[] { shapeX, shapeY, PlotInL, InTop, plotW, plotH }; }
                     metaChanged = plotMeasured = true;
                 }
                 double plotLeft = plotBox[2], plotTop = plotBox[3], plotWidth = plotBox[4], plotHeight = plotBox[5];

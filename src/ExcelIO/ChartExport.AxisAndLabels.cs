@@ -24,7 +24,7 @@ namespace FenvoNo.ExcelIO
         {
             dynamic plotArea = ch.PlotArea;
             plotArea.InsideLeft = PlotInL;
-            plotArea.InsideTop = 3d;
+            plotArea.InsideTop = InTop;
             plotArea.InsideWidth = insideWidth;
             plotArea.InsideHeight = insideHeight;
         }

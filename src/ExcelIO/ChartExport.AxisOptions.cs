@@ -6,30 +6,29 @@ namespace FenvoNo.ExcelIO
         {
             internal void SetLogScale()
             {
-                ((dynamic)ay).ScaleType = -4133;   // xlScaleLogarithmic
+                ay.ScaleType = -4133;   // xlScaleLogarithmic
             }
 
             internal void HideTickLabels()
             {
-                ((dynamic)ax).TickLabelPosition = -4142;   // xlTickLabelPositionNone
+                ax.TickLabelPosition = -4142;   // xlTickLabelPositionNone
             }
 
             internal void HideGridlines()
             {
-                ((dynamic)ax).HasMajorGridlines = false;
+                ax.HasMajorGridlines = false;
             }
 
             internal void ShowValueTitle()
             {
                 // These calls are late-bound, so a misspelled member fails only at runtime.
-                dynamic valueAxis = ay;
                 // Set HasTitle first: Excel creates the AxisTitle object only once it is true, so
                 // reading AxisTitle before this fails.
-                valueAxis.HasTitle = true;
-                valueAxis.AxisTitle.Text = unit;
-                valueAxis.AxisTitle.Font.Size = 8;
-                valueAxis.AxisTitle.Font.Bold = false;
-                valueAxis.AxisTitle.Font.Color = Rgb(sheet.spec.AxisText);
+                ay.HasTitle = true;
+                ay.AxisTitle.Text = unit;
+                ay.AxisTitle.Font.Size = 8;
+                ay.AxisTitle.Font.Bold = false;
+                ay.AxisTitle.Font.Color = Rgb(sheet.spec.AxisText);
             }
         }
     }

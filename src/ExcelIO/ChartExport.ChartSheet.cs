@@ -14,14 +14,12 @@ namespace FenvoNo.ExcelIO
         {
             internal void ResetColumnWidths()
             {
-                dynamic sheet = ws;
-                sheet.Cells.EntireColumn.ColumnWidth = sheet.StandardWidth;
+                ws.Cells.EntireColumn.ColumnWidth = ws.StandardWidth;
             }
 
             internal void ResetRowHeights()
             {
-                dynamic sheet = ws;
-                sheet.Cells.EntireRow.RowHeight = sheet.StandardHeight;
+                ws.Cells.EntireRow.RowHeight = ws.StandardHeight;
             }
 
             internal string AxisValueFormula(string link)
@@ -84,9 +82,8 @@ namespace FenvoNo.ExcelIO
 
             internal void ApplyColor()
             {
-                dynamic chart = scope.ch;
                 // Excel's Characters takes a 1-based start position within the title text.
-                chart.ChartTitle.Characters(this.start, this.length).Font.Color = ChartExport.Rgb(this.hex);
+                scope.ch.ChartTitle.Characters(this.start, this.length).Font.Color = ChartExport.Rgb(this.hex);
             }
         }
 
@@ -102,8 +99,7 @@ namespace FenvoNo.ExcelIO
 
             internal void ApplyColor()
             {
-                dynamic chart = scope.ch;
-                chart.ChartTitle.Characters(this.start, this.length).Font.Color = ChartExport.Rgb(this.hex);
+                scope.ch.ChartTitle.Characters(this.start, this.length).Font.Color = ChartExport.Rgb(this.hex);
             }
         }
 

@@ -128,17 +128,13 @@ namespace FenvoNo.ExcelIO
 
         private static void ShowLimitLine(dynamic ls, bool inside)
         {
-            Action apply = () =>
+            // Office tri-state values: -1 shows the line and 0 hides it.
+            int visible = inside ? -1 : 0;
+            // Writes only when the state differs from the requested one.
+            if (Convert.ToInt32(ls.Format.Line.Visible) != visible)
             {
-                // Office tri-state values: -1 shows the line and 0 hides it.
-                int visible = inside ? -1 : 0;
-                // Writes only when the state differs from the requested one.
-                if (Convert.ToInt32(ls.Format.Line.Visible) != visible)
-                {
-                    ls.Format.Line.Visible = visible;
-                }
-            };
-            apply();
+                ls.Format.Line.Visible = visible;
+            }
         }
     }
 }

@@ -6,51 +6,45 @@ namespace FenvoNo.ExcelIO
         {
             internal void StyleLegend()
             {
-                dynamic chart = this.ch;
                 // -4160 is Excel's top legend position.
-                chart.Legend.Position = -4160;
-                chart.Legend.Font.Size = 8;
-                chart.Legend.Font.Color = Rgb(this.sheet.spec.AxisText);
+                ch.Legend.Position = -4160;
+                ch.Legend.Font.Size = 8;
+                ch.Legend.Font.Color = Rgb(this.sheet.spec.AxisText);
             }
 
             internal void TrimLegendEntries()
             {
-                dynamic chart = this.ch;
                 // Delete from the last entry downward so the lower 1-based indexes stay valid.
                 // Only entries past dataCount are removed, and none when Count is at most
                 // dataCount.
-                for (int i = (int)chart.Legend.LegendEntries().Count; i > this.dataCount; i--)
+                for (int i = (int)ch.Legend.LegendEntries().Count; i > this.dataCount; i--)
                 {
-                    chart.Legend.LegendEntries(i).Delete();
+                    ch.Legend.LegendEntries(i).Delete();
                 }
             }
 
             internal void ShowBlanksAsGaps()
             {
-                dynamic chart = this.ch;
                 // 1 leaves blank cells unplotted, so lines break at gaps.
-                chart.DisplayBlanksAs = 1;
+                ch.DisplayBlanksAs = 1;
             }
 
             internal void StyleTitle()
             {
-                dynamic chart = this.ch;
-                chart.ChartTitle.Font.Size = 9;
-                chart.ChartTitle.Font.Bold = true;
-                chart.ChartTitle.Font.Color = Rgb(this.multi ? this.sheet.spec.AxisText : this.tag.Color);
+                ch.ChartTitle.Font.Size = 9;
+                ch.ChartTitle.Font.Bold = true;
+                ch.ChartTitle.Font.Color = Rgb(this.multi ? this.sheet.spec.AxisText : this.tag.Color);
             }
 
             internal void CrossXAxisAtMinimum()
             {
-                dynamic axis = this.ax;
                 // 4 makes the other axis cross this one at its minimum.
-                axis.Crosses = 4;
+                ax.Crosses = 4;
             }
 
             internal void CrossYAxisAtMinimum()
             {
-                dynamic axis = this.ay;
-                axis.Crosses = 4;
+                ay.Crosses = 4;
             }
         }
     }

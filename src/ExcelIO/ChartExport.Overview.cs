@@ -13,8 +13,8 @@ namespace FenvoNo.ExcelIO
             {
                 dynamic startBar = ws.ScrollBars("WBT_Start"); // 起点滚动条（取其左右范围）
                 double L = (double)startBar.Left + 8, W = (double)startBar.Width - 16;
-                double rowTop = (double)ws.Cells[8, 1].Top;
-                double rowH = (double)ws.Cells[8, 1].Height;
+                double rowTop = (double)ws.Cells[OverviewRow, 1].Top;
+                double rowH = (double)ws.Cells[OverviewRow, 1].Height;
                 // Span must be positive (this also rejects NaN) or px would divide by zero; a
                 // non-positive width leaves no room to draw.
                 if (!(dspan > 0) || W <= 0) return;

@@ -15,24 +15,22 @@ namespace FenvoNo.ExcelIO
             /// <summary>Solid plot-area fill in the spec's plot background colour.</summary>
             internal void ApplyPlotAreaFill()
             {
-                dynamic chart = ch;
                 // Office tri-state true is -1, not 1; the fill must be visible or the solid colour
                 // set below won't show.
-                chart.PlotArea.Format.Fill.Visible = -1;
-                chart.PlotArea.Format.Fill.Solid();
-                chart.PlotArea.Format.Fill.ForeColor.RGB = ChartExport.Rgb(sheet.spec.PlotBg);
+                ch.PlotArea.Format.Fill.Visible = -1;
+                ch.PlotArea.Format.Fill.Solid();
+                ch.PlotArea.Format.Fill.ForeColor.RGB = ChartExport.Rgb(sheet.spec.PlotBg);
             }
 
             /// <summary>Thin major gridlines on the value axis in the spec's grid colour.</summary>
             internal void ApplyValueAxisGridlines()
             {
-                dynamic axis = ay;
                 // This must come before any MajorGridlines access, because the gridlines object
                 // exists only once they are enabled.
-                axis.HasMajorGridlines = true;
-                axis.MajorGridlines.Format.Line.ForeColor.RGB = ChartExport.Rgb(sheet.spec.Grid);
+                ay.HasMajorGridlines = true;
+                ay.MajorGridlines.Format.Line.ForeColor.RGB = ChartExport.Rgb(sheet.spec.Grid);
                 // Line weight is in points, so these are half-point lines.
-                axis.MajorGridlines.Format.Line.Weight = 0.5;
+                ay.MajorGridlines.Format.Line.Weight = 0.5;
             }
         }
     }

@@ -21,7 +21,7 @@ namespace FenvoNo.ExcelIO
             {
                 dynamic sb = (ws as dynamic).ScrollBars(name);
                 // The fraction, after Clamp01, is scaled by 30000 and rounded; 0.25 gives 7500.
-                int v = (int)Math.Round(Clamp01(frac) * 30000.0);
+                int v = (int)Math.Round(Clamp01(frac) * Steps);
                 // Writes only when the value differs, leaving an unchanged control untouched.
                 if (Convert.ToInt32(sb.Value) != v) sb.Value = v;
             }
