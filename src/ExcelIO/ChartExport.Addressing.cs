@@ -17,7 +17,7 @@ namespace FenvoNo.ExcelIO
         static readonly Dictionary<string, double[]> Applied = new Dictionary<string, double[]>();
 
         /// <summary>
-        /// [VBA ChartRef] 'Sheet'! — the sheet name is always wrapped in single quotes, with any
+        /// 'Sheet'! — the sheet name is always wrapped in single quotes, with any
         /// single quote inside the name doubled.
         /// </summary>
         static string Ref(dynamic ws) {
@@ -25,7 +25,7 @@ namespace FenvoNo.ExcelIO
         }
 
         /// <summary>
-        /// [VBA addr] absolute single-column A1 range $C$r0:$C$(r0+n-1).
+        /// Absolute single-column A1 range $C$r0:$C$(r0+n-1).
         /// </summary>
         static string Addr(dynamic ws, int row0, int col, int n) {
             string cs = Col(col);
@@ -62,7 +62,7 @@ namespace FenvoNo.ExcelIO
         static string DecFmt(int d) { return d > 0 ? "0." + new string('0', Math.Min(d, 6)) : "0"; }
 
         /// <summary>
-        /// [VBA ValueAt] the Y value at the largest X that is not after x (inclusive at the exact
+        /// The Y value at the largest X that is not after x (inclusive at the exact
         /// boundary), or NaN when x is NaN or before all of this tag's data.
         /// </summary>
         static double ValueAt(double[] X, double[] Y, double x) {
@@ -87,7 +87,7 @@ namespace FenvoNo.ExcelIO
         static double Clamp01(double v) { return double.IsNaN(v) ? 0 : Math.Max(0, Math.Min(1, v)); }
 
         /// <summary>
-        /// [VBA NiceValueStep] snaps a value step to a pleasing 1/2/2.5/5 x power-of-10 interval.
+        /// Snaps a value step to a pleasing 1/2/2.5/5 x power-of-10 interval.
         /// </summary>
         static double NiceValueStep(double raw) {
             if (!(raw > 0)) return 1;
@@ -99,7 +99,7 @@ namespace FenvoNo.ExcelIO
         }
 
         /// <summary>
-        /// [VBA ShortFmt, adapted] date/time label format for a span given in days, either as an
+        /// Date/time label format for a span given in days, either as an
         /// Excel number format (excel = true) or as a .NET DateTime format string.
         /// ≤1.5 days → time only; ≤62 days → month-day and time; longer → date only.
         /// </summary>
@@ -112,7 +112,7 @@ namespace FenvoNo.ExcelIO
         }
 
         /// <summary>
-        /// [VBA NiceStep] axis interval giving at most about six steps over the span. For time axes
+        /// Axis interval giving at most about six steps over the span. For time axes
         /// the interval is in date-serial units (days), picked from fixed minute and day steps.
         /// </summary>
         static double NiceStep(double span, bool time) {

@@ -6,7 +6,7 @@ namespace FenvoNo.ExcelIO
 {
     public static partial class ChartExport
     {
-        /// <summary>Tek noktalı serinin koordinatları değiştiyse X ve Y değerlerini yeniden yazar</summary>
+        /// <summary>Rewrites X and Y of the one-point series when either coordinate has changed.</summary>
         private static void SetCursorPoint(dynamic series, double px, double py)
         {
             // A change in either coordinate rewrites both arrays, so the series always stays a
@@ -18,7 +18,7 @@ namespace FenvoNo.ExcelIO
             }
         }
 
-        /// <summary>İlk noktanın işaretçisini gösterir/gizler ve veri etiketini kapatır</summary>
+        /// <summary>Shows or hides the marker of the first point and turns its data label off.</summary>
         private static void ShowCursorLabel(dynamic series, string txt, bool show)
         {
             // Excel point indexes start at 1, so this is the first point.
@@ -32,7 +32,7 @@ namespace FenvoNo.ExcelIO
                 point.HasDataLabel = false;
         }
 
-        /// <summary>Seriye eksen tik değerlerini X, verilen değerleri Y olarak yazar</summary>
+        /// <summary>Writes the axis tick values as the series' X values and the given values as its Y values.</summary>
         private static void SetTickPoints(dynamic series, IEnumerable<double> ticks, double[] values)
         {
             series.XValues = ticks.ToArray();

@@ -8,8 +8,6 @@ namespace FenvoNo.ExcelIO
 {
     /// <summary>
     /// GetImage / Export 真正生成的公共函数（保持向量），并独立弹出方便查看与导出的窗口。
-    /// Layer2：固定矩形取整 + ScottPlot 背景/画布 alpha=0 透明 + 轴徽标像素坐标对齐；嵌入/弹窗/PNG/PDF 全部用同一缩放。
-    /// Layer3：用形状上的「起始/结束锚点」形状/名称识别拖动与停靠（未指定则以矩形文本框后备）——'WBT_ANCHOR_START|END（形状）' / 单元格 A1 去行号取首词（文本式）均可。
     /// </summary>
     public static partial class ChartExport
     {
