@@ -162,7 +162,7 @@ namespace FenvoNo.ExcelIO {
                     || !(YLabelChars(oldY0, oldY1, oldStep, logScale, oldFmt) == YLabelChars(y0, y1, yStep, logScale, yFmt));
                 if (!sameX) {
                     SetScale(xAxis, x0, x1);
-                    Try(() => StyleXAxis(xAxis, step, axisRgb, gridRgb));
+                    Try(() => SetXMajorUnit(xAxis, step, axisRgb, gridRgb));
                 }
                 if (!isTime) Try(() => StyleNumericXAxis(xAxis));
                 if (!sameY) SetScale(yAxis, y0, y1);
@@ -217,7 +217,6 @@ namespace FenvoNo.ExcelIO {
                         }
                         if (seriesName.EndsWith("L")) {
                             // 两游标相距较远时标签朝外，较近时朝内
-                            double yy0 = y0, yy1 = y1;
                             // Near or far is judged in points on screen: a gap of a quarter window
                             // on a 1000-point plot is 250, so far. Far swaps the two label sides.
                             bool far = Math.Abs(c2x - c1x) / (x1 - x0) * plotWidth >= 230d;
@@ -227,24 +226,24 @@ namespace FenvoNo.ExcelIO {
                             // The label sits LblLift points above the axis bottom, converted to
                             // axis units; on a log axis the conversion is done in log space. The
                             // height is floored at 20 to avoid division by tiny sizes.
-                            double yMid = logScale && yy0 > 0 && yy1 > 0
-                                ? Math.Pow(10, Math.Log10(yy0) + (Math.Log10(yy1) - Math.Log10(yy0)) * LblLift / Math.Max(20, plotHeight))
-                                : yy0 + (yy1 - yy0) * LblLift / Math.Max(20, plotHeight);
+                            double yMid = logScale && y0 > 0 && y1 > 0
+                                ? Math.Pow(10, Math.Log10(y0) + (Math.Log10(y1) - Math.Log10(y0)) * LblLift / Math.Max(20, plotHeight))
+                                : y0 + (y1 - y0) * LblLift / Math.Max(20, plotHeight);
                             object xv = null;
                             try { xv = series.XValues; } catch { }
                             Array arr = xv as Array;
                             // The line is rewritten when it has no 3 points, the scale changed,
                             // the plot was remeasured or the cursor moved.
                             if ((arr == null || arr.Length != 3 || !unchanged) | plotMeasured || !Near(FirstOf(xv), cx))
-                                Try(() => SetCursorLine(series, cx, yy0, yy1));
+                                Try(() => SetCursorLine(series, cx, y0, y1));
                             Try(() => ShowLimitLine(series, inWin));
                             Try(() => PlaceCursorLabel(series, txt, yMid, pos, inWin));
                         } else {
                             bool show = inWin && !double.IsNaN(cv) && cv >= y0 && cv <= y1;
                             // A hidden marker is parked at the axis bottom instead of being left
                             // at a stale position.
-                            double px = cx, py = show ? cv : y0;
-                            Try(() => SetCursorPoint(series, px, py));
+                            double py = show ? cv : y0;
+                            Try(() => SetCursorPoint(series, cx, py));
                             Try(() => ShowCursorLabel(series, txt, show));
                         }
                         _prof?.Mark("图:C1C2");
@@ -272,8 +271,7 @@ namespace FenvoNo.ExcelIO {
                                 yv = Convert.ToDouble(vals.GetValue(vals.GetLowerBound(0)), CultureInfo.InvariantCulture);
                         } catch { }
                         bool inside = yv >= y0 && yv <= y1;
-                        double a0 = x0, a1 = x1;
-                        if (!sameX) Try(() => SetLimitLineX(series, a0, a1));
+                        if (!sameX) Try(() => SetLimitLineX(series, x0, x1));
                         Try(() => ShowLimitLine(series, inside));
                         Try(() => SetLimitLabel(series, inside, ref edgeLabelsToggled));
                         _prof?.Mark("图:报警线");
@@ -285,8 +283,7 @@ namespace FenvoNo.ExcelIO {
                     // || binds looser than &&: the layout runs on changed Y labels or toggled edge
                     // labels, or when the scale of the labelled chart changed.
                     if (yLabelsChanged | edgeLabelsToggled || !unchanged && sidx == maxIdx) {
-                        double wl = plotLeft, wt = plotTop, ww = plotWidth, wh = plotHeight;
-                        Try(() => LayoutCard(ch, wl, wt, ww, wh));
+                        Try(() => LayoutCard(ch, plotLeft, plotTop, plotWidth, plotHeight));
                     }
                 }
                 _prof?.Mark("图:曲线区");

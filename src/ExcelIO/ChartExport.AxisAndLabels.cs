@@ -5,13 +5,13 @@ namespace FenvoNo.ExcelIO
     public static partial class ChartExport
     {
         // ---- axis scope: major unit and tick-label number format ----
-        private static void SetYMajorUnit(dynamic ay, double ys0)
+        private static void SetYMajorUnit(dynamic ay, double step)
         {
-            // Writes only when Excel is on automatic or the current step is not near ys0, so a
+            // Writes only when Excel is on automatic or the current major unit is not near step, so a
             // close-enough value is left alone; assigning MajorUnit also turns off the
             // automatic setting.
-            if ((bool)ay.MajorUnitIsAuto || !ChartExport.Near((double)ay.MajorUnit, ys0))
-                ay.MajorUnit = ys0;
+            if ((bool)ay.MajorUnitIsAuto || !ChartExport.Near((double)ay.MajorUnit, step))
+                ay.MajorUnit = step;
         }
 
         private static void SetYFormat(dynamic ay, string yf, bool logScale)

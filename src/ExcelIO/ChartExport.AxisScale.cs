@@ -87,7 +87,7 @@ namespace FenvoNo.ExcelIO
         /// <summary>
         /// Sets the spacing of the major ticks on an axis.
         /// </summary>
-        private static void StyleXAxis(object xAxis, double step, int axisRgb, int gridRgb)
+        private static void SetXMajorUnit(object xAxis, double step, int axisRgb, int gridRgb)
         {
             ((dynamic)xAxis).MajorUnit = step;
         }

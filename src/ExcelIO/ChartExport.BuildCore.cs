@@ -124,8 +124,8 @@ namespace FenvoNo.ExcelIO
             ws.Range("A2").Font.Color = Rgb("#6B7788");
             string xFmt = spec.HasTime ? ShortFmt(spec.DMax - spec.DMin, true) : "General";
             var heads = new[] {
-                new { Label = "A3", Cell = "B3", Text = sheet.Text("起点", "Start"), V = spec.X0, Ink = SeHex, Light = SeLight },
-                new { Label = "C3", Cell = "D3", Text = sheet.Text("终点", "End"), V = spec.X1, Ink = SeHex, Light = SeLight },
+                new { Label = "A3", Cell = "B3", Text = sheet.Text("起点", "Start"), V = spec.X0, Ink = StartEndInk, Light = StartEndLight },
+                new { Label = "C3", Cell = "D3", Text = sheet.Text("终点", "End"), V = spec.X1, Ink = StartEndInk, Light = StartEndLight },
                 new { Label = "F3", Cell = "G3", Text = "C1", V = spec.C1, Ink = C1Ink, Light = C1Light },
                 new { Label = "H3", Cell = "I3", Text = "C2", V = spec.C2, Ink = C2Ink, Light = C2Light } };
             foreach (var h in heads)
@@ -193,8 +193,8 @@ namespace FenvoNo.ExcelIO
             // 控件：每行一条滚动条，两侧各 3 个步进按钮（WBT_B|目标|±1..3），OnAction 都是 WBT_ChartScroll
             double left = (double)ws.Cells[1, 1].Left;
             var bars = new[] {
-                new { Name = "Start", Text = sheet.Text("起点", "Start"), Cell = "$B$3", Ink = SeHex, Light = SeLight },
-                new { Name = "End", Text = sheet.Text("终点", "End"), Cell = "$D$3", Ink = SeHex, Light = SeLight },
+                new { Name = "Start", Text = sheet.Text("起点", "Start"), Cell = "$B$3", Ink = StartEndInk, Light = StartEndLight },
+                new { Name = "End", Text = sheet.Text("终点", "End"), Cell = "$D$3", Ink = StartEndInk, Light = StartEndLight },
                 new { Name = "C1", Text = "C1", Cell = "$G$3", Ink = C1Ink, Light = C1Light },
                 new { Name = "C2", Text = "C2", Cell = "$I$3", Ink = C2Ink, Light = C2Light } };
             int labelCol = 1;

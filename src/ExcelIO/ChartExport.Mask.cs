@@ -17,12 +17,12 @@ namespace FenvoNo.ExcelIO
             try
             {
                 var boxes = new List<double[]>();       // 本帧的遮罩盒子：区间外 ∧ 扣标题框
-                void Box(double cx, double dc, double hr, double hx)
+                void Box(double left, double top, double width, double height)
                 {
                     // Slivers under half a point are skipped, so an interval touching a plot edge
                     // adds no shape.
-                    if (hr < 0.5 || hx < 0.5) return;
-                    boxes.Add(new[] { cx, dc, hr, hx });
+                    if (width < 0.5 || height < 0.5) return;
+                    boxes.Add(new[] { left, top, width, height });
                 }
                 double range = x1 - x0;
                 // With no range or an empty plot area, no boxes are made and the loop below

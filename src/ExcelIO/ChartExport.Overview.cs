@@ -26,7 +26,7 @@ namespace FenvoNo.ExcelIO
                 PlaceRect(ws, "WBT_OV_Track", L, topY, W, 2, "#C7D1DE", 0);                     // 标尺线
                 // Min/Max keep the band width non-negative when s0 > s1.
                 double x0 = px(Math.Min(s0, s1)), x1 = px(Math.Max(s0, s1));
-                PlaceRect(ws, "WBT_OV_Win", x0, topY - 3, x1 - x0, 8, SeHex, .45);               // 当前显示区带
+                PlaceRect(ws, "WBT_OV_Win", x0, topY - 3, x1 - x0, 8, StartEndInk, .45);               // 当前显示区带
                 foreach (var lv in new[] { new { N = "C1", V = c1, Hex = C1Ink, Left = true }, new { N = "C2", V = c2, Hex = C2Ink, Left = false } })
                 {
                     dynamic marker = FindShape(ws, "WBT_OV_" + lv.N), tb = FindShape(ws, "WBT_OV_" + lv.N + "T");
