@@ -20,10 +20,10 @@ namespace FenvoNo.ExcelIO
                 try
                 {
                     dynamic app = ExcelDnaUtil.Application;
-                    dynamic wb = FindSheet(app.ActiveWorkbook, false);
-                    if (wb != null)
+                    dynamic sheet = FindSheet(app.ActiveWorkbook, false);
+                    if (sheet != null)
                     {
-                        object raw = wb.UsedRange.Value2;
+                        object raw = sheet.UsedRange.Value2;
                         // A single-cell UsedRange yields a scalar rather than an array.
                         if (raw is object[,] arr)
                         {
@@ -57,15 +57,15 @@ namespace FenvoNo.ExcelIO
                 try
                 {
                     dynamic app = ExcelDnaUtil.Application;
-                    dynamic wb = FindSheet(app.ActiveWorkbook, n > 0);      // 没内容就不为它建表
-                    if (wb != null)
+                    dynamic sheet = FindSheet(app.ActiveWorkbook, n > 0);      // 没内容就不为它建表
+                    if (sheet != null)
                     {
                         // Clearing first means a shorter save leaves no stale rows, since Load
                         // joins every used row.
-                        wb.Cells.Clear();
+                        sheet.Cells.Clear();
                         if (n > 0)
                         {
-                            wb.Range("A1").Resize(n, 1).Value2 = data;
+                            sheet.Range("A1").Resize(n, 1).Value2 = data;
                         }
                     }
                     ok = true;

@@ -73,10 +73,10 @@ namespace FenvoNo.ExcelIO
             int r0 = a.GetLowerBound(0), c0 = a.GetLowerBound(1), r1 = a.GetUpperBound(0), c1 = a.GetUpperBound(1);
             // Takes 1-based sheet row and column relative to the array's lower bounds; cells
             // outside the used range read as "".
-            Func<int, int, string> Cell = delegate(int r, int g)
+            Func<int, int, string> Cell = delegate(int r, int c)
             {
-                if (r0 + r - 1 > r1 || c0 + g - 1 > c1) return "";
-                return Un(a[r0 + r - 1, c0 + g - 1]);
+                if (r0 + r - 1 > r1 || c0 + c - 1 > c1) return "";
+                return Un(a[r0 + r - 1, c0 + c - 1]);
             };
             if (Cell(1, 1) != Version) return null;
             DiagramDoc doc = new DiagramDoc();

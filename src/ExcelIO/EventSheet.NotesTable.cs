@@ -42,23 +42,23 @@ namespace FenvoNo.ExcelIO
         {
             var notes = new Dictionary<string, string[]>();
             if (t == null || t.Rows < 2) return notes;            // header only (or nothing): no events to resolve
-            int tC = ColOf(t, "时间", "Time"), gC = ColOf(t, "位号", "Tag");   // time + tag = the identity key
-            int fC = ColOf(t, "标识", "Flag"), nC = ColOf(t, "备注", "Note"), aC = ColOf(t, "行动项", "Action");
+            int timeCol = ColOf(t, "时间", "Time"), tagCol = ColOf(t, "位号", "Tag");   // time + tag = the identity key
+            int flagCol = ColOf(t, "标识", "Flag"), noteCol = ColOf(t, "备注", "Note"), actionCol = ColOf(t, "行动项", "Action");
             // Needs time and tag for the key, plus at least one content column.
-            if (tC < 0 || gC < 0 || (fC < 0 && nC < 0 && aC < 0)) return notes;
+            if (timeCol < 0 || tagCol < 0 || (flagCol < 0 && noteCol < 0 && actionCol < 0)) return notes;
             for (int r = 1; r < t.Rows; r++)                        // row 0 is the header
             {
-                var tv = t.Cells[r, tC];
+                var tv = t.Cells[r, timeCol];
                 // Only numeric time cells count, so rows with text or empty times are skipped.
                 if (!(tv is double dt)) continue;
-                string f = fC >= 0 ? t.Text(r, fC).Trim() : "", m = nC >= 0 ? t.Text(r, nC).Trim() : "", act = aC >= 0 ? t.Text(r, aC).Trim() : "";
+                string flag = flagCol >= 0 ? t.Text(r, flagCol).Trim() : "", note = noteCol >= 0 ? t.Text(r, noteCol).Trim() : "", act = actionCol >= 0 ? t.Text(r, actionCol).Trim() : "";
                 // Rows with no flag, note or action add no entry.
-                if (f.Length == 0 && m.Length == 0 && act.Length == 0) continue;
-                string g = t.Text(r, gC).Trim();
+                if (flag.Length == 0 && note.Length == 0 && act.Length == 0) continue;
+                string tag = t.Text(r, tagCol).Trim();
                 // Days times 86,400,000 gives milliseconds, e.g. 0.5 d → "43200000|TIC101".
                 // Rounding keeps float noise from splitting one instant into two keys. A later row
                 // with the same key overwrites an earlier one.
-                notes[Math.Round(dt * 86_400_000).ToString(CultureInfo.InvariantCulture) + "|" + g] = new[] { f, m, act };
+                notes[Math.Round(dt * 86_400_000).ToString(CultureInfo.InvariantCulture) + "|" + tag] = new[] { flag, note, act };
             }
             return notes;
         }

@@ -22,7 +22,7 @@ namespace FenvoNo.ExcelIO
             {
                 var tables = new List<EventTable>();
                 dynamic app = ExcelDnaUtil.Application;
-                dynamic book = null;
+                dynamic activeBook = null;
                 // Defaults to true so the finally block turns screen updating back on even if
                 // reading the original setting fails.
                 bool screenUpdating = true;
@@ -30,7 +30,7 @@ namespace FenvoNo.ExcelIO
                 {
                     // Captured before any workbook is opened, because opening one activates it;
                     // the finally block reactivates this book to restore the user's view.
-                    book = app.ActiveWorkbook;
+                    activeBook = app.ActiveWorkbook;
 
                     // --- 挂起屏幕刷新 ---
                     screenUpdating = (bool)app.ScreenUpdating;
@@ -60,8 +60,7 @@ namespace FenvoNo.ExcelIO
 
                     // 3. 遍历读取
                     string fileName = System.IO.Path.GetFileName(path);
-                    dynamic wbInstance = bookObj;
-                    foreach (dynamic ws in wbInstance.Worksheets)
+                    foreach (dynamic ws in bookObj.Worksheets)
                     {
                         // A failing sheet is logged and skipped so the remaining sheets are still
                         // read.
@@ -100,8 +99,7 @@ namespace FenvoNo.ExcelIO
                     try { app.ScreenUpdating = screenUpdating; } catch { }
                     try
                     {
-                        dynamic target = book;
-                        if (target != null) target.Activate();
+                        if (activeBook != null) activeBook.Activate();
                     }
                     catch { }
                 }

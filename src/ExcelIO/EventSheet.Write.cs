@@ -21,7 +21,7 @@ namespace FenvoNo.ExcelIO
                     ws = wb.Worksheets.Add(After: wb.Worksheets[wb.Worksheets.Count]);
                     ws.Name = UI.Strings.English ? "Events" : "事件";
                 }
-                ((dynamic)ws).Cells.Clear();
+                ws.Cells.Clear();
                 // Row 0 holds the headers, so an empty list still writes one row.
                 var data = new object[events.Count + 1, 9];
                 var h = new[] { UI.Strings.L("ev.col.time"), UI.Strings.L("ev.col.tag"), UI.Strings.L("ev.col.text"), UI.Strings.L("ev.col.cat"), UI.Strings.L("level"), UI.Strings.L("evsrc.state"), UI.Strings.L("flag"), UI.Strings.L("note"), UI.Strings.L("ev.action") };

@@ -39,41 +39,41 @@ namespace FenvoNo.ExcelIO
                         {
                             // Value2 arrays are 1-based, so indexes are offset from the lower
                             // bounds.
-                            int r1 = arr.GetLowerBound(0), c1 = arr.GetLowerBound(1);
+                            int r0 = arr.GetLowerBound(0), c0 = arr.GetLowerBound(1);
                             int rows = arr.GetLength(0), cols = arr.GetLength(1);
                             for (int r = 0; r < rows; r++)
                             {
                                 // 只认有效行：A=1..5，B=chunkCount
-                                if (!int.TryParse(Un(arr.GetValue(r1 + r, c1)), out int slotEnv)
-                                    || slotEnv < 1 || slotEnv > Slots) continue;
-                                if (!int.TryParse(Un(arr.GetValue(r1 + r, c1 + 1)), out int cnt) || cnt < 1) continue;
+                                if (!int.TryParse(Un(arr.GetValue(r0 + r, c0)), out int slotNo)
+                                    || slotNo < 1 || slotNo > Slots) continue;
+                                if (!int.TryParse(Un(arr.GetValue(r0 + r, c0 + 1)), out int cnt) || cnt < 1) continue;
                                 var sb = new StringBuilder();
                                 // Stops at the last column if a row has fewer chunks than its
                                 // count says.
                                 for (int i = 0; i < cnt && 2 + i < cols; i++)
-                                    sb.Append(Un(arr.GetValue(r1 + r, c1 + 2 + i)));
+                                    sb.Append(Un(arr.GetValue(r0 + r, c0 + 2 + i)));
                                 // 数据块
-                                var bb = new StringBuilder();
+                                var thumb = new StringBuilder();
                                 // Everything after the XML chunks is the thumbnail. Padding cells
                                 // in shorter rows read as empty and add nothing.
-                                for (int c = 2 + cnt; c < cols; c++) bb.Append(Un(arr.GetValue(r1 + r, c1 + c)));
+                                for (int c = 2 + cnt; c < cols; c++) thumb.Append(Un(arr.GetValue(r0 + r, c0 + c)));
 
                                 try
                                 {
                                     using (var txt = new StringReader(sb.ToString()))
                                     {
                                         var d = (PresetData)Ser.Deserialize(txt);
-                                        if (bb.Length > 0)
+                                        if (thumb.Length > 0)
                                         {
-                                            try { d.Thumbnail = Convert.FromBase64String(bb.ToString()); } catch { /* 截图格式变了就不要了 */ }
+                                            try { d.Thumbnail = Convert.FromBase64String(thumb.ToString()); } catch { /* 截图格式变了就不要了 */ }
                                         }
                                         // Column A holds the slot 1-based. Duplicate slot rows are
                                         // all returned.
-                                        d.Slot = slotEnv - 1;
+                                        d.Slot = slotNo - 1;
                                         list.Add(d);
                                     }
                                 }
-                                catch (Exception ex) { Log.Error("读取预设 P" + slotEnv, ex); }
+                                catch (Exception ex) { Log.Error("读取预设 P" + slotNo, ex); }
                             }
                         }
                     }
@@ -91,7 +91,6 @@ namespace FenvoNo.ExcelIO
             foreach (var p in presets)
             {
                 if (p == null || p.Slot < 0 || p.Slot >= Slots) continue;
-                int b1 = p.Slot; // 0-based
                 string xml;
                 using (var sw = new StringWriter(CultureInfo.InvariantCulture))
                 {
@@ -99,7 +98,7 @@ namespace FenvoNo.ExcelIO
                     xml = sw.ToString();
                 }
                 var xmlChunks = Split(xml);
-                var row = new List<string> { (b1 + 1).ToString(CultureInfo.InvariantCulture), xmlChunks.Count.ToString(CultureInfo.InvariantCulture) };
+                var row = new List<string> { (p.Slot + 1).ToString(CultureInfo.InvariantCulture), xmlChunks.Count.ToString(CultureInfo.InvariantCulture) };
                 row.AddRange(xmlChunks);
                 if (p.Thumbnail != null) row.AddRange(Split(Convert.ToBase64String(p.Thumbnail)));
                 rows.Add(row);
@@ -130,7 +129,7 @@ namespace FenvoNo.ExcelIO
                                 for (int c = 0; c < rows[r].Count; c++)
                                     grid[r, c] = "s:" + rows[r][c];
                             dynamic range = sheet.Range("A1");
-                            range.Resize((int)rows.Count, maxW).Value2 = grid;
+                            range.Resize(rows.Count, maxW).Value2 = grid;
                         }
                     }
                     ok = sheet != null || rows.Count == 0;

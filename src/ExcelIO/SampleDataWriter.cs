@@ -63,7 +63,7 @@ namespace FenvoNo.ExcelIO
             int rows = 51840;
             // The three extra rows hold the 平均/最大/最小 summary lines.
             object[,] data = new object[rows + 3, 5];
-            double sp = 0, su = 0, sw2 = 0;
+            double sumP = 0, sumT = 0, sumF = 0;
             for (int i = 0; i < rows; i++)
             {
                 double tHours = i * 5.0 / 3600.0;
@@ -72,7 +72,7 @@ namespace FenvoNo.ExcelIO
                 double t = SampleSignals.Temperature(tHours);
                 double l = SampleSignals.Level(tHours);
                 double f = SampleSignals.Flow(tHours);
-                sp += p; su += t; sw2 += f;
+                sumP += p; sumT += t; sumF += f;
                 data[i, 1] = i % 7919 == 123 ? "Bad" : (object)Math.Round(p, 1);
                 data[i, 2] = Math.Round(t, 2);
                 data[i, 3] = double.IsNaN(l) ? "I/O Timeout" : (object)Math.Round(l, 2);
@@ -80,7 +80,7 @@ namespace FenvoNo.ExcelIO
             }
             // Column D gets no average. The averages use every raw value, including samples
             // written as "Bad" or left empty.
-            data[rows, 0] = "平均"; data[rows, 1] = Math.Round(sp / rows, 1); data[rows, 2] = Math.Round(su / rows, 2); data[rows, 4] = Math.Round(sw2 / rows, 3);
+            data[rows, 0] = "平均"; data[rows, 1] = Math.Round(sumP / rows, 1); data[rows, 2] = Math.Round(sumT / rows, 2); data[rows, 4] = Math.Round(sumF / rows, 3);
             data[rows + 1, 0] = "最大"; data[rows + 1, 1] = 1950.0; data[rows + 1, 2] = 312.5;
             data[rows + 2, 0] = "最小"; data[rows + 2, 1] = 1620.0; data[rows + 2, 2] = 276.0;
 
