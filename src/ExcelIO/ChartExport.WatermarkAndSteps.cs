@@ -96,7 +96,7 @@ namespace FenvoNo.ExcelIO
                 // 1.0, so 30 min gives 30 / 1440 ≈ 0.0208.
                 case "min": case "m": case "分钟": case "分": case "": dx = hasTime ? v / 1440.0 : v; return true;
                 case "h": case "小时": case "时": dx = hasTime ? v / 24.0 : v; return true;
-                case "d": case "天": dx = hasTime ? v : v; return true;
+                case "d": case "天": dx = v; return true;
                 default: return false;
             }
         }

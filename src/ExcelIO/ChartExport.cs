@@ -12,7 +12,7 @@ namespace FenvoNo.ExcelIO
         private const int HelperCol = 40;      // AN
         private const int StatRow = 9;         // 统计带标题行
         private const int Steps = 30000;
-        // 配色：冲击=#2F80ED / 送出=#E8743B
+        // 配色：C1=#2F80ED / C2=#E8743B
         private const string StartEndInk = "#5B6B82", StartEndLight = "#E6EBF2";
         private const string C1Ink = "#2F80ED", C1Light = "#DCEAFD";
         private const string C2Ink = "#E8743B", C2Light = "#FDE6DA";
