@@ -307,13 +307,13 @@ namespace FenvoNo.ExcelIO
                 Try(new AxisStyler { axis = styler.ax, scope = styler }.StyleTickLabels);
                 Try(new AxisStyler { axis = styler.ay, scope = styler }.StyleTickLabels);
                 // 标题着色：描述 / 单位用轴文字色，各报警值用其报警色（位置与 AlarmText 的拼法一致）
-                if (tail.Length > 0) Try(new TitleTailSpan { start = head.Length + 1, length = tail.Length, hex = spec.AxisText, scope = styler }.ApplyColor);
+                if (tail.Length > 0) Try(new TitleSpan { start = head.Length + 1, length = tail.Length, hex = spec.AxisText, scope = styler }.ApplyColor);
                 int at = head.Length + tail.Length + 5 + 1;
                 for (int a = 0; a < 4; a++)
                 {
                     if (double.IsNaN(t.Alarms[a]) || t.AlarmTableHex[a] == null) continue;
                     int len = (TagLimit.Kinds[a] + " " + t.Alarms[a].ToString(DecFmt(t.Decimals), CultureInfo.InvariantCulture)).Length;
-                    Try(new TitleAlarmSpan { start = at, length = len, hex = t.AlarmHex[a] ?? t.AlarmTableHex[a], scope = styler }.ApplyColor);
+                    Try(new TitleSpan { start = at, length = len, hex = t.AlarmHex[a] ?? t.AlarmTableHex[a], scope = styler }.ApplyColor);
                     at += len + 2;
                 }
                 double ih = h - InTop - (last ? cardExtra + 2 : InBotThin);

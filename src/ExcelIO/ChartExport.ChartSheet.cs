@@ -70,7 +70,7 @@ namespace FenvoNo.ExcelIO
             }
         }
 
-        private sealed class TitleTailSpan
+        private sealed class TitleSpan
         {
             public int start;
 
@@ -83,22 +83,6 @@ namespace FenvoNo.ExcelIO
             internal void ApplyColor()
             {
                 // Excel's Characters takes a 1-based start position within the title text.
-                scope.ch.ChartTitle.Characters(this.start, this.length).Font.Color = ChartExport.Rgb(this.hex);
-            }
-        }
-
-        private sealed class TitleAlarmSpan
-        {
-            public int start;
-
-            public int length;
-
-            public string hex;
-
-            public ChartExport.ChartStyler scope;
-
-            internal void ApplyColor()
-            {
                 scope.ch.ChartTitle.Characters(this.start, this.length).Font.Color = ChartExport.Rgb(this.hex);
             }
         }
