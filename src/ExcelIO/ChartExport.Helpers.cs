@@ -153,14 +153,14 @@ namespace FenvoNo.ExcelIO
         /// </summary>
         private static string[] StatFormulas(string X, string Y, bool sorted, int r)
         {
-            string Last(string h) => "MATCH(" + h + "," + X + ",1)";
-            // Finds the first row with X >= i: the last row with X <= i, plus one unless that X
-            // equals i. For X = 10,20,30 and i = 15, MATCH gives 1, X is 10 (not 15), so the
-            // result is 2. When no X <= i, the result is 0 + 1.
-            string First(string i) => "(IFERROR(" + Last(i) + ",0)+(IFERROR(INDEX(" + X + "," + Last(i) + "),\"\")<>" + i + "))";
-            string At(string j) => "=IFERROR(INDEX(" + Y + "," + Last(j) + "),\"\")";
-            // Y at the largest X at/before k — the trend-line endpoint fallback.
-            string AtOrBefore(string k) => "=IFERROR(INDEX(" + Y + ",MATCH(AGGREGATE(14,6," + X + "/(" + X + "<=" + k + "),1)," + X + ",0)),\"\")";
+            string Last(string pos) => "MATCH(" + pos + "," + X + ",1)";
+            // Finds the first row with X >= pos: the last row with X <= pos, plus one unless that X
+            // equals pos. For X = 10,20,30 and pos = 15, MATCH gives 1, X is 10 (not 15), so the
+            // result is 2. When no X <= pos, the result is 0 + 1.
+            string First(string pos) => "(IFERROR(" + Last(pos) + ",0)+(IFERROR(INDEX(" + X + "," + Last(pos) + "),\"\")<>" + pos + "))";
+            string At(string pos) => "=IFERROR(INDEX(" + Y + "," + Last(pos) + "),\"\")";
+            // Y at the largest X at/before pos — the trend-line endpoint fallback.
+            string AtOrBefore(string pos) => "=IFERROR(INDEX(" + Y + ",MATCH(AGGREGATE(14,6," + X + "/(" + X + "<=" + pos + "),1)," + X + ",0)),\"\")";
             var f = new string[9];
             if (sorted)
             {
