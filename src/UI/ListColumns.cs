@@ -118,7 +118,7 @@ namespace FenvoNo.UI
                 File.WriteAllText(FilePath, "no=" + B(_no) + ";desc=" + B(_desc) + ";unit=" + B(_unit) +
                     ";range=" + B(_range) + ";alarm=" + B(_alarm) +
                     ";c1=" + B(_c1) + ";c2=" + B(_c2) + ";delta=" + B(_delta) +
-                    string.Concat(WidthKeys.Select(k => ";w." + k + "=" + rb(this[k]))));
+                    string.Concat(WidthKeys.Select(k => ";w." + k + "=" + StoredWidth(this[k]))));
             }
             catch { }
         }
@@ -126,6 +126,6 @@ namespace FenvoNo.UI
         /// Widths are stored as whole numbers; Math.Round rounds halves to even, so 54.5 is saved
         /// as 54.
         /// </summary>
-        internal static string rb(double w) => Math.Round(w).ToString(CultureInfo.InvariantCulture);
+        internal static string StoredWidth(double w) => Math.Round(w).ToString(CultureInfo.InvariantCulture);
     }
 }
