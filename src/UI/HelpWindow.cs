@@ -152,11 +152,11 @@ namespace FenvoNo.UI
                 : (English ? keep.Count + " sections" : "在 " + keep.Count + " 节里找到") + (jump ? "" : (English ? " · Enter to highlight" : " · 回车高亮"));
             if (!jump || keep.Count == 0) return;
             // 回车后用高亮重建，目录保持同样的命中列表
-            var first0 = keep[0].Title;
+            var firstTitle = keep[0].Title;
             Build(q);
             keep = _sections.Where(s => s.Text.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             _toc.ItemsSource = keep;
-            var first = keep.FirstOrDefault(s => s.Title == first0) ?? keep.FirstOrDefault();
+            var first = keep.FirstOrDefault(s => s.Title == firstTitle) ?? keep.FirstOrDefault();
             // 跳转必须等文档排版完，改异步：用户先看到高亮正文，跳转在下一帧 —— 回车立刻有反馈
             Dispatcher.BeginInvoke(new Action(() => ScrollTo(first)),
                 System.Windows.Threading.DispatcherPriority.Loaded);
@@ -209,9 +209,9 @@ namespace FenvoNo.UI
             Section cur = null;
 
             var para = new List<string>();
-            // table is the current top-level List, sub is the nested List under its last item, and
+            // list is the current top-level List, sub is the nested List under its last item, and
             // rows collects table rows until FlushTable runs.
-            List table = null;
+            List list = null;
             List sub = null;
             List<string[]> rows = null;
 
@@ -229,7 +229,7 @@ namespace FenvoNo.UI
                 AddText(text);
                 para.Clear();
             }
-            void FlushList() { table = null; sub = null; }
+            void FlushList() { list = null; sub = null; }
             void FlushTable()
             {
                 if (rows == null) return;
@@ -316,27 +316,27 @@ namespace FenvoNo.UI
                     var item = new Paragraph { Margin = new Thickness(0, 0, 0, 3) };
                     AddInlines(item.Inlines, body, highlight);
                     AddText(body);
-                    if (nested && table != null && table.ListItems.Count > 0)
+                    if (nested && list != null && list.ListItems.Count > 0)
                     {
                         if (sub == null)
                         {
                             sub = new List { MarkerStyle = TextMarkerStyle.Circle, Margin = new Thickness(0, 2, 0, 4), Padding = new Thickness(18, 0, 0, 0) };
-                            table.ListItems.LastListItem.Blocks.Add(sub);
+                            list.ListItems.LastListItem.Blocks.Add(sub);
                         }
                         sub.ListItems.Add(new ListItem(item));
                     }
                     else
                     {
                         // Switching between numbered and bulleted items starts a new list.
-                        if (table == null || numbered != (table.MarkerStyle == TextMarkerStyle.Decimal))
+                        if (list == null || numbered != (list.MarkerStyle == TextMarkerStyle.Decimal))
                         {
-                            table = new List { MarkerStyle = numbered ? TextMarkerStyle.Decimal : TextMarkerStyle.Disc, Margin = new Thickness(0, 0, 0, 10), Padding = new Thickness(22, 0, 0, 0) };
-                            doc.Blocks.Add(table);
+                            list = new List { MarkerStyle = numbered ? TextMarkerStyle.Decimal : TextMarkerStyle.Disc, Margin = new Thickness(0, 0, 0, 10), Padding = new Thickness(22, 0, 0, 0) };
+                            doc.Blocks.Add(list);
                         }
                         // Resetting sub makes the next nested item attach under this new item, not
                         // the previous one.
                         sub = null;
-                        table.ListItems.Add(new ListItem(item));
+                        list.ListItems.Add(new ListItem(item));
                     }
                     continue;
                 }
