@@ -171,8 +171,8 @@ namespace FenvoNo.UI
             {
                 // 内容识别的级别列不一定是 0..9 数字——可能是几种固定值（如 HH/H/L/LL）；
                 // 不同值不多才认。
-                int bySt = Best(levelScore, 0.9, new[] { map.Time, map.State });
-                if (bySt >= 0 && uniq[bySt].Count <= 12) map.Level = bySt;
+                int byLevel = Best(levelScore, 0.9, new[] { map.Time, map.State });
+                if (byLevel >= 0 && uniq[byLevel].Count <= 12) map.Level = byLevel;
             }
             map.Category = ByHeader(new[] { "class", "category", "类别", "分类", "group" });
             map.Type = ByHeader(new[] { "alarm type", "type", "类型", "kind" });
@@ -426,7 +426,7 @@ namespace FenvoNo.UI
             var table = new EventTable { Cells = new object[rows.Count, cols] };
             for (int r = 0; r < rows.Count; r++)
                 for (int c = 0; c < cols; c++)
-                    table.Cells[r, c] = rows[r][c].Length == 0 ? (object)null! : rows[r][c];
+                    table.Cells[r, c] = rows[r][c].Length == 0 ? null : rows[r][c];
             return table;
         }
 
@@ -526,7 +526,7 @@ namespace FenvoNo.UI
             var t = new EventTable { Cells = new object[rows.Count, cols] };
             for (int r = 0; r < rows.Count; r++)
                 for (int c = 0; c < rows[r].Length; c++)
-                    t.Cells[r, c] = rows[r][c].Length == 0 ? (object)null! : rows[r][c];
+                    t.Cells[r, c] = rows[r][c].Length == 0 ? null : rows[r][c];
             return t;
         }
 
