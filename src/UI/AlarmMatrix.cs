@@ -222,7 +222,7 @@ namespace FenvoNo.UI {
                 for (int i = 0; i < show; i++) {
                     byte[] png = await PdfRender.RenderThumbAsync(path, i, 240);
                     int idx = i;
-                    Dispatcher.Invoke((Action)(() => {
+                    Dispatcher.Invoke(() => {
                         // The user may have picked another file while pages were rendering.
                         // Results for the old file are dropped.
                         if (_path != path) return;  //  在处理过程中换了文件
@@ -230,9 +230,9 @@ namespace FenvoNo.UI {
                         // The first page is selected automatically once, when its thumbnail
                         // arrives.
                         if (PageList.SelectedItems.Count == 0) PageList.SelectedItems.Add(_pages[0]);
-                    }));
+                    });
                 }
-                Dispatcher.Invoke((Action)(() => { if (_path == path) StatusText.Text = ""; }));
+                Dispatcher.Invoke(() => { if (_path == path) StatusText.Text = ""; });
             }).ContinueWith(t => { if (t.Exception != null) { var ex = t.Exception.GetBaseException(); Log.Error("读取 PDF", ex); Dispatcher.Invoke(() => StatusText.Text = Strings.L("dg.dlg.pdferr") + ex.Message); } });
         }
 

@@ -134,7 +134,7 @@ namespace FenvoNo.UI
 
         /// <summary>Level colour of an alarm row, faint when it is a clear.</summary>
         // Null = no level to paint (non-alarm, or an off-matrix 99).
-        public Brush LevelBrush => LevelClass() < 0 ? (Brush)null : BrushOf(ColorHex, IsReturn);
+        public Brush LevelBrush => LevelClass() < 0 ? null : BrushOf(ColorHex, IsReturn);
 
         /// <summary>False for non-alarm rows and off-matrix priorities.</summary>
         public bool HasLevelColor => LevelClass() >= 0;
