@@ -148,7 +148,7 @@ namespace FenvoNo.UI
         /// <summary>
         /// Takes the first run of digits: "Level 3" gives 3. "L20" and text with no digits give 0.
         /// </summary>
-        public static int ParseLevel(string s) { Match m = Regex.Match(s ?? "", @"\d+"); return m.Success && int.TryParse(m.Value, out int v) && v >= 1 && v <= 16 ? v : 0; }
+        public static int ParseLevel(string s) { Match m = Regex.Match(s ?? "", @"\d+"); return m.Success && int.TryParse(m.Value, out int v) && v >= 1 && v <= AlarmMatrix.Levels ? v : 0; }
         /// <summary>
         /// Uses the same normalization as the library lookup, so import keys and lookup keys agree.
         /// </summary>

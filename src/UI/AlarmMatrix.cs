@@ -72,10 +72,10 @@ namespace FenvoNo.UI {
                 case 1: return "#FF4D4F";   //  红
                 case 2: return "#FF66CC";   //  粉
                 case 3: return "#3FC1FF";   //  蓝
-                case 4: return "#8A94A6";   //  灰
+                case Log: return "#8A94A6";   //  灰
                 // Class 0 has its own dim colour. Any value outside 0 to 4 gets the fallback
                 // below.
-                case 0: return "#5A6474";
+                case None: return "#5A6474";
             }
             return "#C7D1DE";
         }
@@ -96,8 +96,8 @@ namespace FenvoNo.UI {
                 case 1: return Strings.L("al.cls", 1);
                 case 2: return Strings.L("al.cls", 2);
                 case 3: return Strings.L("al.cls", 3);
-                case 4: return Strings.L("al.cls.log");
-                case 0: return Strings.L("al.cls.none");
+                case Log: return Strings.L("al.cls.log");
+                case None: return Strings.L("al.cls.none");
             }
             return Strings.L("al.cls.unknown");
         }
@@ -123,7 +123,7 @@ namespace FenvoNo.UI {
                         int c;
                         // A class cell that is not an integer from 0 to 4 keeps its current value,
                         // but the name in the same column is still taken from the file.
-                        if (int.TryParse(f[1 + k], NumberStyles.Integer, CultureInfo.InvariantCulture, out c) && c >= 0 && c <= 4) Cls[row - 1, k] = c;
+                        if (int.TryParse(f[1 + k], NumberStyles.Integer, CultureInfo.InvariantCulture, out c) && c >= None && c <= Log) Cls[row - 1, k] = c;
                         Name[row - 1, k] = f[5 + k];
                     }
                 }

@@ -146,7 +146,7 @@ namespace FenvoNo.UI
         {
             string[] r = new string[17];
             r[0] = "—";
-            for (int i = 1; i <= 16; i++) r[i] = i.ToString();
+            for (int i = 1; i <= AlarmMatrix.Levels; i++) r[i] = i.ToString();
             return r;
         }
 
