@@ -13,10 +13,6 @@ namespace FenvoNo.UI
     public static class PlotTheme
     {
         public const int SlotCount = 4;
-        /// <summary>
-        /// Load and Save use the literal "v=3", not this constant; changing it alone changes
-        /// neither.
-        /// </summary>
         private const string Version = "3";     // save format = active background + four swatches
         /// <summary>
         /// Index 2 is the third slot, #F0F3FA in Defaults.
@@ -47,7 +43,7 @@ namespace FenvoNo.UI
                 if (!File.Exists(FilePath)) return;
                 string txt = File.ReadAllText(FilePath);
                 // This is a plain substring test: any occurrence of "v=3" in the file is accepted.
-                if (!txt.Contains("v=3")) return;    // incompatible format -> defaults
+                if (!txt.Contains("v=" + Version)) return;    // incompatible format -> defaults
                 foreach (string part in txt.Split(';'))
                 {
                     string[] kv = part.Split('='); if (kv.Length != 2) continue;
@@ -67,7 +63,7 @@ namespace FenvoNo.UI
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
                 // Example: "v=3;active=2;s0=#131722;s1=#2A2E39;s2=#F0F3FA;s3=#FFFFFF".
-                File.WriteAllText(FilePath, "v=3;active=" + Active + string.Concat(Enumerable.Range(0, SlotCount).Select(i => ";s" + i + "=" + Slots[i])));
+                File.WriteAllText(FilePath, "v=" + Version + ";active=" + Active + string.Concat(Enumerable.Range(0, SlotCount).Select(i => ";s" + i + "=" + Slots[i])));
             }
             catch { }
         }
