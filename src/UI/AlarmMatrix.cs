@@ -72,10 +72,10 @@ namespace FenvoNo.UI {
                 case 1: return "#FF4D4F";   //  红
                 case 2: return "#FF66CC";   //  粉
                 case 3: return "#3FC1FF";   //  蓝
-                case 4: return "#8A94A6";   //  灰
+                case Log: return "#8A94A6";   //  灰
                 // Class 0 has its own dim colour. Any value outside 0 to 4 gets the fallback
                 // below.
-                case 0: return "#5A6474";
+                case None: return "#5A6474";
             }
             return "#C7D1DE";
         }
@@ -96,8 +96,8 @@ namespace FenvoNo.UI {
                 case 1: return Strings.L("al.cls", 1);
                 case 2: return Strings.L("al.cls", 2);
                 case 3: return Strings.L("al.cls", 3);
-                case 4: return Strings.L("al.cls.log");
-                case 0: return Strings.L("al.cls.none");
+                case Log: return Strings.L("al.cls.log");
+                case None: return Strings.L("al.cls.none");
             }
             return Strings.L("al.cls.unknown");
         }
@@ -123,7 +123,7 @@ namespace FenvoNo.UI {
                         int c;
                         // A class cell that is not an integer from 0 to 4 keeps its current value,
                         // but the name in the same column is still taken from the file.
-                        if (int.TryParse(f[1 + k], NumberStyles.Integer, CultureInfo.InvariantCulture, out c) && c >= 0 && c <= 4) Cls[row - 1, k] = c;
+                        if (int.TryParse(f[1 + k], NumberStyles.Integer, CultureInfo.InvariantCulture, out c) && c >= None && c <= Log) Cls[row - 1, k] = c;
                         Name[row - 1, k] = f[5 + k];
                     }
                 }
@@ -222,7 +222,7 @@ namespace FenvoNo.UI {
                 for (int i = 0; i < show; i++) {
                     byte[] png = await PdfRender.RenderThumbAsync(path, i, 240);
                     int idx = i;
-                    Dispatcher.Invoke((Action)(() => {
+                    Dispatcher.Invoke(() => {
                         // The user may have picked another file while pages were rendering.
                         // Results for the old file are dropped.
                         if (_path != path) return;  //  在处理过程中换了文件
@@ -230,9 +230,9 @@ namespace FenvoNo.UI {
                         // The first page is selected automatically once, when its thumbnail
                         // arrives.
                         if (PageList.SelectedItems.Count == 0) PageList.SelectedItems.Add(_pages[0]);
-                    }));
+                    });
                 }
-                Dispatcher.Invoke((Action)(() => { if (_path == path) StatusText.Text = ""; }));
+                Dispatcher.Invoke(() => { if (_path == path) StatusText.Text = ""; });
             }).ContinueWith(t => { if (t.Exception != null) { var ex = t.Exception.GetBaseException(); Log.Error("读取 PDF", ex); Dispatcher.Invoke(() => StatusText.Text = Strings.L("dg.dlg.pdferr") + ex.Message); } });
         }
 
