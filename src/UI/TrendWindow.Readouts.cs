@@ -57,9 +57,9 @@ private void Select(SeriesView v)
 
 void UpdateReadouts()
 {
-    string Mark(int bh, double bl) =>
-        (bh == _active ? "▶ " : "  ") + "C" + bh + "  " + FormatX(bl) +
-        (bl < ViewMin || bl > ViewMax ? L("outside") : "");
+    string Mark(int cursor, double x) =>
+        (cursor == _active ? "▶ " : "  ") + "C" + cursor + "  " + FormatX(x) +
+        (x < ViewMin || x > ViewMax ? L("outside") : "");
     if (_c1 == null || _views.Count == 0) return;
     double c1 = _c1.X, c2 = _c2.X;
     AnaCursorMoved();

@@ -522,7 +522,7 @@ namespace FenvoNo.UI
                 switch (name)
                 {
                     case "tag":
-                        w = Math.Max(w, ty(it.Tag, "Consolas", FontSize, FontWeights.SemiBold) + 4);
+                        w = Math.Max(w, TextWidth(it.Tag, "Consolas", FontSize, FontWeights.SemiBold) + 4);
                         // Columns with their own width rule use continue to skip the shared
                         // measurement below.
                         continue;
@@ -538,13 +538,13 @@ namespace FenvoNo.UI
                     case "l": txt = it.LText; break;
                     case "ll": txt = it.LLText; break;
                     case "c1":
-                        w = Math.Max(w, ty(it.C1Text, "Consolas", FontSize, FontWeights.Normal) + 6);
+                        w = Math.Max(w, TextWidth(it.C1Text, "Consolas", FontSize, FontWeights.Normal) + 6);
                         continue;
                     case "c2":
-                        w = Math.Max(w, ty(it.C2Text, "Consolas", FontSize, FontWeights.Normal) + 6);
+                        w = Math.Max(w, TextWidth(it.C2Text, "Consolas", FontSize, FontWeights.Normal) + 6);
                         continue;
                     case "delta":
-                        w = Math.Max(w, ty(it.DeltaText, "Consolas", FontSize, FontWeights.Normal) + 6);
+                        w = Math.Max(w, TextWidth(it.DeltaText, "Consolas", FontSize, FontWeights.Normal) + 6);
                         continue;
                     default:
                         continue;
@@ -552,7 +552,7 @@ namespace FenvoNo.UI
                 bool mono = name != "desc" && name != "unit";
                 // Add padding on top of the text width: 12 px for monospaced columns, 6 px
                 // otherwise.
-                w = Math.Max(w, ty(txt, mono ? "Consolas" : "Microsoft YaHei", 11, FontWeights.Normal) + (mono ? 12 : 6));
+                w = Math.Max(w, TextWidth(txt, mono ? "Consolas" : "Microsoft YaHei", 11, FontWeights.Normal) + (mono ? 12 : 6));
             }
             c.SetWidth(name, w);          // SetWidth 内部钳到 MinWidth
             c.Save();

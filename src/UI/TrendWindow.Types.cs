@@ -75,7 +75,7 @@ public partial class TrendWindow : Window
     /// Returns the natural one-line width of the text; measuring against infinite space keeps the
     /// size from being clipped. Null or empty text gives 0 without building a TextBlock.
     /// </summary>
-    internal static double ty(string text, string family, double size, FontWeight weight)
+    internal static double TextWidth(string text, string family, double size, FontWeight weight)
     {
         if (string.IsNullOrEmpty(text)) return 0;
         var t = new TextBlock { Text = text, FontFamily = new FontFamily(family), FontSize = size, FontWeight = weight };
