@@ -150,9 +150,9 @@ namespace FenvoNo.UI
             {
                 ShowAnaEmpty(L("ana.empty.few")); AnaPlot.Refresh(); return;
             }
-            // 采样间隔：均匀取至多 MaxTableRows 个相邻时间差，排序后取中位数
-            var d = new double[Math.Min(t.Length - 1, MaxTableRows)];
-            // The stride keeps j+1 inside t. When d.Length = MaxTableRows < t.Length-1,
+            // 采样间隔：均匀取至多 5000 个相邻时间差，排序后取中位数
+            var d = new double[Math.Min(t.Length - 1, 5000)];
+            // The stride keeps j+1 inside t. When d.Length = 5000 < t.Length-1,
             // (d.Length-1)*tdiff stays below t.Length-1. When every difference fits, the stride is
             // 1 and all of them are used.
             var tdiff = Math.Max(1, (t.Length - 1) / d.Length);
@@ -185,7 +185,7 @@ namespace FenvoNo.UI
             for (int lag = -maxLag; lag <= maxLag; lag++)
             {
                 var r = Pearson(x0, y0, lag, out var nOv);
-                if (nOv < MaxSearchHistory) r = double.NaN;   // 重叠点太少时相关系数是噪声
+                if (nOv < 10) r = double.NaN;   // 重叠点太少时相关系数是噪声
                 // Lags are stored in raw samples whatever the decimation, so xs below converts
                 // them with dt alone.
                 lags.Add(lag * pre);
@@ -210,8 +210,8 @@ namespace FenvoNo.UI
                     var s = fl * fine;
                     if (Math.Abs(s) > maxLagK) continue;
                     var r = Pearson(fx, fy, fl, out var nOv);
-                    // 同上：至少 MaxSearchHistory 个样点对齐才采信
-                    if (nOv < MaxSearchHistory || double.IsNaN(r) || Math.Abs(r) <= Math.Abs(best)) continue;
+                    // 同上：至少 10 个样点对齐才采信
+                    if (nOv < 10 || double.IsNaN(r) || Math.Abs(r) <= Math.Abs(best)) continue;
                     // Reached only for a strictly stronger fit, so otherwise the coarse best
                     // stands.
                     best = r; bestSamples = s;

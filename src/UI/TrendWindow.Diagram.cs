@@ -26,9 +26,9 @@ namespace FenvoNo.UI
     {
         private static bool IsInsideInput(DependencyObject d)
         {
-            // The walk stops after CorrMaxTags ancestors. An input further up than that is not
+            // The walk stops after 30 ancestors. An input further up than that is not
             // found, and the method returns false.
-            for (int i = 0; d != null && i < CorrMaxTags; i++)
+            for (int i = 0; d != null && i < 30; i++)
             {
                 if (d is TextBox || d is CheckBox) return true;
                 // VisualTreeHelper.GetParent accepts only a Visual or Visual3D and throws
@@ -321,9 +321,8 @@ namespace FenvoNo.UI
             int lv = ev.LevelClass();
             int t = lv >= 1 && lv <= 3 ? lv : (lv == 4 ? 4 : 5);
             // Levels 1 to 4 keep their value and everything else becomes 5. Return events are
-            // offset by MaxSearchHistory, which puts them above every non-return event only while
-            // MaxSearchHistory is at least 5.
-            return ev.IsReturn ? t + MaxSearchHistory : t;
+            // offset by 10, which puts them above every non-return event.
+            return ev.IsReturn ? t + 10 : t;
         }
 
         // Event markers on the curves: a small diamond per in-view event whose tag matches a plotted curve.

@@ -294,7 +294,7 @@ namespace FenvoNo.UI
 
             // 前 10 名 ∪ 仍被筛选显式选中的标签（不并入会出现选中却消失）
             StatsTags.Children.Clear();
-            var topTags = byTag.OrderByDescending(k => k.Value).Take(MaxSearchHistory)
+            var topTags = byTag.OrderByDescending(k => k.Value).Take(10)
                 .Select(k => k.Key).ToList();
             if (_evFilters.TryGetValue("tag", out var selTags))
                 foreach (var s in selTags)
@@ -309,7 +309,7 @@ namespace FenvoNo.UI
                 StatsTags.Children.Add(new TextBlock { Text = L("stats.none"), Foreground = UiTheme.B("Ui.Faint"), FontSize = 11 });
 
             StatsChatter.Children.Clear();
-            foreach (var tag in chatter.OrderByDescending(t => byTag.TryGetValue(t, out var n) ? n : 0).Take(MaxSearchHistory))
+            foreach (var tag in chatter.OrderByDescending(t => byTag.TryGetValue(t, out var n) ? n : 0).Take(10))
                 StatsChatter.Children.Add(Chip(tag + "  " + (byTag.TryGetValue(tag, out var n) ? n : 0), byTagWorstLevel.TryGetValue(tag, out var cl) ? AlarmMatrix.Hex(cl) : C2Hex, "chatter", tag, false));
             if (chatter.Count == 0)
                 StatsChatter.Children.Add(new TextBlock { Text = L("stats.none"), Foreground = UiTheme.B("Ui.Faint"), FontSize = 11 });

@@ -484,7 +484,7 @@ namespace FenvoNo.UI
             return string.Join(" · ", parts);
         }
 
-        // 用户窗口内点的原始值:atEnd=从 x 向前找最近的非空值(最多 MaxTableRows 步),否则取最近邻点。
+        // 用户窗口内点的原始值:atEnd=从 x 向前找最近的非空值(最多 5000 步),否则取最近邻点。
         double RawAt(SeriesView v, double x, bool atEnd)
         {
             if (v.RawX == null || v.RawX.Length == 0) return double.NaN;
@@ -492,7 +492,7 @@ namespace FenvoNo.UI
             {
                 // 1e-12 includes a point lying exactly at x.
                 int idx = LowerBound(v.RawX, x + 1e-12) - 1;        // 往前找最近的有值点
-                for (int k = 0; idx >= 0 && k < MaxTableRows; idx--, k++)
+                for (int k = 0; idx >= 0 && k < 5000; idx--, k++)
                     if (!double.IsNaN(v.RawY[idx])) return v.RawY[idx];
                 return double.NaN;                                  // 步数上限内无有效值
             }

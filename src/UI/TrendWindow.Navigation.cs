@@ -294,7 +294,7 @@ public partial class TrendWindow
         else if (e.Key == Key.Left || e.Key == Key.Right)
         {
             // 찍힌 교차선을 검색값으로 이동 — Shift는 누적한 전체 검색값으로 점프
-            int step = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? MaxSearchHistory : 1;
+            int step = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? 10 : 1;
             StepCursor(e.Key == Key.Left ? -step : step);
             e.Handled = true;
         }

@@ -166,9 +166,9 @@ double TagX(out string what, out bool atEnd)
 static double LastValidBefore(TagSeries d, double x)
 {
     // The +1e-12 makes a sample exactly at x count as "before". The backward scan is capped at
-    // MaxTableRows samples and returns NaN if it finds only gaps.
+    // 5000 samples and returns NaN if it finds only gaps.
     int i0 = LowerBound(d.X, x + 1e-12) - 1;
-    for (int i = i0, scan = 0; i >= 0 && scan < MaxTableRows; i--, scan++)
+    for (int i = i0, scan = 0; i >= 0 && scan < 5000; i--, scan++)
         if (!double.IsNaN(d.Y[i])) return d.Y[i];
     return double.NaN;
 }
@@ -302,7 +302,7 @@ void LayoutOverlay()
         numBadge.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         double bw = numBadge.DesiredSize.Width, bh = numBadge.DesiredSize.Height;
         Rect? first = null, placed = null;
-        for (int i = 0; i < MaxSearchHistory && placed == null; i++)
+        for (int i = 0; i < 10 && placed == null; i++)
         {
             // Candidates start at 96 % of the visible width and move 4 % left on each try.
             // Example: a view of 0..100 tries x = 96, 92, 88, …

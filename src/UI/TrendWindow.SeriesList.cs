@@ -61,11 +61,11 @@ namespace FenvoNo.UI
         {
             var bmp = RenderView();
             // Clipboard.SetImage throws COMException while another process holds the clipboard.
-            // Try three times with a pause of EventMargin between tries, then report busy.
+            // Try three times with a pause of 100 ms between tries, then report busy.
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 try { Clipboard.SetImage(bmp); StatusHover.Text = L("st.copied"); return; }
-                catch (COMException) { System.Threading.Thread.Sleep(EventMargin); }
+                catch (COMException) { System.Threading.Thread.Sleep(100); }
             }
             StatusHover.Text = L("st.clipbusy");
         }
