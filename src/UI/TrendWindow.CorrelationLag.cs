@@ -30,7 +30,7 @@ namespace FenvoNo.UI
             if (vs.Count < 2) { ShowAnaEmpty(L("ana.empty.corr")); return; }
             AnaRange(out var s0, out var e1);
             // 每个量程最多取 2 万行来算
-            var rows = GetRows(vs, s0, e1, 20000, out var tms, out var decim);
+            var rows = GetRows(vs, s0, e1, CorrMaxRows, out var tms, out var decim);
             var n = vs.Count;
             var mat = new double[n, n];
             var cnt = new int[n, n];
@@ -168,11 +168,11 @@ namespace FenvoNo.UI
             // 先把两列压到约 2 万点、扫描档数不超过约 400 档，粗扫一遍；
             // 找到最优滞后后再在其附近用更细的步长精化
             var maxLagK = Math.Max(1, Math.Min((int)Math.Round(maxSpan / dt), t.Length / 3));
-            var pre = Math.Max(1, (int)Math.Ceiling(t.Length / 20000.0));
+            var pre = Math.Max(1, (int)Math.Ceiling(t.Length / (double)LagMaxRows));
             // The second bound keeps the coarse scan near 400 steps. Example: 100000 points and
             // maxLagK 1800 give pre = max(5, 9) = 9 and maxLag = 200, so 401 lags spaced 9 samples
             // apart.
-            pre = Math.Max(pre, (int)Math.Ceiling(2.0 * maxLagK / 400.0));
+            pre = Math.Max(pre, (int)Math.Ceiling(2.0 * maxLagK / LagMaxSteps));
             var x0 = Decimate(rows[0], pre);
             var y0 = Decimate(rows[1], pre);
             // Integer division, so the coarse range can fall slightly short of maxLagK. The fine
@@ -197,7 +197,7 @@ namespace FenvoNo.UI
             // 在最优滞后附近按约 20 万点的精度再扫一遍
             if (pre > 1 && !double.IsNaN(best))
             {
-                var fine = Math.Max(1, (int)Math.Ceiling(t.Length / 200000.0));
+                var fine = Math.Max(1, (int)Math.Ceiling(t.Length / (double)LagFineRows));
                 var fx = Decimate(rows[0], fine);
                 var fy = Decimate(rows[1], fine);
                 // The fine window covers one coarse step either side of the coarse best. Integer

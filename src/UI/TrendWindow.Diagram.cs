@@ -104,7 +104,7 @@ namespace FenvoNo.UI
             if (DiagramPane == null) return;
             // The background layer shows boxes only in mode 2, with its canvas visible and box
             // display switched on.
-            bool bgMode = _diagram != null && _dgOpt.Mode == 2
+            bool bgMode = _diagram != null && _dgOpt.Mode == DgBackground
                           && BgBoxes.Visibility == Visibility.Visible && _dgOpt.BgShowBoxes;
             bool paneMode = _diagram != null && DiagramPane.Visibility == Visibility.Visible;
             SyncBoxes(_pinBoxes, DiagramBoxes, paneMode, true);

@@ -354,7 +354,7 @@ namespace FenvoNo.UI
                 _diagramBmp = null;
                 DiagramImage.Source = null;
                 BgImage.Source = null;
-                SetDiagramMode(0, false);
+                SetDiagramMode(DgOff, false);
                 UpdateDiagramButtons();
                 return;
             }
@@ -484,7 +484,7 @@ namespace FenvoNo.UI
         {
             if (_diagram == null)
             {
-                mode = 0;
+                mode = DgOff;
             }
 
             // Remembers the split height before the row is collapsed to 0, so split mode reopens
@@ -494,8 +494,8 @@ namespace FenvoNo.UI
                 _dgRowHeight = DiagramRow.Height;
             }
 
-            bool split = mode == 1;
-            bool bg = mode == 2;
+            bool split = mode == DgSplit;
+            bool bg = mode == DgBackground;
             DiagramRow.Height = split ? _dgRowHeight : new GridLength(0);
             DiagramPane.Visibility = split ? Visibility.Visible : Visibility.Collapsed;
             DiagramSplitter.Visibility = split ? Visibility.Visible : Visibility.Collapsed;
@@ -529,7 +529,7 @@ namespace FenvoNo.UI
                 _gridAutoHidden = false;
             }
 
-            DgModeOff.IsChecked = mode == 0;
+            DgModeOff.IsChecked = mode == DgOff;
             DgModeSplit.IsChecked = split;
             DgModeBg.IsChecked = bg;
             // Av skrivs bara in i alternativen när användaren väljer det; övriga

@@ -566,12 +566,11 @@ namespace FenvoNo.UI
 
             if (show)
             {
-                const int maxLines = 300;
                 var inView = _events.Count(e => e.X >= ViewMin && e.X <= ViewMax);
                 // Above 300 lines in view, none are drawn and only the count is reported.
-                if (inView > maxLines)
+                if (inView > MaxEventLines)
                 {
-                    StatusHover.Text = L("ev.toomany", inView, maxLines);
+                    StatusHover.Text = L("ev.toomany", inView, MaxEventLines);
                 }
                 else
                 {

@@ -45,7 +45,7 @@ namespace FenvoNo.UI
             {
                 // Only the first three series start visible and in the plot. CreateView registers
                 // every series in _views and _items.
-                var v = CreateView(_res.Series[i], i, i < 3);
+                CreateView(_res.Series[i], i, i < MaxInitiallyVisible);
             }
 
             // 左轴隐藏：值 / 单位 / 序号 / 标签 全在固定左侧面板里
@@ -125,7 +125,7 @@ namespace FenvoNo.UI
         {
             ScottPlot.Plot plt = Plt;
             // This is set before OrigDecimals is copied below, so OrigDecimals is always 2.
-            s.Decimals = 2; // 固定两位小数
+            s.Decimals = DefaultDecimals; // 固定两位小数
 
             var bhex = Palette.Pick(s, _paletteUsed);
             var v = new SeriesView
@@ -420,7 +420,7 @@ namespace FenvoNo.UI
             // 按 NaN 断开成片段：
             //   - 空洞处不画一条穿过去的直线（位号断档期间本就没有这条曲线）
             //   - 每个片段都是一个图元，段数过多就合成一段，只保留有效点
-            const int MaxSegs = 300;   // 真实断档很少；超过这个量级只可能是源数据本身每点都断
+            // MaxSegments：真实断档很少；超过这个量级只可能是源数据本身每点都断
 
             var segs = new List<int[]>();
             int segStart = -1;
@@ -437,7 +437,7 @@ namespace FenvoNo.UI
             }
             // Above the limit, NaN points are dropped and the rest are drawn as one line, so gaps
             // are bridged.
-            if (segs.Count > MaxSegs)
+            if (segs.Count > MaxSegments)
             {
                 var ex = new List<double>(x.Length);
                 var ey = new List<double>(x.Length);

@@ -243,7 +243,7 @@ namespace FenvoNo.UI
                 ViewKind = (int)_viewKind,
                 Selected = _selected?.Data.Tag ?? "",
                 DiagramIndex = _diagram == null ? -1 : _diagrams.IndexOf(_diagram),
-                DiagramMode  = _diagram != null ? _dgOpt.Mode : 0,
+                DiagramMode  = _diagram != null ? _dgOpt.Mode : DgOff,
                 Annotations = SerializeAnnotations()
             };
             foreach (SeriesView v in _views)
@@ -348,7 +348,7 @@ namespace FenvoNo.UI
                 if (!ReferenceEquals(_diagrams[p.DiagramIndex], _diagram)) DiagramPicker.SelectedItem = _diagrams[p.DiagramIndex];
                 SetDiagramMode(p.DiagramMode, false);
             }
-            else if (_diagram != null && p.DiagramIndex < 0) SetDiagramMode(0, false);
+            else if (_diagram != null && p.DiagramIndex < 0) SetDiagramMode(DgOff, false);
             // 纵轴：先设定，再放视野
             _autoY = p.AutoY;
             AutoYToggle.IsChecked = p.AutoY;

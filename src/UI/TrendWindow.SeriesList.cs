@@ -132,7 +132,7 @@ namespace FenvoNo.UI
                 int span = Math.Max(0, hi - lo);
                 // Skip rows evenly to keep at most about 5000. Example: span 12,000 gives stride
                 // ceil(2.4)=3 and 4000 rows.
-                int stride = Math.Max(1, (int)Math.Ceiling(span / 5000.0));  // 表格最多 5000 行
+                int stride = Math.Max(1, (int)Math.Ceiling(span / (double)MaxTableRows));  // 表格最多 5000 行
                 // This compares array references. Only when every series shares the very same X
                 // array is index k valid for all of them; otherwise each value is looked up by
                 // time t.
