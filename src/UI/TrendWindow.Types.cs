@@ -34,7 +34,7 @@ public partial class TrendWindow : Window
     private static readonly double[] ValueFont = { 12, 15, 19 }; // 右列の数値サイズ
     private static readonly string[] QatDefault = Array.Empty<string>();
     private static readonly System.Windows.Media.Brush DarkText = Palette.ToBrush("#0E1218");
-    // #45 数値色の上昇/下降 = 上昇は薄緑 #3FD8A8、下降は薄赤 #FF6B8B
+    // 数値色の上昇/下降 = 上昇は薄緑 #3FD8A8、下降は薄赤 #FF6B8B
     private static readonly System.Windows.Media.Brush UpBrush = Palette.ToBrush("#3FD8A8");
     private static readonly System.Windows.Media.Brush DownBrush = Palette.ToBrush("#FF6B8B");
     /// <summary>
@@ -118,7 +118,7 @@ public partial class TrendWindow : Window
         public string Raw { get; set; } = null!;
         public double Dim { get; set; } = 1.0;
         public FontWeight Weight { get; set; } = FontWeights.Normal;
-        public FontWeight ValueWeight { get; set; } = FontWeights.SemiBold;  // 太字にすると左右にじむ→細字初期値（#18）
+        public FontWeight ValueWeight { get; set; } = FontWeights.SemiBold;  // 太字にすると左右にじむ→細字初期値
     }
 
     private class SeriesView
