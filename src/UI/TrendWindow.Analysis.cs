@@ -56,7 +56,7 @@ namespace FenvoNo.UI
                     // and longer ones in hours, e.g. 7200 → "±2 h".
                     string label = s < 3600 ? "±" + (s / 60) + " min" : "±" + (s / 3600) + " h";
                     // The Tag stores the half-window in days, e.g. 1800 s → 0.0208333.
-                    AnaLagMax.Items.Add(new WC.ComboBoxItem { Content = label, Tag = (object)(s / 86400.0) });
+                    AnaLagMax.Items.Add(new WC.ComboBoxItem { Content = label, Tag = s / 86400.0 });
                 }
                 AnaLagMax.SelectedIndex = 3;   // ≈ ±30 min
             }
@@ -64,7 +64,7 @@ namespace FenvoNo.UI
             {
                 // .asc: 用样本数做偏移上限
                 foreach (int n in new[] { 30, 70, 200, 1000, 3500 })
-                    AnaLagMax.Items.Add(new WC.ComboBoxItem { Content = L("ana.lag.rows", (object)n), Tag = (double)n });
+                    AnaLagMax.Items.Add(new WC.ComboBoxItem { Content = L("ana.lag.rows", n), Tag = (double)n });
                 AnaLagMax.SelectedIndex = 2;    // ±200 行
             }
             _anaFilling = false;

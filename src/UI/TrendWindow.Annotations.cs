@@ -119,7 +119,7 @@ namespace FenvoNo.UI
                 double d = Math.Sqrt((pp.X - px.X) * (pp.X - px.X) + (pp.Y - px.Y) * (pp.Y - px.Y));
                 // The selected or hovered curve has its distance halved inside 12 px, so it wins
                 // over curves drawn on top of it. Example: 10 px counts as 5.
-                if ((object)sv == _selected || (object)sv == _hoverCurve) { if (d <= 12 * Scale) d *= 0.5; }     // برنده‌ها پررنگ‌ترند
+                if (sv == _selected || sv == _hoverCurve) { if (d <= 12 * Scale) d *= 0.5; }     // برنده‌ها پررنگ‌ترند
                 if (d < bd) { bd = d; best = sv; bestIdx = i; }
             }
             // A curve is found but rejected when farther than 40 px (device pixels, hence the
@@ -337,13 +337,13 @@ namespace FenvoNo.UI
                 // visible.
                 if (av != null && !av.Shown && (ann.Kind == "point" || ann.Kind == "hline"))
                 {
-                    if ((object)_annSel == (object)ann) _annSel = null;     // برچسب وابستهٔ منحنی پنهان باید با آن بخوابد
+                    if (_annSel == ann) _annSel = null;     // برچسب وابستهٔ منحنی پنهان باید با آن بخوابد
                     continue;
                 }
                 // A hex colour is adapted to the theme. A point without one takes its curve's
                 // colour. Everything else uses the default yellow.
                 var col = Palette.ToBrush(PlotTheme.IsHex(ann.Color) ? PlotTheme.Adapt(ann.Color) : (ann.Kind == "point" && av != null) ? av.Hex : PlotTheme.Adapt("#F4CF4E"));
-                bool sel = (object)ann == (object)_annSel;
+                bool sel = ann == _annSel;
                 // The selected annotation is drawn 1 px thicker.
                 double th = Math.Max(0.5, ann.Width) + (sel ? 1 : 0);
                 string dash = string.IsNullOrEmpty(ann.Dash) ? (ann.Kind == "hline" || ann.Kind == "vline" ? "dash" : "solid") : ann.Dash;

@@ -13,9 +13,7 @@ using ScottPlot.Plottables;
 using ScottPlot.TickGenerators;
 using ScottPlot.TickGenerators.TimeUnits;
 using ScottPlot.WPF;
-using PixelColor = System.Drawing.Color;
 using ScottPlotColor = ScottPlot.Color;
-using ScottPlotHorizontalAlignment = ScottPlot.Alignment;
 using FenvoNo;
 using FenvoNo.Detection;
 
