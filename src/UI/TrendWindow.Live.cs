@@ -281,7 +281,7 @@ namespace FenvoNo.UI
             // The log suffix keeps log and linear series of one unit on separate axes.
             return key.Length == 0 ? null : key + (v.Log ? "|log" : "");
         }
-        // ── 同单位共轴(v13):可见(AxisOn)且单位键相同的序列共用一根坐标轴;
+        // ── 同单位共轴:可见(AxisOn)且单位键相同的序列共用一根坐标轴;
         // 组由列表顺序中首个可见成员(leader)「拥有」。归一化状态下逐条独立。
         SeriesView Leader(SeriesView v)
         {
@@ -306,7 +306,7 @@ namespace FenvoNo.UI
             return _leaders.TryGetValue(v, out var l) ? l : v;
         }
 
-        /// <summary>v13:实际绑本曲线 Y 转换的坐标轴 = 组长的轴(归一化/无单位时就是自己的)。</summary>
+        /// <summary>实际绑本曲线 Y 转换的坐标轴 = 组长的轴(归一化/无单位时就是自己的)。</summary>
         IYAxis OwnAxis(SeriesView v) => Leader(v).Axis;
 
         /// <summary>组长所在组:自身 + 共用本轴的可见同单位序列(按列表顺序)。</summary>
@@ -318,7 +318,7 @@ namespace FenvoNo.UI
             return g.Count > 0 ? g : new List<SeriesView> { leader };
         }
 
-        /// <summary>v13:同单位共轴——把每条曲线连接到「它的」Y 轴,
+        /// <summary>同单位共轴——把每条曲线连接到「它的」Y 轴,
         /// 共用轴只由组长显示并加标签,再重建阈值虚线。</summary>
         void RebindUnitAxes()
         {
@@ -349,7 +349,7 @@ namespace FenvoNo.UI
             _autoY = true; AutoYToggle.IsChecked = true; AutoScaleY(); UpdateReadouts(); PlotCtl.Refresh();
         }
 
-        /// <summary>v13:可见范围 [x0,x1] 内把「组长轴」适配为组内成员并集的低高区间
+        /// <summary>可见范围 [x0,x1] 内把「组长轴」适配为组内成员并集的低高区间
         /// (对数序列按正值定界)。返回是否处理了(组员 ≥ 2)。</summary>
         bool FitUnitGroup(SeriesView v, double x0, double x1)
         {
@@ -367,7 +367,7 @@ namespace FenvoNo.UI
                     a = Math.Log10(a); b = Math.Log10(b);
                 }
                 else if (!MinMax(w.Data, x0, x1, out a, out b)) continue;
-                if (Aggregated && _lineStyle > 0 && w.AggLo != null) WidenByBand(w, x0, x1, ref a, ref b);   // 聚合带(v14)
+                if (Aggregated && _lineStyle > 0 && w.AggLo != null) WidenByBand(w, x0, x1, ref a, ref b);   // 聚合带
                 lo = Math.Min(lo, a); hi = Math.Max(hi, b);
             }
             // No member had data in range, so the axis is left as is. Returning true stops the
@@ -393,7 +393,7 @@ namespace FenvoNo.UI
             }
         }
 
-        /// <summary>v13:共轴后同一轴上同级同值的阈值只画一条虚线,避免叠成双线。</summary>
+        /// <summary>共轴后同一轴上同级同值的阈值只画一条虚线,避免叠成双线。</summary>
         bool AlarmLineDuplicate(HashSet<string> seen, SeriesView v, int k, double val)
         {
             if (!_unitAxis || _normalized) return false;
@@ -407,12 +407,12 @@ namespace FenvoNo.UI
         string SharerNos(List<SeriesView> sharers)
             => string.Join(",", sharers.Select(w => w.Item.No).OrderBy(n => n));
 
-        /// <summary>v13 灰显:选中的序列不在共享者之列、却与本序列共用同一轴时,本虚线变灰。</summary>
+        /// <summary>灰显:选中的序列不在共享者之列、却与本序列共用同一轴时,本虚线变灰。</summary>
         bool AlarmDimmed(SeriesView v, List<SeriesView> sharers)
             => _unitAxis && !_normalized && _selected != null && !sharers.Contains(_selected)
                && OwnAxis(_selected) == OwnAxis(v);
 
-        /// <summary>v13:与 v 共轴、第 k 级阈值同值且该级有效的成员(含 v 自身)。</summary>
+        /// <summary>与 v 共轴、第 k 级阈值同值且该级有效的成员(含 v 自身)。</summary>
         List<SeriesView> AlarmSharers(SeriesView v, int k)
         {
             var res = new List<SeriesView> { v };
@@ -452,7 +452,7 @@ namespace FenvoNo.UI
                 ApplyCompare();
                 foreach (var v in _views) RebuildParts(v);
                 // This runs after RebuildParts so the new parts get bound to the current axes.
-                RebindUnitAxes();                        // v13:共轴成员经 Leader(v).Axis 取当前轴
+                RebindUnitAxes();                        // 共轴成员经 Leader(v).Axis 取当前轴
                 RestackOverlays();
                 UpdateGridAxis();
                 _history.Clear(); UpdateBackButton();    // 范围换了,历史的「左边界值」已错:清空
