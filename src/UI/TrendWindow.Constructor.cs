@@ -32,7 +32,7 @@ namespace FenvoNo.UI
         private DateTime _dgOptsClosedAt = DateTime.MinValue;
         private readonly Stopwatch _playClock = new Stopwatch();
         private double _playSpeed = 60d;
-        private PresetData[] _presets = new PresetData[5];
+        private PresetData[] _presets = new PresetData[PresetStore.Slots];
         private List<PresetData> _presetAll = new List<PresetData>();
         private readonly Dictionary<string, ButtonBase> _ribbonCmds = new Dictionary<string, ButtonBase>();
         private double _vLo = double.NaN, _vHi = double.NaN;

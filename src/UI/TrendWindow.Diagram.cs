@@ -416,7 +416,7 @@ namespace FenvoNo.UI
         {
             var menu = new ContextMenu { PlacementTarget = sender as UIElement ?? ExcelChartBtn, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
             int configured = 0;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < PresetStore.Slots; i++)
             {
                 var p = _presets[i];
                 if (p == null) continue;
@@ -449,8 +449,8 @@ namespace FenvoNo.UI
         private void BuildAllExcelCharts(int from)
         {
             int i = from;
-            while (i < 5 && _presets[i] == null) i++;
-            if (i >= 5) return;
+            while (i < PresetStore.Slots && _presets[i] == null) i++;
+            if (i >= PresetStore.Slots) return;
             // Export is asynchronous, so the next preset starts from the completion callback.
             // Calling BuildExcelChart in a loop would be rejected by _xcBusy. Each preset uses its
             // stored rolling flag.

@@ -421,7 +421,7 @@ namespace FenvoNo.UI
             var own = OwnAxis(v);
             foreach (var w in _views)
                 if (w != v && w.AxisOn && OwnAxis(w) == own                    // 只比真正共轴的组
-                    && w.Lim.Al[k].Equals(val) && AlarmMatrix.ClassOf(w.Lim.Level, k) != 0)
+                    && w.Lim.Al[k].Equals(val) && AlarmMatrix.ClassOf(w.Lim.Level, k) != AlarmMatrix.None)
                     res.Add(w);
             return res;
         }

@@ -103,8 +103,8 @@ namespace FenvoNo.UI
                         {
                             // Class 0 and class 4 show grey in the table. Class 4 still gets its
                             // colour in the plot, and class 0 gets none.
-                            st.AlarmTableHex[kk] = cls > 0 && cls != 4 ? AlarmMatrix.Hex(cls) : "#6B7788";
-                            if (cls != 0) st.AlarmHex[kk] = PlotTheme.Adapt(AlarmMatrix.Hex(cls));
+                            st.AlarmTableHex[kk] = cls > 0 && cls != AlarmMatrix.Log ? AlarmMatrix.Hex(cls) : "#6B7788";
+                            if (cls != AlarmMatrix.None) st.AlarmHex[kk] = PlotTheme.Adapt(AlarmMatrix.Hex(cls));
                         }
                     }
                 }

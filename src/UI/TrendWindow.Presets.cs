@@ -72,7 +72,7 @@ namespace FenvoNo.UI
         // 把载入的预设校准到当前图纸：本图专属的盖过通用的
         private void ViewPresets()
         {
-            for (int slot = 0; slot < 5; slot++)                // 五个槽按本图重算：这张图的盖按钮，离开这张图就不该亮着
+            for (int slot = 0; slot < PresetStore.Slots; slot++)                // 五个槽按本图重算：这张图的盖按钮，离开这张图就不该亮着
             {
                 // Per slot, a preset for this sheet wins over a shared one (empty Sheet). Sheet
                 // names compare case-insensitively, and a null Sheet counts as "". A slot with
@@ -111,7 +111,7 @@ namespace FenvoNo.UI
         private void BuildPresetButtons()
         {
             PresetPanel.Children.Clear();
-            for (int slot = 0; slot < 5; slot++)
+            for (int slot = 0; slot < PresetStore.Slots; slot++)
             {
                 // Copied per iteration so each click and menu handler keeps its own slot, not the
                 // final loop value.

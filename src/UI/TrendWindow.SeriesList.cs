@@ -626,7 +626,7 @@ namespace FenvoNo.UI
         private void BuildThemeSlots()
         {
             ThemeSlots.Children.Clear();
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < PlotTheme.SlotCount; i++)
             {
                 // Copy the loop index into a local so each lambda keeps its own slot. If the for
                 // variable were captured, every button would see its final value of 4.

@@ -217,7 +217,7 @@ namespace FenvoNo.UI
             double al = v.Lim.Al[k];
             cls = AlarmMatrix.ClassOf(v.Lim.Level, k);
             // Class 0 never alarms, so it gets no line; a negative class (no level) is unclassed.
-            y = double.IsNaN(al) || cls == 0 ? double.NaN : ToPlotY(v, al);
+            y = double.IsNaN(al) || cls == AlarmMatrix.None ? double.NaN : ToPlotY(v, al);
             return !double.IsNaN(y) && !AlarmLineDuplicate(seen, v, k, al);
         }
 
@@ -427,7 +427,7 @@ namespace FenvoNo.UI
                 int cls = AlarmMatrix.ClassOf(v.Lim.Level, i);
                 v.Item.SetAlarm(i, FmtNum(v.Lim.Al[i], dec), AlarmMatrix.BrushOf(cls));   // 文字色 = 该项的报警色
             }
-            v.Item.LevelIndex = v.Lim.Level >= 1 && v.Lim.Level <= 16 ? v.Lim.Level : 0;   // 级别 1~16，否则 0
+            v.Item.LevelIndex = v.Lim.Level >= 1 && v.Lim.Level <= AlarmMatrix.Levels ? v.Lim.Level : 0;   // 级别 1~16，否则 0
         }
         /// <summary>报警值落在手填量程的端点上（HH/H 在上端、L/LL 在下端）→ 视为量程端点，不按有效门限处理</summary>
         private static bool AtRangeEnd(SeriesView v, int k)
@@ -470,8 +470,8 @@ namespace FenvoNo.UI
                     int cls = AlarmMatrix.ClassOf(v.Lim.Level, k);
                     // A class of 0 or 4 does not end the search. The next limit in priority order
                     // is tried instead.
-                    if (cls == 0) continue;
-                    if (cls == 4) continue;
+                    if (cls == AlarmMatrix.None) continue;
+                    if (cls == AlarmMatrix.Log) continue;
                     return cls;
                 }
             }
@@ -481,7 +481,7 @@ namespace FenvoNo.UI
         private static Brush AlarmBrushAt(SeriesView v, double y)
         {
             int cls = AlarmClassAt(v, y);
-            if (cls == 0) return null;
+            if (cls == AlarmMatrix.None) return null;
             // A negative class uses UnclassedAlarm.
             return cls > 0 ? AlarmMatrix.BrushOf(cls) : UnclassedAlarm;   // 负分类 = 未分类色
         }

@@ -228,7 +228,7 @@ namespace FenvoNo.UI
                     double level = v.Lim.Al[k];
                     // Each series has four alarm slots. Skip a slot with no value, or one whose
                     // class for this limit level is zero.
-                    if (double.IsNaN(level) || AlarmMatrix.ClassOf(v.Lim.Level, k) == 0) continue;
+                    if (double.IsNaN(level) || AlarmMatrix.ClassOf(v.Lim.Level, k) == AlarmMatrix.None) continue;
                     double y = ToPlotY(v, level);
                     // Skip levels that cannot be placed on the current y scale.
                     if (double.IsNaN(y)) continue;
