@@ -81,7 +81,7 @@ namespace FenvoNo.UI
 
         private static SeriesView PickOf(ComboBox c)
         {
-            return ((c.SelectedItem as AnaPick))?.V;
+            return (c.SelectedItem as AnaPick)?.V;
         }
         private static void SelectPick(ComboBox c, SeriesView v)
         {
@@ -323,7 +323,7 @@ namespace FenvoNo.UI
             double[] zs = zv != null ? rows[rows.Length - 1] : null;
 
             List<string> infoLines = new List<string>();
-            List<double> allx = new List<double>(), ally = new List<double>(), allz = new List<double>();
+            List<double> allx = new List<double>(), ally = new List<double>(), allt = new List<double>();
             int fitOrder = AnaFit.SelectedIndex;
             bool line = AnaLine.IsChecked == true;
 
@@ -391,12 +391,12 @@ namespace FenvoNo.UI
                     ? AddFit(plt, pxa, pya, fitOrder, ys.Count == 1 ? P("#FFFFFF").WithAlpha(0.85) : baseC) : null;
                 double r = Pearson(pxa, pya, 0, out _);
                 infoLines.Add(prefix + (fitTxt != null ? fitTxt + "   " : "") + "r = " + R2(r) + "   n = " + px.Count.ToString("N0"));
-                // allz holds the timestamps, so _anaPt[i] is the time of point (_anaPx[i],
+                // allt holds the timestamps, so _anaPt[i] is the time of point (_anaPx[i],
                 // _anaPy[i]). The click handler depends on this alignment.
-                allx.AddRange(pxa); ally.AddRange(pya); allz.AddRange(pt);
+                allx.AddRange(pxa); ally.AddRange(pya); allt.AddRange(pt);
             }
             if (allx.Count == 0) { ShowAnaEmpty(L("ana.empty.nodata")); AnaPlot.Refresh(); return; }
-            _anaPx = allx.ToArray(); _anaPy = ally.ToArray(); _anaPt = allz.ToArray();
+            _anaPx = allx.ToArray(); _anaPy = ally.ToArray(); _anaPt = allt.ToArray();
 
             plt.Axes.Bottom.Label.Text = TagLabel(xv);
             plt.Axes.Left.Label.Text = ys.Count == 1 ? TagLabel(ys[0]) : L("ana.y.multi");
