@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using ScottPlot.WPF;
 using FenvoNo.Detection;
 using FenvoNo.ExcelIO;
 
@@ -144,7 +143,7 @@ namespace FenvoNo.UI
             }
             _autoY = false; AutoYToggle.IsChecked = false; // 手动平移过纵坐标 → 同缩放一样关闭自动
             UpdateFillBaselines();
-            ((WpfPlot)PlotCtl).Refresh();
+            PlotCtl.Refresh();
         }
         private void VScrollMode_Click(object sender, RoutedEventArgs e)
         {
