@@ -115,8 +115,8 @@ namespace FenvoNo.UI
         static Brush CorrBrush(double r)
         {
             if (double.IsNaN(r)) return UiTheme.B("Ui.Panel");
-            // Positive r uses C2Hex, and negative r a fixed blue.
-            var c = (Color)ColorConverter.ConvertFromString(r >= 0 ? C2Hex : "#4C8DFF");
+            // Positive r uses a fixed red, and negative r a fixed blue.
+            var c = (Color)ColorConverter.ConvertFromString(r >= 0 ? "#FF6B8B" : "#4C8DFF");
             // Alpha grows with |r|: 0 gives 25 and 1 gives 229.
             c.A = (byte)(255 * (0.1 + 0.8 * Math.Abs(r)));
             var b = new SolidColorBrush(c);

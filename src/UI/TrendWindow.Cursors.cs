@@ -176,11 +176,11 @@ namespace FenvoNo.UI
             string first = _res.Notes.Count > 0 ? _res.Notes[0] : "";
             string extra = L("st.detect") + "：" + first +
                            " · " + L("st.conf") + " " + _res.Confidence.ToString("P0");
-            if (_res.Series.Count > 3) extra += L("st.first", 3);
+            if (_res.Series.Count > MaxInitiallyVisible) extra += L("st.first", MaxInitiallyVisible);
             StatusLeft.Text = extra;
             StatusLeft.ToolTip = string.Join(Environment.NewLine, _res.Notes);
             // The confidence colours switch at 0.8 and 0.6.
-            string hex = _res.Confidence >= 0.8 ? "#3FD8A8" : (_res.Confidence >= 0.6 ? "#F4CF4E" : C2Hex);
+            string hex = _res.Confidence >= 0.8 ? "#3FD8A8" : (_res.Confidence >= 0.6 ? "#F4CF4E" : "#FF6B8B");
             StatusDot.Fill = Palette.ToBrush(hex);
         }
 

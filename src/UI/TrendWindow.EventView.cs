@@ -310,7 +310,7 @@ namespace FenvoNo.UI
 
             StatsChatter.Children.Clear();
             foreach (var tag in chatter.OrderByDescending(t => byTag.TryGetValue(t, out var n) ? n : 0).Take(10))
-                StatsChatter.Children.Add(Chip(tag + "  " + (byTag.TryGetValue(tag, out var n) ? n : 0), byTagWorstLevel.TryGetValue(tag, out var cl) ? AlarmMatrix.Hex(cl) : C2Hex, "chatter", tag, false));
+                StatsChatter.Children.Add(Chip(tag + "  " + (byTag.TryGetValue(tag, out var n) ? n : 0), byTagWorstLevel.TryGetValue(tag, out var cl) ? AlarmMatrix.Hex(cl) : "#FF6B8B", "chatter", tag, false));
             if (chatter.Count == 0)
                 StatsChatter.Children.Add(new TextBlock { Text = L("stats.none"), Foreground = UiTheme.B("Ui.Faint"), FontSize = 11 });
 
