@@ -93,7 +93,7 @@ namespace FenvoNo.UI
 
         /// 依每條曲線的 Log 旗標設定該曲線 Y 軸（v.Axis）的 TickGenerator
         void ApplyLogAxis(SeriesView v) =>
-            ((IAxis)v.Axis).TickGenerator = v.Log ? (ITickGenerator)new LogTickGenerator() : MakeYTicks();
+            v.Axis.TickGenerator = v.Log ? new LogTickGenerator() : MakeYTicks();
 
         void SetLogScale(bool on)
         {
