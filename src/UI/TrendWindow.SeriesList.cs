@@ -637,7 +637,7 @@ namespace FenvoNo.UI
                     Tag = slot, Cursor = Cursors.Hand,
                     Background = Palette.ToBrush(PlotTheme.Slots[i]),
                     BorderThickness = new Thickness(2),
-                    BorderBrush = i == PlotTheme.Active ? Palette.ToBrush("#2962FF") : (Brush)UiTheme.B("Ui.Border"),
+                    BorderBrush = i == PlotTheme.Active ? Palette.ToBrush("#2962FF") : UiTheme.B("Ui.Border"),
                     ToolTip = L("theme.slot", i + 1, PlotTheme.Slots[i]),
                     Template = SlotTemplate(),
                 };
