@@ -77,8 +77,7 @@ namespace FenvoNo.UI
                 AxisText = PlotTheme.AxisText, Grid = PlotTheme.Grid,
                 Text = PlotTheme.IsLight ? "#1F2733" : "#DCE3EC",
             };
-            int legacyLocked;
-            var byView = MatchPresetTags(p, out legacyLocked);
+            var byView = MatchPresetTags(p, out _);
             foreach (var v in _views)
             {
                 // A tag is exported only when visible. If Inc is set (>= 0), it must also equal 1.
