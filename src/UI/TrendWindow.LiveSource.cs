@@ -180,8 +180,7 @@ namespace FenvoNo.UI
                     {
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            string h2;
-                            var src = cells2 != null ? Analyze(last[0], last[1], last[2], cells2, out h2) : null;
+                            var src = cells2 != null ? Analyze(last[0], last[1], last[2], cells2, out _) : null;
                             if (src == null || src.Cells.Count == 0)
                             { MessageBox.Show(this, L("live.lastfail"), L("live.title"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
                             SetLiveSource(src);
