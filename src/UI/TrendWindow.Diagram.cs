@@ -26,9 +26,9 @@ namespace FenvoNo.UI
     {
         private static bool IsInsideInput(DependencyObject d)
         {
-            // The walk stops after CorrMaxTags ancestors. An input further up than that is not
+            // The walk stops after 30 ancestors. An input further up than that is not
             // found, and the method returns false.
-            for (int i = 0; d != null && i < CorrMaxTags; i++)
+            for (int i = 0; d != null && i < 30; i++)
             {
                 if (d is TextBox || d is CheckBox) return true;
                 // VisualTreeHelper.GetParent accepts only a Visual or Visual3D and throws
@@ -104,7 +104,7 @@ namespace FenvoNo.UI
             if (DiagramPane == null) return;
             // The background layer shows boxes only in mode 2, with its canvas visible and box
             // display switched on.
-            bool bgMode = _diagram != null && _dgOpt.Mode == 2
+            bool bgMode = _diagram != null && _dgOpt.Mode == DgBackground
                           && BgBoxes.Visibility == Visibility.Visible && _dgOpt.BgShowBoxes;
             bool paneMode = _diagram != null && DiagramPane.Visibility == Visibility.Visible;
             SyncBoxes(_pinBoxes, DiagramBoxes, paneMode, true);
@@ -321,9 +321,8 @@ namespace FenvoNo.UI
             int lv = ev.LevelClass();
             int t = lv >= 1 && lv <= 3 ? lv : (lv == 4 ? 4 : 5);
             // Levels 1 to 4 keep their value and everything else becomes 5. Return events are
-            // offset by MaxSearchHistory, which puts them above every non-return event only while
-            // MaxSearchHistory is at least 5.
-            return ev.IsReturn ? t + MaxSearchHistory : t;
+            // offset by 10, which puts them above every non-return event.
+            return ev.IsReturn ? t + 10 : t;
         }
 
         // Event markers on the curves: a small diamond per in-view event whose tag matches a plotted curve.
@@ -417,7 +416,7 @@ namespace FenvoNo.UI
         {
             var menu = new ContextMenu { PlacementTarget = sender as UIElement ?? ExcelChartBtn, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
             int configured = 0;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < PresetStore.Slots; i++)
             {
                 var p = _presets[i];
                 if (p == null) continue;
@@ -450,8 +449,8 @@ namespace FenvoNo.UI
         private void BuildAllExcelCharts(int from)
         {
             int i = from;
-            while (i < 5 && _presets[i] == null) i++;
-            if (i >= 5) return;
+            while (i < PresetStore.Slots && _presets[i] == null) i++;
+            if (i >= PresetStore.Slots) return;
             // Export is asynchronous, so the next preset starts from the completion callback.
             // Calling BuildExcelChart in a loop would be rejected by _xcBusy. Each preset uses its
             // stored rolling flag.

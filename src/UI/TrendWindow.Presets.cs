@@ -72,7 +72,7 @@ namespace FenvoNo.UI
         // 把载入的预设校准到当前图纸：本图专属的盖过通用的
         private void ViewPresets()
         {
-            for (int slot = 0; slot < 5; slot++)                // 五个槽按本图重算：这张图的盖按钮，离开这张图就不该亮着
+            for (int slot = 0; slot < PresetStore.Slots; slot++)                // 五个槽按本图重算：这张图的盖按钮，离开这张图就不该亮着
             {
                 // Per slot, a preset for this sheet wins over a shared one (empty Sheet). Sheet
                 // names compare case-insensitively, and a null Sheet counts as "". A slot with
@@ -111,7 +111,7 @@ namespace FenvoNo.UI
         private void BuildPresetButtons()
         {
             PresetPanel.Children.Clear();
-            for (int slot = 0; slot < 5; slot++)
+            for (int slot = 0; slot < PresetStore.Slots; slot++)
             {
                 // Copied per iteration so each click and menu handler keeps its own slot, not the
                 // final loop value.
@@ -243,7 +243,7 @@ namespace FenvoNo.UI
                 ViewKind = (int)_viewKind,
                 Selected = _selected?.Data.Tag ?? "",
                 DiagramIndex = _diagram == null ? -1 : _diagrams.IndexOf(_diagram),
-                DiagramMode  = _diagram != null ? _dgOpt.Mode : 0,
+                DiagramMode  = _diagram != null ? _dgOpt.Mode : DgOff,
                 Annotations = SerializeAnnotations()
             };
             foreach (SeriesView v in _views)
@@ -348,7 +348,7 @@ namespace FenvoNo.UI
                 if (!ReferenceEquals(_diagrams[p.DiagramIndex], _diagram)) DiagramPicker.SelectedItem = _diagrams[p.DiagramIndex];
                 SetDiagramMode(p.DiagramMode, false);
             }
-            else if (_diagram != null && p.DiagramIndex < 0) SetDiagramMode(0, false);
+            else if (_diagram != null && p.DiagramIndex < 0) SetDiagramMode(DgOff, false);
             // 纵轴：先设定，再放视野
             _autoY = p.AutoY;
             AutoYToggle.IsChecked = p.AutoY;

@@ -30,7 +30,7 @@ namespace FenvoNo.UI
             if (vs.Count < 2) { ShowAnaEmpty(L("ana.empty.corr")); return; }
             AnaRange(out var s0, out var e1);
             // 每个量程最多取 2 万行来算
-            var rows = GetRows(vs, s0, e1, 20000, out var tms, out var decim);
+            var rows = GetRows(vs, s0, e1, CorrMaxRows, out var tms, out var decim);
             var n = vs.Count;
             var mat = new double[n, n];
             var cnt = new int[n, n];
@@ -115,8 +115,8 @@ namespace FenvoNo.UI
         static Brush CorrBrush(double r)
         {
             if (double.IsNaN(r)) return UiTheme.B("Ui.Panel");
-            // Positive r uses C2Hex, and negative r a fixed blue.
-            var c = (Color)ColorConverter.ConvertFromString(r >= 0 ? C2Hex : "#4C8DFF");
+            // Positive r uses a fixed red, and negative r a fixed blue.
+            var c = (Color)ColorConverter.ConvertFromString(r >= 0 ? "#FF6B8B" : "#4C8DFF");
             // Alpha grows with |r|: 0 gives 25 and 1 gives 229.
             c.A = (byte)(255 * (0.1 + 0.8 * Math.Abs(r)));
             var b = new SolidColorBrush(c);
@@ -150,9 +150,9 @@ namespace FenvoNo.UI
             {
                 ShowAnaEmpty(L("ana.empty.few")); AnaPlot.Refresh(); return;
             }
-            // 采样间隔：均匀取至多 MaxTableRows 个相邻时间差，排序后取中位数
-            var d = new double[Math.Min(t.Length - 1, MaxTableRows)];
-            // The stride keeps j+1 inside t. When d.Length = MaxTableRows < t.Length-1,
+            // 采样间隔：均匀取至多 5000 个相邻时间差，排序后取中位数
+            var d = new double[Math.Min(t.Length - 1, 5000)];
+            // The stride keeps j+1 inside t. When d.Length = 5000 < t.Length-1,
             // (d.Length-1)*tdiff stays below t.Length-1. When every difference fits, the stride is
             // 1 and all of them are used.
             var tdiff = Math.Max(1, (t.Length - 1) / d.Length);
@@ -168,11 +168,11 @@ namespace FenvoNo.UI
             // 先把两列压到约 2 万点、扫描档数不超过约 400 档，粗扫一遍；
             // 找到最优滞后后再在其附近用更细的步长精化
             var maxLagK = Math.Max(1, Math.Min((int)Math.Round(maxSpan / dt), t.Length / 3));
-            var pre = Math.Max(1, (int)Math.Ceiling(t.Length / 20000.0));
+            var pre = Math.Max(1, (int)Math.Ceiling(t.Length / (double)LagMaxRows));
             // The second bound keeps the coarse scan near 400 steps. Example: 100000 points and
             // maxLagK 1800 give pre = max(5, 9) = 9 and maxLag = 200, so 401 lags spaced 9 samples
             // apart.
-            pre = Math.Max(pre, (int)Math.Ceiling(2.0 * maxLagK / 400.0));
+            pre = Math.Max(pre, (int)Math.Ceiling(2.0 * maxLagK / LagMaxSteps));
             var x0 = Decimate(rows[0], pre);
             var y0 = Decimate(rows[1], pre);
             // Integer division, so the coarse range can fall slightly short of maxLagK. The fine
@@ -185,7 +185,7 @@ namespace FenvoNo.UI
             for (int lag = -maxLag; lag <= maxLag; lag++)
             {
                 var r = Pearson(x0, y0, lag, out var nOv);
-                if (nOv < MaxSearchHistory) r = double.NaN;   // 重叠点太少时相关系数是噪声
+                if (nOv < 10) r = double.NaN;   // 重叠点太少时相关系数是噪声
                 // Lags are stored in raw samples whatever the decimation, so xs below converts
                 // them with dt alone.
                 lags.Add(lag * pre);
@@ -197,7 +197,7 @@ namespace FenvoNo.UI
             // 在最优滞后附近按约 20 万点的精度再扫一遍
             if (pre > 1 && !double.IsNaN(best))
             {
-                var fine = Math.Max(1, (int)Math.Ceiling(t.Length / 200000.0));
+                var fine = Math.Max(1, (int)Math.Ceiling(t.Length / (double)LagFineRows));
                 var fx = Decimate(rows[0], fine);
                 var fy = Decimate(rows[1], fine);
                 // The fine window covers one coarse step either side of the coarse best. Integer
@@ -210,8 +210,8 @@ namespace FenvoNo.UI
                     var s = fl * fine;
                     if (Math.Abs(s) > maxLagK) continue;
                     var r = Pearson(fx, fy, fl, out var nOv);
-                    // 同上：至少 MaxSearchHistory 个样点对齐才采信
-                    if (nOv < MaxSearchHistory || double.IsNaN(r) || Math.Abs(r) <= Math.Abs(best)) continue;
+                    // 同上：至少 10 个样点对齐才采信
+                    if (nOv < 10 || double.IsNaN(r) || Math.Abs(r) <= Math.Abs(best)) continue;
                     // Reached only for a strictly stronger fit, so otherwise the coarse best
                     // stands.
                     best = r; bestSamples = s;

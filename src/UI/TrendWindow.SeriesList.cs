@@ -61,11 +61,11 @@ namespace FenvoNo.UI
         {
             var bmp = RenderView();
             // Clipboard.SetImage throws COMException while another process holds the clipboard.
-            // Try three times with a pause of EventMargin between tries, then report busy.
+            // Try three times with a pause of 100 ms between tries, then report busy.
             for (int attempt = 0; attempt < 3; attempt++)
             {
                 try { Clipboard.SetImage(bmp); StatusHover.Text = L("st.copied"); return; }
-                catch (COMException) { System.Threading.Thread.Sleep(EventMargin); }
+                catch (COMException) { System.Threading.Thread.Sleep(100); }
             }
             StatusHover.Text = L("st.clipbusy");
         }
@@ -132,7 +132,7 @@ namespace FenvoNo.UI
                 int span = Math.Max(0, hi - lo);
                 // Skip rows evenly to keep at most about 5000. Example: span 12,000 gives stride
                 // ceil(2.4)=3 and 4000 rows.
-                int stride = Math.Max(1, (int)Math.Ceiling(span / 5000.0));  // 表格最多 5000 行
+                int stride = Math.Max(1, (int)Math.Ceiling(span / (double)MaxTableRows));  // 表格最多 5000 行
                 // This compares array references. Only when every series shares the very same X
                 // array is index k valid for all of them; otherwise each value is looked up by
                 // time t.
@@ -522,7 +522,7 @@ namespace FenvoNo.UI
                 switch (name)
                 {
                     case "tag":
-                        w = Math.Max(w, ty(it.Tag, "Consolas", FontSize, FontWeights.SemiBold) + 4);
+                        w = Math.Max(w, TextWidth(it.Tag, "Consolas", FontSize, FontWeights.SemiBold) + 4);
                         // Columns with their own width rule use continue to skip the shared
                         // measurement below.
                         continue;
@@ -538,13 +538,13 @@ namespace FenvoNo.UI
                     case "l": txt = it.LText; break;
                     case "ll": txt = it.LLText; break;
                     case "c1":
-                        w = Math.Max(w, ty(it.C1Text, "Consolas", FontSize, FontWeights.Normal) + 6);
+                        w = Math.Max(w, TextWidth(it.C1Text, "Consolas", FontSize, FontWeights.Normal) + 6);
                         continue;
                     case "c2":
-                        w = Math.Max(w, ty(it.C2Text, "Consolas", FontSize, FontWeights.Normal) + 6);
+                        w = Math.Max(w, TextWidth(it.C2Text, "Consolas", FontSize, FontWeights.Normal) + 6);
                         continue;
                     case "delta":
-                        w = Math.Max(w, ty(it.DeltaText, "Consolas", FontSize, FontWeights.Normal) + 6);
+                        w = Math.Max(w, TextWidth(it.DeltaText, "Consolas", FontSize, FontWeights.Normal) + 6);
                         continue;
                     default:
                         continue;
@@ -552,7 +552,7 @@ namespace FenvoNo.UI
                 bool mono = name != "desc" && name != "unit";
                 // Add padding on top of the text width: 12 px for monospaced columns, 6 px
                 // otherwise.
-                w = Math.Max(w, ty(txt, mono ? "Consolas" : "Microsoft YaHei", 11, FontWeights.Normal) + (mono ? 12 : 6));
+                w = Math.Max(w, TextWidth(txt, mono ? "Consolas" : "Microsoft YaHei", 11, FontWeights.Normal) + (mono ? 12 : 6));
             }
             c.SetWidth(name, w);          // SetWidth 内部钳到 MinWidth
             c.Save();
@@ -626,7 +626,7 @@ namespace FenvoNo.UI
         private void BuildThemeSlots()
         {
             ThemeSlots.Children.Clear();
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < PlotTheme.SlotCount; i++)
             {
                 // Copy the loop index into a local so each lambda keeps its own slot. If the for
                 // variable were captured, every button would see its final value of 4.
@@ -637,7 +637,7 @@ namespace FenvoNo.UI
                     Tag = slot, Cursor = Cursors.Hand,
                     Background = Palette.ToBrush(PlotTheme.Slots[i]),
                     BorderThickness = new Thickness(2),
-                    BorderBrush = i == PlotTheme.Active ? Palette.ToBrush("#2962FF") : (Brush)UiTheme.B("Ui.Border"),
+                    BorderBrush = i == PlotTheme.Active ? Palette.ToBrush("#2962FF") : UiTheme.B("Ui.Border"),
                     ToolTip = L("theme.slot", i + 1, PlotTheme.Slots[i]),
                     Template = SlotTemplate(),
                 };

@@ -77,8 +77,7 @@ namespace FenvoNo.UI
                 AxisText = PlotTheme.AxisText, Grid = PlotTheme.Grid,
                 Text = PlotTheme.IsLight ? "#1F2733" : "#DCE3EC",
             };
-            int legacyLocked;
-            var byView = MatchPresetTags(p, out legacyLocked);
+            var byView = MatchPresetTags(p, out _);
             foreach (var v in _views)
             {
                 // A tag is exported only when visible. If Inc is set (>= 0), it must also equal 1.
@@ -103,8 +102,8 @@ namespace FenvoNo.UI
                         {
                             // Class 0 and class 4 show grey in the table. Class 4 still gets its
                             // colour in the plot, and class 0 gets none.
-                            st.AlarmTableHex[kk] = cls > 0 && cls != 4 ? AlarmMatrix.Hex(cls) : "#6B7788";
-                            if (cls != 0) st.AlarmHex[kk] = PlotTheme.Adapt(AlarmMatrix.Hex(cls));
+                            st.AlarmTableHex[kk] = cls > 0 && cls != AlarmMatrix.Log ? AlarmMatrix.Hex(cls) : "#6B7788";
+                            if (cls != AlarmMatrix.None) st.AlarmHex[kk] = PlotTheme.Adapt(AlarmMatrix.Hex(cls));
                         }
                     }
                 }
@@ -181,8 +180,7 @@ namespace FenvoNo.UI
                     {
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            string h2;
-                            var src = cells2 != null ? Analyze(last[0], last[1], last[2], cells2, out h2) : null;
+                            var src = cells2 != null ? Analyze(last[0], last[1], last[2], cells2, out _) : null;
                             if (src == null || src.Cells.Count == 0)
                             { MessageBox.Show(this, L("live.lastfail"), L("live.title"), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
                             SetLiveSource(src);

@@ -10,7 +10,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using ScottPlot.WPF;
 using FenvoNo.Detection;
 using FenvoNo.ExcelIO;
 
@@ -32,7 +31,7 @@ namespace FenvoNo.UI
         private DateTime _dgOptsClosedAt = DateTime.MinValue;
         private readonly Stopwatch _playClock = new Stopwatch();
         private double _playSpeed = 60d;
-        private PresetData[] _presets = new PresetData[5];
+        private PresetData[] _presets = new PresetData[PresetStore.Slots];
         private List<PresetData> _presetAll = new List<PresetData>();
         private readonly Dictionary<string, ButtonBase> _ribbonCmds = new Dictionary<string, ButtonBase>();
         private double _vLo = double.NaN, _vHi = double.NaN;
@@ -144,7 +143,7 @@ namespace FenvoNo.UI
             }
             _autoY = false; AutoYToggle.IsChecked = false; // 手动平移过纵坐标 → 同缩放一样关闭自动
             UpdateFillBaselines();
-            ((WpfPlot)PlotCtl).Refresh();
+            PlotCtl.Refresh();
         }
         private void VScrollMode_Click(object sender, RoutedEventArgs e)
         {
