@@ -49,7 +49,7 @@ namespace FenvoNo.ExcelIO
         private static string Num2(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
         /// <summary>Character width (incl. "-") of the longest Y label between @lo and @hi
-        /// (inclusive) — step multiples for linear, powers of ten for log (at most HelperCol
+        /// (inclusive) — step multiples for linear, powers of ten for log (at most 40
         /// ticks), just the two extremes when the step is unusable — formatted with @fmt
         /// ("General" or a .NET format string). Returns -1 when the range is empty or no
         /// format is given.</summary>
@@ -59,9 +59,9 @@ namespace FenvoNo.ExcelIO
             var ticks = new List<double>();
             if (log)
             {
-                // The HelperCol cap also bounds this loop when lo is not positive and d never
+                // The cap of 40 ticks also bounds this loop when lo is not positive and d never
                 // passes hi.
-                for (double d = lo; d <= hi * (1 + 1e-7) && ticks.Count < HelperCol; d *= 10) ticks.Add(d);
+                for (double d = lo; d <= hi * (1 + 1e-7) && ticks.Count < 40; d *= 10) ticks.Add(d);
             }
             else if (step > 0 && (hi - lo) / step <= 200)
             {
